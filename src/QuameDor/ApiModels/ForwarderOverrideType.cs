@@ -1,0 +1,12 @@
+namespace QuameDor.ApiModels
+{
+    /// <summary>
+    /// Says which override enum a forwarder override carries.
+    /// </summary>
+    public enum ForwarderOverrideType
+    {
+        ForwarderOverrideUnspecified,
+        DriverOverrides,
+        ETWOverrides
+    }
+}

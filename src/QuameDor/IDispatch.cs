@@ -1,0 +1,16 @@
+using System;
+using System.Threading.Tasks;
+
+using NetEvent;
+using NetEvent.Interfaces;
+
+namespace QuameDor
+{
+    public interface IDispatch
+    {
+        /// <summary>
+        /// Returns true when the event was dispatched, false when dispatch failed.
+        /// </summary>
+        Task<Boolean> DispatchEvent(IEvent e);
+    }
+}
