@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Http;
 using Microsoft.Win32;
-using Securify.ShellLink;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;

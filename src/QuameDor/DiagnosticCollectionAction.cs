@@ -500,7 +500,7 @@ public static class DiagnosticCollectionAction
                         string? dumpFolder = (string?)key2.GetValue("DumpFolder");
                         // A missing DumpFolder value or folder makes GetFiles throw. The catch
                         // below logs it, and collection moves on to the event logs.
-                        string[] dumps = Directory.GetFiles(dumpFolder, "quamedor*.dmp", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive });
+                        string[] dumps = Directory.GetFiles(dumpFolder, "quamedor*.dmp", new System.IO.EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive });
                         foreach (var dump in dumps)
                         {
                             try

@@ -5,6 +5,7 @@ using Microsoft.Diagnostics.Tracing.Parsers;
 using Microsoft.Diagnostics.Tracing.Parsers.Kernel;
 using Serilog;
 using MivoRia;
+using QuameDor.ApiModels;
 using QuameDor.EventLog;
 using System.Threading.Channels;
 using System.Threading;
@@ -254,7 +255,7 @@ namespace QuameDor
         }
 
         // Called when a new process is created on the system
-        unsafe private void OnProcessCreate(ProcessTraceData data)
+        private void OnProcessCreate(ProcessTraceData data)
         {
             if (ProcessETWEvent())
             {
@@ -265,7 +266,7 @@ namespace QuameDor
         }
 
         // Called when process terminates on the system
-        unsafe private void OnProcessTerminate(ProcessTraceData data)
+        private void OnProcessTerminate(ProcessTraceData data)
         {
             if (ProcessETWEvent())
             {
@@ -277,7 +278,7 @@ namespace QuameDor
         /// Callback invoked by the ETW thread for every new image load on the system.
         /// </summary>
         /// <param name="data">ETW structure containing list of file loaded, etc.</param>
-        unsafe private void OnImageLoad(ImageLoadTraceData data)
+        private void OnImageLoad(ImageLoadTraceData data)
         {
             if (ProcessETWEvent())
             {

@@ -3,7 +3,7 @@ using Serilog;
 using QuameDor.EventConsumers;
 using QuameDor.EventLog;
 using QuameDor.Events;
-using Configuration = QuameDor.System_Management.Configuration;
+using Configuration = QuameDor.Configuration;
 
 namespace QuameDor;
 

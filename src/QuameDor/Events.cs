@@ -1,5 +1,4 @@
 using Com.Alrelio.Forwarder;
-using QuameDor.Logging;
 using MivoRia;
 
 namespace QuameDor

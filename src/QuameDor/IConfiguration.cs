@@ -1,4 +1,3 @@
-using Com.Alrelio.Logging;
 using Microsoft.Win32;
 
 namespace QuameDor

@@ -1,8 +1,6 @@
 using System;
 using System.Threading.Tasks;
 
-using NetEvent;
-using NetEvent.Interfaces;
 
 namespace QuameDor
 {

@@ -2,7 +2,6 @@ namespace QuameDor
 {
     using Configuration = QuameDor.Configuration;
     using Serilog;
-    using Microsoft.Diagnostics.Tracing.Etlx;
     using System.Runtime.Versioning;
     using Serilog.Events;
     using Microsoft.Extensions.Hosting;

@@ -1,4 +1,3 @@
-using QuameDor.Utils;
 using System;
 using System.Net.Http.Json;
 using System.Text.Json;

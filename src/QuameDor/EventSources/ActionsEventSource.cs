@@ -321,7 +321,7 @@ public sealed class ActionsEventSource : EventConsumers.IEventConsumer, IEventSo
                 try
                 {
                     actionsResponse =
-                        await getActionsResponseRaw.Content.ReadFromJsonAsync<GetActionsResponse>(null, Token);
+                        await getActionsResponseRaw.Content.ReadFromJsonAsync<GetActionsResponse>(cancellationToken: Token);
                 }
                 catch (Exception ex)
                 {

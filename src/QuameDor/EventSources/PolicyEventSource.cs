@@ -65,7 +65,7 @@ public sealed class PolicyEventSource : EventConsumers.IEventConsumer, IEventSou
         AssetPolicy assetPolicy;
         try
         {
-            assetPolicy = await policyResponse.Content.ReadFromJsonAsync<AssetPolicy>(null, Token);
+            assetPolicy = await policyResponse.Content.ReadFromJsonAsync<AssetPolicy>(cancellationToken: Token);
         }
         catch (Exception ex)
         {
