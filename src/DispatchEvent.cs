@@ -16,9 +16,9 @@ public sealed partial class DispatchEvent : pb::IMessage<DispatchEvent>, pb::IBu
   [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
   [global::System.CodeDom.Compiler.GeneratedCodeAttribute("protoc", null)]
   public static pbr::MessageDescriptor Descriptor {
-    // Index 14 is this message's position in the descriptor's message list, so reordering messages
+    // Index 2 is this message's position in the descriptor's message list, so reordering messages
     // in the schema shifts it.
-    get { return global::MessagesReflection.Descriptor.MessageTypes[14]; }
+    get { return global::MessagesReflection.Descriptor.MessageTypes[2]; }
   }
 
   [global::System.Diagnostics.DebuggerNonUserCodeAttribute]

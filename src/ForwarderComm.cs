@@ -16,9 +16,9 @@ public sealed partial class ForwarderComm : pb::IMessage<ForwarderComm>, pb::IBu
   [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
   [global::System.CodeDom.Compiler.GeneratedCodeAttribute("protoc", null)]
   public static pbr::MessageDescriptor Descriptor {
-    // Index 15 is this message's position in the descriptor's message list and must follow the
+    // Index 3 is this message's position in the descriptor's message list and must follow the
     // schema's order.
-    get { return global::MessagesReflection.Descriptor.MessageTypes[15]; }
+    get { return global::MessagesReflection.Descriptor.MessageTypes[3]; }
   }
 
   [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
