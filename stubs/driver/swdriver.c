@@ -134,7 +134,13 @@ EXPORT void *SWOpenDriver(void)
     pthread_mutex_init(&d->mu, NULL);
     pthread_cond_init(&d->idle, NULL);
     d->ino = inotify_init1(IN_CLOEXEC | IN_NONBLOCK);
-    if (d->ino < 0 || pipe2(d->wake, O_CLOEXEC)) { int e = errno; free(d); errno = e; return (void *)-1; }
+    if (d->ino < 0 || pipe2(d->wake, O_CLOEXEC)) {
+        int e = errno;
+        if (d->ino >= 0) close(d->ino);
+        free(d);
+        errno = e;
+        return (void *)-1;
+    }
     add_tree(d, root);
     pthread_mutex_lock(&g_mu);
     intptr_t i = 0;
