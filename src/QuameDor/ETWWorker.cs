@@ -203,14 +203,14 @@ namespace QuameDor
             return Task.Run(
                 async () =>
                 {
-                    while(true)
+                    while(!_cancellationToken.IsCancellationRequested)
                     {
                         // The policy must be consumed before the loop acts; the event is not reset
                         // here, so after the first time this does not block.
-                        FileSelection.PolicyConsumedEvent.WaitOne();
-                        // The wait runs on a pool thread so the blocking WaitOne does not block
+                        WaitHandle.WaitAny(new WaitHandle[] { FileSelection.PolicyConsumedEvent, _cancellationToken.WaitHandle });
+                        // The wait runs on a pool thread so the blocking wait does not block
                         // the loop's thread.
-                        await Task.Run(() => this._stateChanged.WaitOne());
+                        await Task.Run(() => WaitHandle.WaitAny(new WaitHandle[] { this._stateChanged, _cancellationToken.WaitHandle }));
 
                         // A stop signal only wakes the loop; it goes back to waiting for the next
                         // start.
