@@ -30,7 +30,9 @@ namespace QuameDor.ApiModels
         }
 
 
+        [JsonPropertyName("file_path")]
         public string FilePath { get; set; }
+        [JsonPropertyName("expected_attributes")]
         public ExpectedAttributes ExpectedAttributes { get; set; }
 
         [JsonPropertyName("origin")]
