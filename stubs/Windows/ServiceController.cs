@@ -1,0 +1,107 @@
+// Stand-in for the Windows service control manager client (System.ServiceProcess.ServiceController).
+// A service exists when its key SYSTEM\CurrentControlSet\Services\<name> is in the registry
+// stand-in; its start type is that key's "Start" value, as on Windows. The run state is kept in
+// this process (a service this process has not started or stopped reads as Stopped).
+using Microsoft.Win32;
+
+namespace System.ServiceProcess
+{
+    public enum ServiceStartMode
+    {
+        Boot = 0,
+        System = 1,
+        Automatic = 2,
+        Manual = 3,
+        Disabled = 4,
+    }
+
+    public enum ServiceControllerStatus
+    {
+        Stopped = 1,
+        StopPending = 3,
+        Running = 4,
+    }
+
+    public class ServiceController : IDisposable
+    {
+        private static readonly Dictionary<string, ServiceControllerStatus> _states = new(StringComparer.OrdinalIgnoreCase);
+
+        public string ServiceName { get; }
+
+        public ServiceController(string name)
+        {
+            ServiceName = name;
+        }
+
+        public ServiceStartMode StartType
+        {
+            get
+            {
+                using (var key = OpenServiceKey())
+                {
+                    return key.GetValue("Start") is int start ? (ServiceStartMode)start : ServiceStartMode.Manual;
+                }
+            }
+        }
+
+        public ServiceControllerStatus Status
+        {
+            get
+            {
+                OpenServiceKey().Dispose();
+                lock (_states)
+                {
+                    return _states.TryGetValue(ServiceName, out var state) ? state : ServiceControllerStatus.Stopped;
+                }
+            }
+        }
+
+        public void Refresh()
+        {
+        }
+
+        public void Start()
+        {
+            if (StartType == ServiceStartMode.Disabled)
+            {
+                throw new InvalidOperationException($"Cannot start service {ServiceName}: it is disabled.");
+            }
+            SetState(ServiceControllerStatus.Running);
+        }
+
+        public void Stop()
+        {
+            OpenServiceKey().Dispose();
+            SetState(ServiceControllerStatus.Stopped);
+        }
+
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            var deadline = DateTime.UtcNow + timeout;
+            while (Status != desiredStatus)
+            {
+                if (DateTime.UtcNow > deadline)
+                {
+                    throw new System.TimeoutException($"Service {ServiceName} did not reach {desiredStatus}.");
+                }
+                Thread.Sleep(100);
+            }
+        }
+
+        public void Dispose()
+        {
+        }
+
+        private void SetState(ServiceControllerStatus state)
+        {
+            lock (_states)
+            {
+                _states[ServiceName] = state;
+            }
+        }
+
+        private RegistryKey OpenServiceKey() =>
+            Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + ServiceName)
+            ?? throw new InvalidOperationException($"Service {ServiceName} was not found on computer '.'.");
+    }
+}
