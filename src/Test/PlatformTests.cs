@@ -1,0 +1,93 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text.RegularExpressions;
+using MivoRia;
+using Polly;
+using QuameDor.http;
+using Serilog;
+using Xunit;
+
+namespace Test
+{
+    public class PlatformTests
+    {
+        private static async Task<(HttpResponseMessage, Context, int)> SendAsync(params Func<HttpResponseMessage>[] answers)
+        {
+            var context = new Context();
+            int calls = 0;
+            var response = await HttpClientPolicy.GetPolicy().ExecuteAsync(_ => Task.FromResult(answers[calls++]()), context);
+            return (response, context, calls);
+        }
+
+        [Fact]
+        public async Task ThrottledResponseStoresRetryAfterDelayWithoutRetrying()
+        {
+            var (response, context, calls) = await SendAsync(() =>
+            {
+                var r = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
+                r.Headers.RetryAfter = new RetryConditionHeaderValue(TimeSpan.FromSeconds(120));
+                return r;
+            });
+
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
+            Assert.Equal(1, calls);
+            Assert.Equal(TimeSpan.FromSeconds(120), context["RetryAfter"]);
+        }
+
+        [Fact]
+        public async Task ThrottledResponseStoresRetryAfterDate()
+        {
+            var at = new DateTimeOffset(2030, 1, 2, 3, 4, 5, TimeSpan.Zero);
+            var (_, context, _) = await SendAsync(() =>
+            {
+                var r = new HttpResponseMessage(HttpStatusCode.TooManyRequests);
+                r.Headers.RetryAfter = new RetryConditionHeaderValue(at);
+                return r;
+            });
+
+            Assert.Equal(at, context["RetryAfter"]);
+        }
+
+        [Fact]
+        public async Task TransientErrorIsRetried()
+        {
+            var (response, context, calls) = await SendAsync(
+                () => new HttpResponseMessage(HttpStatusCode.BadGateway),
+                () => new HttpResponseMessage(HttpStatusCode.OK));
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(2, calls);
+            Assert.False(context.ContainsKey("RetryAfter"));
+        }
+
+        [Fact]
+        public void KernelLogGenerationsAreDistinctFilesInTheLogFolder()
+        {
+            var head = SwellCommon.CreateLogFileName(SwellCommon.LogFileType.Kernel);
+            var first = SwellCommon.CreateLogFileName(SwellCommon.LogFileType.Kernel, 1);
+            var second = SwellCommon.CreateLogFileName(SwellCommon.LogFileType.Kernel, 2);
+
+            Assert.Equal(3, new[] { head, first, second }.Distinct().Count());
+            Assert.All(new[] { head, first, second }, f => Assert.Equal(SwellCommon.GetLogPath(), Path.GetDirectoryName(f)));
+        }
+
+        [Fact]
+        public void LogTemplateWritesCrashLinesTheServiceCanFindAgain()
+        {
+            // ServiceWorker.FindCriticalErrorInServiceLog's pattern.
+            const string crashLine = @"\[(?<DateTime>\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}\.\d{3})\s*\(\d+\)\] - .*?: exiting due to error: (?<Message>[^\r\n]+)";
+            var file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            using (var logger = new LoggerConfiguration().Enrich.WithThreadId()
+                .WriteTo.File(file, outputTemplate: SwellCommon.GetLogFormatString()).CreateLogger())
+            {
+                logger.Error("PolicyEventSource: exiting due to error: System.Exception: boom");
+            }
+
+            var match = Regex.Match(File.ReadAllText(file), crashLine);
+            File.Delete(file);
+
+            Assert.True(match.Success);
+            Assert.Equal("System.Exception: boom", match.Groups["Message"].Value);
+        }
+    }
+}
