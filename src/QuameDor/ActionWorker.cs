@@ -44,7 +44,25 @@ namespace QuameDor
 
         public async Task Worker()
         {
-            return;
+            while (!_cancellationToken.IsCancellationRequested)
+            {
+                var intervalSeconds = _configuration.GetActionIntervalSeconds();
+                if (intervalSeconds <= 0)
+                {
+                    intervalSeconds = ACTION_WORKER_DEFAULT_INTERVAL_SECONDS;
+                }
+                intervalSeconds = Math.Max(intervalSeconds, ACTION_WORKER_MINIMUM_INTERVAL_SECONDS);
+
+                await _bus.DispatchEvent(new Events.ActionRequestEvent());
+                try
+                {
+                    await Task.Delay(intervalSeconds * MILLISECONDS_PER_SECOND, _cancellationToken);
+                }
+                catch (OperationCanceledException)
+                {
+                    Serilog.Log.Logger.Information(_moduleName + ": Operation cancelled.");
+                }
+            }
         }
     }
 }

@@ -6,7 +6,7 @@ namespace QuameDor.ApiModels
     /// The asset's policy as the server sends it. A new policy has empty lists and realtime
     /// scanning off until the server turns it on.
     /// </summary>
-    public class AssetPolicy
+    public partial class AssetPolicy
     {
         /// <summary>
         /// The numbers are stored under InstallationMode, so they must stay fixed.

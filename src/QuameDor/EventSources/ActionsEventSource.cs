@@ -30,7 +30,7 @@ using static MivoRia.SwellCommon;
 /// Polls the server for pending endpoint actions when an ActionRequestEvent arrives and carries out
 /// each one, reporting a result per action.
 /// </summary>
-public sealed class ActionsEventSource : EventConsumers.IEventConsumer, IEventSource
+public sealed partial class ActionsEventSource : EventConsumers.IEventConsumer, IEventSource
 {
     public readonly Configuration _configuration;
     private readonly IHttpClientFactory _factory;
@@ -50,7 +50,7 @@ public sealed class ActionsEventSource : EventConsumers.IEventConsumer, IEventSo
         _configuration = RegistryConfiguration.Instance;
         _bus = bus;
 
-        _bus.RegisterConsumer(this, EventBus.Priority.NORMAL);
+        _bus.RegisterConsumer(this, (int)EventID.ACTION_REQUEST_EVENT);
     }
 
     /// <summary>
@@ -233,7 +233,7 @@ public sealed class ActionsEventSource : EventConsumers.IEventConsumer, IEventSo
             await updateProcess.WaitForExitAsync(Token);
             Log.Logger.Warning($"{_moduleName}: Update process exited with code {updateProcess.ExitCode}");
 
-            ServiceWorker.DetectAndAuditProductUpdate(_configuration);
+            // ServiceWorker.DetectAndAuditProductUpdate(_configuration); // back once ServiceWorker is in the build
         }
     }
 

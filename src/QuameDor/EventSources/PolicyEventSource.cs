@@ -33,7 +33,7 @@ public sealed class PolicyEventSource : EventConsumers.IEventConsumer, IEventSou
         _bus = bus;
 
         // CRITICAL priority on the bus, compared with NORMAL for actions.
-        _bus.RegisterConsumer(this, EventBus.Priority.CRITICAL);
+        _bus.RegisterConsumer(this, (int)EventID.POLICY_REQUEST_EVENT);
     }
 
     public async Task<bool> QueryPolicyAsync()

@@ -1,0 +1,44 @@
+using Serilog;
+using QuameDor.Events;
+
+namespace QuameDor
+{
+    public partial class HeartbeatWorker
+    {
+        private const int HEARTBEAT_INTERVAL_MS = 5 * 60 * 1000;
+
+        /// <summary>
+        /// Sends metadata and requests the policy every interval. While server communication is
+        /// suspended it only waits, and resumes once the suspension's resume time has passed.
+        /// </summary>
+        private async Task Worker()
+        {
+            while (!_cancellationToken.IsCancellationRequested)
+            {
+                try
+                {
+                    int intervalMs = HEARTBEAT_INTERVAL_MS;
+                    if (IsServerCommunicationSuspended(ref intervalMs, out var suspendedEvent))
+                    {
+                        await YieldAsync(intervalMs, suspendedEvent);
+                        var resumeDate = _configuration.ServerCommunicationResumeDate;
+                        if (!_cancellationToken.IsCancellationRequested && (resumeDate == null || resumeDate <= DateTimeOffset.Now))
+                        {
+                            Log.Logger.Information($"{_moduleName}: Resuming server communication");
+                            _configuration.ResumeServerCommunication();
+                        }
+                        continue;
+                    }
+
+                    await _configuration.SendMetadata(_cancellationToken);
+                    await _bus.DispatchEvent(new PolicyRequestEvent());
+
+                    await YieldAsync(intervalMs, suspendedEvent);
+                }
+                catch (OperationCanceledException)
+                {
+                }
+            }
+        }
+    }
+}

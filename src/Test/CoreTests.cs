@@ -1,0 +1,193 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using QuameDor;
+using QuameDor.ApiModels;
+using QuameDor.EventLog;
+using QuameDor.Events;
+using QuameDor.EventSources;
+using QuameDor.http;
+using Xunit;
+
+namespace Test
+{
+    /// <summary>
+    /// The jobs of the core against an in-process server. The core's singletons read the registry
+    /// stand-in and the data folder, both under one temp folder, so these tests run in sequence.
+    /// </summary>
+    public class CoreTests
+    {
+        /// <summary>
+        /// Answers the API routes from what the test set and records every request.
+        /// </summary>
+        class Server : HttpMessageHandler
+        {
+            public List<string> Requests = new();
+            public Dictionary<long, string> Results = new();
+            public string Actions = "{}";
+            public HttpStatusCode ActionsStatus = HttpStatusCode.OK;
+            public Dictionary<string, byte[]> Files = new();
+
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+            {
+                var path = request.RequestUri.PathAndQuery;
+                var body = request.Content == null ? "" : await request.Content.ReadAsStringAsync(token);
+                lock (Requests) Requests.Add($"{request.Method} {path} {body}");
+                var response = new HttpResponseMessage(HttpStatusCode.OK);
+                if (path.StartsWith("/v202112/assets?idempotency_key="))
+                {
+                    if (request.Headers.Authorization?.ToString() != "good") response.StatusCode = HttpStatusCode.Unauthorized;
+                    else response.Content = new StringContent("{\"id\":{\"id\":\"asset1\"}}");
+                }
+                else if (path == "/v1/assets/asset1/policy")
+                    response.Content = new StringContent("{\"environment_id\":\"env1\",\"realtime_scan_enabled\":true,\"installation_mode\":2," +
+                        "\"realtime_exclusions\":[\"C:\\\\skip\\\\**\"],\"backscan_exclusions\":[],\"extensions\":[\".exe\",\".dll\"]}");
+                else if (path == "/v1/assets/asset1/actions")
+                {
+                    response.StatusCode = ActionsStatus;
+                    response.Headers.RetryAfter = new RetryConditionHeaderValue(TimeSpan.FromSeconds(1));
+                    response.Content = new StringContent(Actions);
+                }
+                else if (path.EndsWith("/result"))
+                    lock (Results) Results[long.Parse(path.Split('/')[5])] = body;
+                else if (Files.TryGetValue(path, out var bytes))
+                    response.Content = new ByteArrayContent(bytes);
+                else if (path != "/v1/assets/asset1/metadata" && path != "/upload")
+                    response.StatusCode = HttpStatusCode.NotFound;
+                return response;
+            }
+
+            public int Count(string prefix) { lock (Requests) return Requests.Count(r => r.StartsWith(prefix)); }
+        }
+
+        static readonly Server server = new();
+        static readonly IHttpClientFactory factory;
+        static readonly Configuration config;
+
+        static CoreTests()
+        {
+            var dir = Directory.CreateTempSubdirectory("quamedor").FullName;
+            Environment.SetEnvironmentVariable("QUAMEDOR_REGISTRY_ROOT", dir);
+            Environment.SetEnvironmentVariable("WINDIR", dir);
+            var services = new ServiceCollection();
+            services.AddHttpClient(HttpConstants.ASSET_NAMED_CLIENT, c => c.BaseAddress = new Uri("http://server"))
+                .ConfigurePrimaryHttpMessageHandler(() => server)
+                .AddPolicyHandler(HttpClientPolicy.GetPolicy());
+            factory = services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+            config = RegistryConfiguration.Instance;
+            config.ClientFactory = factory;
+            config.SetValue(Configuration._apiServerName, "http://server");
+            config.SetValue(Configuration._installFolderName, dir);
+            config.SetValue(Configuration._assetIdName, "asset1");
+            Directory.CreateDirectory(Path.Combine(MivoRia.SwellCommon.GetAppDataPath(), "logs"));
+        }
+
+        static EventBus StartBus(CancellationToken token)
+        {
+            var bus = new EventBus(new EventLogWriter());
+            new PolicyEventSource(factory, bus) { Token = token };
+            bus.InitializeConsumers(config, token);
+            _ = bus.Run(token);
+            return bus;
+        }
+
+        [Fact]
+        public async Task RegistrationStoresAssetIdUnlessTokenRefused()
+        {
+            config.DeleteValue(Configuration._assetIdName);
+            config.SetValue(Configuration._envIdName, "env1");
+            config.SetValue(Configuration._tokenName, "refused");
+            Assert.False(await config.RegisterAsset(CancellationToken.None));
+            Assert.False(config.IsAssetRegistered());
+
+            config.SetValue(Configuration._tokenName, "good");
+            Assert.True(await config.RegisterAsset(CancellationToken.None));
+            Assert.Equal("asset1", config.GetAssetId());
+            Assert.Contains(server.Requests, r => r.StartsWith("POST /v202112/assets?idempotency_key=") && r.Contains("\"env1\""));
+        }
+            [Fact]
+        public async Task HeartbeatAppliesAndPersistsPolicy()
+        {
+            using var cts = new CancellationTokenSource();
+            var bus = StartBus(cts.Token);
+            config.IsInstallationModePolicyEvaluationPending = true;
+            DriverConnection.GetInstance().IsDriverRunningStateEnforced = false;
+            var metadata = server.Count("PUT /v1/assets/asset1/metadata");
+            _ = HeartbeatWorker.CreateWorker(bus, config, cts.Token);
+            Assert.True(SpinWait.SpinUntil(() => DriverConnection.GetInstance().IsDriverRunningStateEnforced, 10000));
+            cts.Cancel();
+
+            Assert.True(server.Count("PUT /v1/assets/asset1/metadata") > metadata);
+            Assert.True(config.AssetPolicy.RealtimeScanEnabled);
+            Assert.Equal(new[] { ".dll", ".exe" }, FileSelection.GetInstance().CopyExtension());
+            Assert.Single(FileSelection.GetInstance().CopyRealtimeExclusions());
+            Assert.True(config.LoadInstalationMode(out var mode) && mode == AssetPolicy.ForwarderMode.ACTIVE);
+            Assert.False(config.IsInstallationModePolicyEvaluationPending);
+            Assert.True(FileSelection.PolicyConsumedEvent.WaitOne(0));
+
+            config.AssetPolicy = new AssetPolicy();
+            config.LoadPersistedConfig();
+            Assert.Equal("env1", config.AssetPolicy.EnvironmentId);
+        }
+
+        static byte[] Zip(string entry)
+        {
+            using var stream = new MemoryStream();
+            using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
+                zip.CreateEntry(entry);
+            return stream.ToArray();
+        }
+
+        [Fact]
+        public async Task ActionPollRunsEachAction()
+        {
+            using var cts = new CancellationTokenSource();
+            var bus = StartBus(cts.Token);
+            var actions = new ActionsEventSource(factory, bus) { Token = cts.Token };
+            server.Actions = "{\"actions\":[{\"id\":1,\"sleep\":{}},{\"id\":2,\"scan\":{}}]}";
+            _ = ActionWorker.CreateWorker(bus, config, cts.Token);
+            Assert.True(SpinWait.SpinUntil(() => server.Results.Count == 2, 10000));
+            Assert.Equal(0u, config.SubsystemConfiguration.ToFlags());
+            Assert.Contains("\"SUCCESS\"", server.Results[1]);
+            Assert.Contains("Background scan is not enabled", server.Results[2]);
+
+            var package = Zip("readme.txt");
+            server.Files["/bad.zip"] = server.Files["/pkg.zip"] = package;
+            var hash = Convert.ToHexString(SHA256.HashData(package));
+            string update(int id, string url, string sha) => $"{{\"id\":{id},\"update\":{{\"version\":{{\"major\":2}},\"download_url\":\"http://server{url}\",\"binary_sha256\":\"{sha}\"}}}}";
+            server.Actions = "{\"actions\":[{\"id\":3,\"wake\":{}},{\"id\":4,\"scan\":{}}," +
+                "{\"id\":5,\"log\":{\"upload_url\":\"http://server/upload\",\"fields\":{\"key\":\"k5\"}}}," +
+                update(6, "/bad.zip", "00") + "," + update(7, "/pkg.zip", hash) + "]}";
+            await actions.Receive(new ActionRequestEvent());
+            cts.Cancel();
+
+            Assert.NotEqual(0u, config.SubsystemConfiguration.ToFlags());
+            foreach (var id in new long[] { 3, 4, 5 })
+                Assert.Contains("\"SUCCESS\"", server.Results[id]);
+            Assert.Contains(server.Requests, r => r.StartsWith("POST /upload") && r.Contains("k5") && r.Contains("log_collection.zip"));
+            Assert.Contains("\"FAILED\"", server.Results[6]);
+            Assert.Contains("Unexpected update package contents", server.Results[7]);
+        }
+
+        [Fact]
+        public async Task UnavailableServerSuspendsUntilRetryAfter()
+        {
+            using var cts = new CancellationTokenSource();
+            var bus = StartBus(cts.Token);
+            server.ActionsStatus = HttpStatusCode.ServiceUnavailable;
+            await new ActionsEventSource(factory, bus) { Token = cts.Token }.Receive(new ActionRequestEvent());
+            server.ActionsStatus = HttpStatusCode.OK;
+            Assert.True(config.IsServerCommunicationSuspended);
+            Assert.True(config.ServerCommunicationResumeDate > DateTimeOffset.Now);
+
+            var metadata = server.Count("PUT /v1/assets/asset1/metadata");
+            _ = HeartbeatWorker.CreateWorker(bus, config, cts.Token);
+            Assert.True(SpinWait.SpinUntil(() => server.Count("PUT /v1/assets/asset1/metadata") > metadata, 10000));
+            cts.Cancel();
+            Assert.False(config.IsServerCommunicationSuspended);
+        }
+    }
+}
