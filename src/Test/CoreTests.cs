@@ -18,7 +18,7 @@ namespace Test
     /// The jobs of the core against an in-process server. The core's singletons read the registry
     /// stand-in and the data folder, both under one temp folder, so these tests run in sequence.
     /// </summary>
-    public class CoreTests
+    public partial class CoreTests
     {
         /// <summary>
         /// Answers the API routes from what the test set and records every request.

@@ -75,18 +75,23 @@ public class EventLog
 
     /// <summary>
     /// Busy-waits with no timeout until an event with the same FilePath, compared case-sensitively,
-    /// shows up in the list for e.Type. An unknown type leaves eventList null, and the foreach then
-    /// throws.
+    /// shows up in the list for e.Type. A type not seen yet gets its list here. Each pass reads a
+    /// copy taken under the list's lock, which EventLogWriter.AddEvent holds while adding.
     /// </summary>
     public void WaitForEvent(Event e)
     {
         List<Event> eventList = new List<Event>();
-        eventLog.TryGetValue(e.Type, out eventList);
+        eventList = eventLog.GetOrAdd(e.Type, _ => new List<Event>());
         bool foundEvent = false;
 
         while(!foundEvent)
         {
-            foreach(Event evt in eventList)
+            List<Event> events;
+            lock (eventList)
+            {
+                events = new List<Event>(eventList);
+            }
+            foreach(Event evt in events)
             {
                 if(evt.FilePath == e.FilePath)
                 {

@@ -37,8 +37,8 @@ public class EventLogIPC
             switch (message.CommsCase)
             {
                 case ForwarderComm.CommsOneofCase.LogCollection:
-                    _logWriter.State = message.LogCollection.Command == LogCommand.Start ? LogWriterState.STARTED : LogWriterState.STOPPED;
-                    Log.Logger.Information($"{_moduleName}: Event log writer {_logWriter.State}");
+                    _logWriter.LogWriterState = message.LogCollection.Command == LogCommand.Start ? LogWriterState.STARTED : LogWriterState.STOPPED;
+                    Log.Logger.Information($"{_moduleName}: Event log writer {_logWriter.LogWriterState}");
                     return true;
 
                 case ForwarderComm.CommsOneofCase.WaitEvent:
