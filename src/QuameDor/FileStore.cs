@@ -688,8 +688,10 @@ namespace QuameDor
 
         // Mark a request as failed
         // The remember_until will cause it to time out on the server.
-        public void SetFileUploadFailed(FileDescriptor fileRecord)
+        // Returns true when the upload will be retried.
+        public bool SetFileUploadFailed(FileDescriptor fileRecord)
         {
+            bool retry = false;
             fileLock.EnterWriteLock();
             try
             {
@@ -707,6 +709,7 @@ namespace QuameDor
                         // of the unreported list, so it is fetched again after the files already
                         // waiting.
                         MoveRecordToUnreportedListLocked(storedRecord); // set the record to retry only. 
+                        retry = true;
                         Log.Logger.Warning($"File store: File upload for '{storedRecord.FilePath}' failed and will be retried");
                     }
                     else
@@ -719,6 +722,7 @@ namespace QuameDor
             {
                 fileLock.ExitWriteLock();
             }
+            return retry;
         }
 
         // Remove expired file records.
