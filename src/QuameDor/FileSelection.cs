@@ -114,8 +114,8 @@ namespace QuameDor
                 result = null;
             }
             // A root of one character or less, such as a lone "\", is treated as having no root
-            // and null is returned.
-            if ((result != null) && result.Length > 1)
+            // and null is returned; off Windows "/" is the root of every full path.
+            if ((result != null) && (result.Length > 1 || (result == "/" && !OperatingSystem.IsWindows())))
             {
                 // Paths without drive letters will have the same prefix of \\.  We need to reformat and reparse:
                 // Example \\test\hello.txt==>\\test\  Example: \\.\PhysicalDrive3HarddiskVolume3==>\\.\PhysicalDrive3
@@ -196,7 +196,8 @@ namespace QuameDor
                 // Special case for paths starting with GLOB characters instead of a full path.
                 // Hacking it to work for exclusions similar to extensions and not global backup exclusions etc.
                 // C:\ == 3 characters, Func will add C:\ to a full path.Prepend \ to special case on first character outside a "full path".
-                string hackPrefixFalseLengthString = "c:\\";
+                // Off Windows the full path is made under "/" instead.
+                string hackPrefixFalseLengthString = OperatingSystem.IsWindows() ? "c:\\" : "/";
                 // A leading separator is kept in the result by taking one extra character back
                 // from the "c:\" prefix, so "\foo" stays "\foo" rather than becoming "foo".
                 bool fixFirstCharacter = (path[0] == '/') || (path[0] == '\\');

@@ -1,0 +1,232 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using System.Threading.Channels;
+using Com.Alrelio.Forwarder;
+using QuameDor;
+using QuameDor.ApiModels;
+using Xunit;
+
+namespace Test
+{
+    public class FilePipelineTests : IDisposable
+    {
+        private readonly string _root = Directory.CreateTempSubdirectory("pipeline").FullName;
+        private readonly CancellationTokenSource _cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+
+        public void Dispose()
+        {
+            _cts.Cancel();
+            Directory.Delete(_root, true);
+        }
+
+        /// <summary>
+        /// Answers sightings as the cloud does: UPLOAD with fields for a hash it holds no content
+        /// for, else NO_ACTION_ALREADY_EXISTS. Uploads are recorded and answered 500 when FailUploads.
+        /// </summary>
+        private class Cloud : HttpMessageHandler, IHttpClientFactory
+        {
+            public readonly HashSet<string> Content = new();
+            public readonly List<string> Sighted = new();
+            public readonly List<string> Uploads = new();
+            public bool FailUploads;
+
+            public HttpClient CreateClient(string name) => new HttpClient(this, false) { BaseAddress = new Uri("http://cloud.test") };
+
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                string body = await request.Content.ReadAsStringAsync(cancellationToken);
+                lock (this)
+                {
+                    if (request.RequestUri.AbsolutePath == "/upload")
+                    {
+                        Uploads.Add(body);
+                        return new HttpResponseMessage(FailUploads ? HttpStatusCode.InternalServerError : HttpStatusCode.NoContent);
+                    }
+                    var answers = new JsonArray();
+                    foreach (JsonNode file in JsonNode.Parse(body)["files"].AsArray())
+                    {
+                        string sha = (string)file["expected_attributes"]["identifiers"][0]["sha256"];
+                        Sighted.Add((string)file["file_path"]);
+                        var answer = new JsonObject { ["file_path"] = file["file_path"].DeepClone(), ["expected_attributes"] = file["expected_attributes"].DeepClone() };
+                        answer["action"] = Content.Contains(sha) ? "NO_ACTION_ALREADY_EXISTS" : "UPLOAD";
+                        if (!Content.Contains(sha))
+                        {
+                            answer["upload_url"] = "http://cloud.test/upload";
+                            answer["fields"] = new JsonObject { ["key"] = "files/" + sha, ["upload_token"] = "token-" + sha };
+                        }
+                        answers.Add(answer);
+                    }
+                    long until = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600;
+                    return new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(new JsonObject { ["files"] = answers, ["remember_until"] = until }) };
+                }
+            }
+        }
+
+        private string WriteFile(string relativePath, byte[] content)
+        {
+            string path = Path.Combine(_root, relativePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, content);
+            return path;
+        }
+
+        private static async Task Until(Func<bool> condition)
+        {
+            while (!condition())
+            {
+                await Task.Delay(20);
+            }
+        }
+
+        private Channel<HashElement> StartApiWorker(Cloud cloud)
+        {
+            var channel = Channel.CreateUnbounded<HashElement>();
+            ApiWorker.CreateWorker(channel.Reader, "asset1", _cts.Token, RegistryConfiguration.Instance, cloud);
+            return channel;
+        }
+
+        [Fact]
+        public async Task ScanForwardsTheFilesThePolicySelects()
+        {
+            FileSelection.GetInstance().SetExtension(new[] { ".exe" });
+            FileSelection.GetInstance().SetBackscanExclusions(new[] { Path.Combine(_root, "skip", "**"), "**/*.tmp.exe" });
+            byte[] text = System.Text.Encoding.ASCII.GetBytes(new string('t', 100));
+            string tool = WriteFile("a/tool.exe", text);
+            string program = WriteFile("a/b/program", "MZ"u8.ToArray().Concat(text).ToArray());
+            WriteFile("a/notes.txt", text);
+            WriteFile("a/empty.exe", Array.Empty<byte>());
+            WriteFile("a/b/setup.tmp.exe", text);
+            WriteFile("skip/bad.exe", text);
+
+            var channel = Channel.CreateUnbounded<FileElement>();
+            var tracker = new FolderTracker();
+            var noSkip = new HashSet<string>();
+            await ScanWorker.ScanFolderAsync(_root, channel.Writer, tracker, noSkip, new ScanWorker.ScanCounts(), _cts.Token);
+            // A folder the tracker holds as visited is not walked again.
+            await ScanWorker.ScanFolderAsync(_root, channel.Writer, tracker, noSkip, new ScanWorker.ScanCounts(), _cts.Token);
+            channel.Writer.Complete();
+
+            var forwarded = await channel.Reader.ReadAllAsync().Select(e => e.Filename).OrderBy(f => f).ToListAsync();
+            Assert.Equal(new[] { program, tool }, forwarded);
+        }
+
+        [Fact]
+        public async Task HashedFileIsSightedOnce()
+        {
+            var cloud = new Cloud();
+            cloud.Content.UnionWith(new[] { "aa", "bb" });
+            var channel = StartApiWorker(cloud);
+
+            await channel.Writer.WriteAsync(new HashElement { Filename = "/x/one", Sha256 = "aa" });
+            await Until(() => cloud.Sighted.Count == 1);
+            await channel.Writer.WriteAsync(new HashElement { Filename = "/x/one", Sha256 = "aa" });
+            await channel.Writer.WriteAsync(new HashElement { Filename = "/x/two", Sha256 = "bb" });
+            await Until(() => cloud.Sighted.Contains("/x/two"));
+
+            Assert.Equal(new[] { "/x/one", "/x/two" }, cloud.Sighted);
+            Assert.Empty(cloud.Uploads);
+        }
+
+        [Fact]
+        public async Task FileAnsweredUploadIsUploadedWithItsFields()
+        {
+            var cloud = new Cloud();
+            string path = WriteFile("upload.bin", "payload-bytes"u8.ToArray());
+            var channel = StartApiWorker(cloud);
+
+            await channel.Writer.WriteAsync(new HashElement { Filename = path, Sha256 = "cc" });
+            await Until(() => cloud.Uploads.Count == 1);
+
+            string body = cloud.Uploads[0];
+            int key = body.IndexOf("files/cc"), token = body.IndexOf("token-cc"), file = body.IndexOf("payload-bytes");
+            Assert.True(key > 0 && token > key && file > token, body);
+        }
+
+        [Fact]
+        public async Task FailingUploadIsRetriedThenAlerts()
+        {
+            var cloud = new Cloud { FailUploads = true };
+            string path = WriteFile("fails.bin", "content"u8.ToArray());
+            ApiWorker.RetryDelay = TimeSpan.FromMilliseconds(10);
+            var channel = StartApiWorker(cloud);
+
+            await channel.Writer.WriteAsync(new HashElement { Filename = path, Sha256 = "dd" });
+            await Until(() => HasUploadFailedAlert(path));
+
+            Assert.Equal(5, cloud.Uploads.Count);
+            Assert.Equal(5, cloud.Sighted.Count);
+        }
+
+        private static bool HasUploadFailedAlert(string path)
+        {
+            var hosts = new List<ForwarderEventsQueue.HostEvents>();
+            ForwarderEventsQueue.GetInstance().Serialize(hosts);
+            return hosts.SelectMany(h => h.EventLog).Any(e => e.Type == EventType.ALERT_FILE_UPLOAD_FAILED && e.DetailsFileUploadFailed.FileName == path);
+        }
+
+        [Fact]
+        public void ExclusionsWithAndWithoutRootMatchUnderTheirRoot()
+        {
+            string root = Path.GetPathRoot(_root);
+            var matchers = FileSelection.ExclusionMatcher.GenerateMatchersForExclusions(
+                FileSelection.InitializeSanitizedExclusions(new[] { Path.Combine(root, "data", "skip", "**"), "**/*.tmp" }));
+
+            Assert.True(FileSelection.PathExcluded(Path.Combine(root, "data", "skip", "a.exe"), matchers));
+            Assert.True(FileSelection.PathExcluded(Path.Combine(root, "other", "a.tmp"), matchers));
+            Assert.False(FileSelection.PathExcluded(Path.Combine(root, "data", "keep", "a.exe"), matchers));
+        }
+
+        private static FileSightingEvent Sighting(string path, string sha) => new FileSightingEvent
+        {
+            SightingContext = FileSightingEvent.Create,
+            FileDescriptor = new FileDescriptor(null)
+            {
+                FilePath = path,
+                ExpectedAttributes = new ExpectedAttributes { Identifiers = new() { new() { ["sha256"] = sha } } },
+            },
+        };
+
+        // Fetches, answers UPLOAD and accepts every unreported record, as one ApiWorker round.
+        private static void Report(FileStore store, ulong rememberUntil)
+        {
+            foreach (FileDescriptor file in store.FetchUnreportedFileRecords(10))
+            {
+                var action = new FileAction { FilePath = file.FilePath, Action = "UPLOAD", Fields = new(), ExpectedAttributes = file.ExpectedAttributes };
+                store.ProcessServerAction(action, out _);
+            }
+            store.AcceptFetchedUnreportedFileRecords(rememberUntil);
+        }
+
+        [Fact]
+        public void FailedUploadIsRetriedUntilTheFifthFailure()
+        {
+            var store = new FileStore();
+            store.ProcessFileEvents(new[] { Sighting("/f", "aa") });
+            var failures = new List<bool>();
+            for (int attempt = 0; attempt < 5; attempt++)
+            {
+                Report(store, 100);
+                failures.Add(store.SetFileUploadFailed(new FileDescriptor(null) { FilePath = "/f", ExpectedAttributes = Sighting("/f", "aa").FileDescriptor.ExpectedAttributes }));
+            }
+            Assert.Equal(new[] { true, true, true, true, false }, failures);
+            Assert.False(store.UnreportedFileRecordsExist());
+        }
+
+        [Fact]
+        public void ChangedContentIsSightedAgainAndExpiredRecordsAreForgotten()
+        {
+            var store = new FileStore();
+            store.ProcessFileEvents(new[] { Sighting("/f", "aa") });
+            Report(store, 100);
+
+            Assert.Equal(0ul, store.ProcessFileEvents(new[] { Sighting("/f", "aa") }));
+            Assert.Equal(1ul, store.ProcessFileEvents(new[] { Sighting("/f", "bb") }));
+            Report(store, 200);
+
+            Assert.Equal(0ul, store.RemoveExpiredFileRecords(200));
+            Assert.Equal(1ul, store.RemoveExpiredFileRecords(201));
+            Assert.Equal(1ul, store.ProcessFileEvents(new[] { Sighting("/f", "bb") }));
+        }
+    }
+}
