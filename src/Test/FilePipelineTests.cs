@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
-using Com.Alrelio.Forwarder;
 using QuameDor;
 using QuameDor.ApiModels;
 using Xunit;
@@ -71,18 +70,18 @@ namespace Test
             return path;
         }
 
-        private static async Task Until(Func<bool> condition)
+        private async Task UntilAsync(Func<bool> condition)
         {
             while (!condition())
             {
-                await Task.Delay(20);
+                await Task.Delay(20, _cts.Token);
             }
         }
 
         private Channel<HashElement> StartApiWorker(Cloud cloud)
         {
             var channel = Channel.CreateUnbounded<HashElement>();
-            ApiWorker.CreateWorker(channel.Reader, "asset1", _cts.Token, RegistryConfiguration.Instance, cloud);
+            _ = ApiWorker.CreateWorker(channel.Reader, "asset1", _cts.Token, RegistryConfiguration.Instance, cloud);
             return channel;
         }
 
@@ -119,10 +118,10 @@ namespace Test
             var channel = StartApiWorker(cloud);
 
             await channel.Writer.WriteAsync(new HashElement { Filename = "/x/one", Sha256 = "aa" });
-            await Until(() => cloud.Sighted.Count == 1);
+            await UntilAsync(() => cloud.Sighted.Count == 1);
             await channel.Writer.WriteAsync(new HashElement { Filename = "/x/one", Sha256 = "aa" });
             await channel.Writer.WriteAsync(new HashElement { Filename = "/x/two", Sha256 = "bb" });
-            await Until(() => cloud.Sighted.Contains("/x/two"));
+            await UntilAsync(() => cloud.Sighted.Contains("/x/two"));
 
             Assert.Equal(new[] { "/x/one", "/x/two" }, cloud.Sighted);
             Assert.Empty(cloud.Uploads);
@@ -136,7 +135,7 @@ namespace Test
             var channel = StartApiWorker(cloud);
 
             await channel.Writer.WriteAsync(new HashElement { Filename = path, Sha256 = "cc" });
-            await Until(() => cloud.Uploads.Count == 1);
+            await UntilAsync(() => cloud.Uploads.Count == 1);
 
             string body = cloud.Uploads[0];
             int key = body.IndexOf("files/cc"), token = body.IndexOf("token-cc"), file = body.IndexOf("payload-bytes");
@@ -149,10 +148,12 @@ namespace Test
             var cloud = new Cloud { FailUploads = true };
             string path = WriteFile("fails.bin", "content"u8.ToArray());
             ApiWorker.RetryDelay = TimeSpan.FromMilliseconds(10);
+            // Events are kept per host; the service adds its host at start.
+            ForwarderEventsQueue.GetInstance().AddHostInfo(new HostInfo { HostName = "test" });
             var channel = StartApiWorker(cloud);
 
             await channel.Writer.WriteAsync(new HashElement { Filename = path, Sha256 = "dd" });
-            await Until(() => HasUploadFailedAlert(path));
+            await UntilAsync(() => HasUploadFailedAlert(path));
 
             Assert.Equal(5, cloud.Uploads.Count);
             Assert.Equal(5, cloud.Sighted.Count);
