@@ -181,11 +181,13 @@ namespace Test
             await new ActionsEventSource(factory, bus) { Token = cts.Token }.Receive(new ActionRequestEvent());
             server.ActionsStatus = HttpStatusCode.OK;
             Assert.True(config.IsServerCommunicationSuspended);
-            Assert.True(config.ServerCommunicationResumeDate > DateTimeOffset.Now);
+            var resume = config.ServerCommunicationResumeDate;
+            Assert.True(resume > DateTimeOffset.Now);
 
             var metadata = server.Count("PUT /v1/assets/asset1/metadata");
             _ = HeartbeatWorker.CreateWorker(bus, config, cts.Token);
             Assert.True(SpinWait.SpinUntil(() => server.Count("PUT /v1/assets/asset1/metadata") > metadata, 10000));
+            Assert.True(DateTimeOffset.Now >= resume);
             cts.Cancel();
             Assert.False(config.IsServerCommunicationSuspended);
         }
