@@ -1,0 +1,67 @@
+using System.Runtime.InteropServices;
+using System.Threading.Channels;
+using Xunit;
+using QuameDor;
+using QuameDor.ApiModels;
+
+namespace Test {
+    public class RealtimeTests {
+
+        // The driver stand-in reads its watched folder with getenv, which Environment does not reach.
+        [DllImport("libc", SetLastError = true)]
+        private static extern int setenv(string name, string value, int overwrite);
+
+        // Allows the driver, points it at a new folder and starts the worker once it is connected.
+        private static async Task<(string, Channel<FileElement>, CancellationTokenSource, Task<RealtimeWorker>)> Start() {
+            string folder = Directory.CreateTempSubdirectory("realtime").FullName;
+            setenv("QUAMEDOR_DRIVER_WATCH", folder, 1);
+            RegistryConfiguration.Instance.AssetPolicy = new AssetPolicy { RealtimeScanEnabled = true };
+            FileSelection.GetInstance().SetExtension(new List<string> { "txt" });
+            FileSelection.PolicyConsumedEvent.Set();
+
+            var channel = Channel.CreateUnbounded<FileElement>();
+            var cts = new CancellationTokenSource();
+            var worker = RealtimeWorker.CreateWorker(channel.Writer, IntPtr.Zero, cts.Token);
+            while (!DriverConnection.GetInstance().IsDriverConnected()) {
+                await Task.Delay(50);
+            }
+            return (folder, channel, cts, worker);
+        }
+
+        private static async Task<string> Next(Channel<FileElement> channel, int milliseconds) {
+            using var timeout = new CancellationTokenSource(milliseconds);
+            var element = await channel.Reader.ReadAsync(timeout.Token);
+            Assert.Equal(FileElementSource.Realtime, element.Source);
+            return element.Filename;
+        }
+
+        [Fact]
+        public async Task TestWrittenFileReachesRealtimeChannel() {
+            var (folder, channel, cts, worker) = await Start();
+            string file = Path.Combine(folder, "a.txt");
+            File.WriteAllText(file, "content");
+            Assert.Equal(file, await Next(channel, 5000));
+
+            cts.Cancel();
+            await worker;
+            Assert.False(DriverConnection.GetInstance().IsDriverConnected());
+        }
+
+        [Fact]
+        public async Task TestSleepModeStopsEvents() {
+            var (folder, channel, cts, worker) = await Start();
+            Assert.True(DriverConnection.GetInstance().SWEnabeSleepMode(true));
+            File.WriteAllText(Path.Combine(folder, "asleep.txt"), "content");
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Next(channel, 1000));
+
+            // Awake again, the next file comes through while the one written asleep never does.
+            Assert.True(DriverConnection.GetInstance().SWEnabeSleepMode(false));
+            string file = Path.Combine(folder, "awake.txt");
+            File.WriteAllText(file, "content");
+            Assert.Equal(file, await Next(channel, 5000));
+
+            cts.Cancel();
+            await worker;
+        }
+    }
+}
