@@ -233,7 +233,7 @@ public sealed partial class ActionsEventSource : EventConsumers.IEventConsumer, 
             await updateProcess.WaitForExitAsync(Token);
             Log.Logger.Warning($"{_moduleName}: Update process exited with code {updateProcess.ExitCode}");
 
-            // ServiceWorker.DetectAndAuditProductUpdate(_configuration); // back once ServiceWorker is in the build
+            ServiceWorker.DetectAndAuditProductUpdate(_configuration);
         }
     }
 
