@@ -1,0 +1,45 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using QuameDor;
+using QuameDor.http;
+using Xunit;
+
+namespace Test
+{
+    // Part of CoreTests, to share its server and configuration and run in sequence with it.
+    public partial class CoreTests
+    {
+        [Fact]
+        public async Task HostBuildsAndServiceWorkerStartsAndStops()
+        {
+            config.DeleteValue(Configuration._assetIdName);
+            config.SetValue(Configuration._envIdName, "env1");
+            config.SetValue(Configuration._tokenName, "refused");
+            SysMonWorker.PipeName = "quamedor-test-" + Guid.NewGuid().ToString("N");
+            var registrations = server.Count("POST /v202112/assets");
+            try
+            {
+                using var host = Program.CreateHostBuilder(Array.Empty<string>())
+                    .ConfigureServices(s => s.AddHttpClient(HttpConstants.ASSET_NAMED_CLIENT).ConfigurePrimaryHttpMessageHandler(() => server))
+                    .Build();
+                var worker = host.Services.GetServices<IHostedService>().OfType<ServiceWorker>().Single();
+                await host.StartAsync();
+                // The refused registration keeps the worker waiting to retry until it is stopped.
+                for (int i = 0; i < 100 && server.Count("POST /v202112/assets") == registrations; i++)
+                    await Task.Delay(100);
+                Assert.False(worker.ExecuteTask.IsCompleted);
+                Assert.Equal(registrations + 1, server.Count("POST /v202112/assets"));
+
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+                await host.StopAsync(cts.Token);
+                await worker.ExecuteTask.WaitAsync(TimeSpan.FromSeconds(10));
+                Assert.True(worker.ExecuteTask.IsCompletedSuccessfully);
+            }
+            finally
+            {
+                config.ClientFactory = factory;
+                config.SetValue(Configuration._assetIdName, "asset1");
+            }
+        }
+    }
+}
