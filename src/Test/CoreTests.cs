@@ -18,6 +18,7 @@ namespace Test
     /// The jobs of the core against an in-process server. The core's singletons read the registry
     /// stand-in and the data folder, both under one temp folder, so these tests run in sequence.
     /// </summary>
+    [Collection("Configuration")]
     public class CoreTests
     {
         /// <summary>

@@ -5,7 +5,18 @@ using QuameDor;
 using QuameDor.ApiModels;
 
 namespace Test {
+    /// <summary>
+    /// Shares the configuration and driver singletons with CoreTests, hence one collection.
+    /// </summary>
+    [Collection("Configuration")]
     public class RealtimeTests {
+
+        static RealtimeTests() {
+            // Keeps the registry stand-in in a temp folder if this class runs first.
+            if (Environment.GetEnvironmentVariable("QUAMEDOR_REGISTRY_ROOT") == null) {
+                Environment.SetEnvironmentVariable("QUAMEDOR_REGISTRY_ROOT", Directory.CreateTempSubdirectory("quamedor").FullName);
+            }
+        }
 
         // The driver stand-in reads its watched folder with getenv, which Environment does not reach.
         [DllImport("libc", SetLastError = true)]
