@@ -23,7 +23,7 @@ namespace Test {
         private static extern int setenv(string name, string value, int overwrite);
 
         // Allows the driver, points it at a new folder and starts the worker once it is connected.
-        private static async Task<(string, Channel<FileElement>, CancellationTokenSource, Task<RealtimeWorker>)> Start() {
+        private static (string, Channel<FileElement>, CancellationTokenSource, Task<RealtimeWorker>) Start() {
             string folder = Directory.CreateTempSubdirectory("realtime").FullName;
             setenv("QUAMEDOR_DRIVER_WATCH", folder, 1);
             RegistryConfiguration.Instance.AssetPolicy = new AssetPolicy { RealtimeScanEnabled = true };
@@ -33,9 +33,7 @@ namespace Test {
             var channel = Channel.CreateUnbounded<FileElement>();
             var cts = new CancellationTokenSource();
             var worker = RealtimeWorker.CreateWorker(channel.Writer, IntPtr.Zero, cts.Token);
-            while (!DriverConnection.GetInstance().IsDriverConnected()) {
-                await Task.Delay(50);
-            }
+            Assert.True(SpinWait.SpinUntil(() => DriverConnection.GetInstance().IsDriverConnected(), 5000));
             return (folder, channel, cts, worker);
         }
 
@@ -48,7 +46,7 @@ namespace Test {
 
         [Fact]
         public async Task TestWrittenFileReachesRealtimeChannel() {
-            var (folder, channel, cts, worker) = await Start();
+            var (folder, channel, cts, worker) = Start();
             string file = Path.Combine(folder, "a.txt");
             File.WriteAllText(file, "content");
             Assert.Equal(file, await Next(channel, 5000));
@@ -60,7 +58,7 @@ namespace Test {
 
         [Fact]
         public async Task TestSleepModeStopsEvents() {
-            var (folder, channel, cts, worker) = await Start();
+            var (folder, channel, cts, worker) = Start();
             Assert.True(DriverConnection.GetInstance().SWEnabeSleepMode(true));
             File.WriteAllText(Path.Combine(folder, "asleep.txt"), "content");
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Next(channel, 1000));
