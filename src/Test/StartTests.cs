@@ -38,6 +38,7 @@ namespace Test
             finally
             {
                 config.ClientFactory = factory;
+                DriverConnection.GetInstance().CancellationToken = CancellationToken.None;
                 config.SetValue(Configuration._assetIdName, "asset1");
             }
         }
