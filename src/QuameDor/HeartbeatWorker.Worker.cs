@@ -20,13 +20,18 @@ namespace QuameDor
                     int intervalMs = HEARTBEAT_INTERVAL_MS;
                     if (IsServerCommunicationSuspended(ref intervalMs, out var suspendedEvent))
                     {
-                        await YieldAsync(intervalMs, suspendedEvent);
+                        // Without a resume date the wait is one interval; with one, until it has passed.
                         var resumeDate = _configuration.ServerCommunicationResumeDate;
-                        if (!_cancellationToken.IsCancellationRequested && (resumeDate == null || resumeDate <= DateTimeOffset.Now))
+                        if (resumeDate == null || resumeDate > DateTimeOffset.Now)
                         {
-                            Log.Logger.Information($"{_moduleName}: Resuming server communication");
-                            _configuration.ResumeServerCommunication();
+                            await YieldAsync(intervalMs, suspendedEvent);
+                            if (resumeDate != null || _cancellationToken.IsCancellationRequested)
+                            {
+                                continue;
+                            }
                         }
+                        Log.Logger.Information($"{_moduleName}: Resuming server communication");
+                        _configuration.ResumeServerCommunication();
                         continue;
                     }
 

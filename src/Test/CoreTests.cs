@@ -60,7 +60,8 @@ namespace Test
                 return response;
             }
 
-            public int Count(string prefix) { lock (Requests) return Requests.Count(r => r.StartsWith(prefix)); }
+            public string[] Sent() { lock (Requests) return Requests.ToArray(); }
+            public int Count(string prefix) => Sent().Count(r => r.StartsWith(prefix));
         }
 
         static readonly Server server = new();
@@ -106,7 +107,7 @@ namespace Test
             config.SetValue(Configuration._tokenName, "good");
             Assert.True(await config.RegisterAsset(CancellationToken.None));
             Assert.Equal("asset1", config.GetAssetId());
-            Assert.Contains(server.Requests, r => r.StartsWith("POST /v202112/assets?idempotency_key=") && r.Contains("\"env1\""));
+            Assert.Contains(server.Sent(), r => r.StartsWith("POST /v202112/assets?idempotency_key=") && r.Contains("\"env1\""));
         }
             [Fact]
         public async Task HeartbeatAppliesAndPersistsPolicy()
@@ -167,7 +168,7 @@ namespace Test
             Assert.NotEqual(0u, config.SubsystemConfiguration.ToFlags());
             foreach (var id in new long[] { 3, 4, 5 })
                 Assert.Contains("\"SUCCESS\"", server.Results[id]);
-            Assert.Contains(server.Requests, r => r.StartsWith("POST /upload") && r.Contains("k5") && r.Contains("log_collection.zip"));
+            Assert.Contains(server.Sent(), r => r.StartsWith("POST /upload") && r.Contains("k5") && r.Contains("log_collection.zip"));
             Assert.Contains("\"FAILED\"", server.Results[6]);
             Assert.Contains("Unexpected update package contents", server.Results[7]);
         }
