@@ -19,7 +19,7 @@ namespace Test
     /// stand-in and the data folder, both under one temp folder, so these tests run in sequence.
     /// </summary>
     [Collection("Configuration")]
-    public class CoreTests
+    public partial class CoreTests
     {
         /// <summary>
         /// Answers the API routes from what the test set and records every request.
