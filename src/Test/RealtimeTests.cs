@@ -72,5 +72,16 @@ namespace Test {
             cts.Cancel();
             await worker;
         }
+
+        [Fact]
+        public void TestNameCacheForwardsOnlyNewOrReplacedFiles() {
+            var worker = RealtimeWorker.GetReadInstance();
+            string file = Path.Combine(Directory.CreateTempSubdirectory("namecache").FullName, "a.txt");
+            File.WriteAllText(file, "content");
+            Assert.True(worker.CheckNameCache(file, new byte[] { 1 }, FileElementSource.ETW));
+            Assert.False(worker.CheckNameCache(file, new byte[] { 1 }, FileElementSource.Realtime));
+            // Another file id under the same name is a new file.
+            Assert.True(worker.CheckNameCache(file, new byte[] { 2 }, FileElementSource.Realtime));
+        }
     }
 }
