@@ -49,6 +49,10 @@ namespace QuameDor.EventConsumers
 
             FileSelection.PolicyConsumedEvent.Set();
             DriverConnection.GetInstance().ReEvaluateDriverState();
+            if (ETWWorker.GetInstance(out var etwWorker))
+            {
+                etwWorker.ReevaluateETWState();
+            }
 
             Log.Logger.Information(_moduleName + ": Policy applied");
             await _bus.DispatchEvent(new PolicyActiveEvent());
