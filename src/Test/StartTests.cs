@@ -42,5 +42,31 @@ namespace Test
                 config.SetValue(Configuration._assetIdName, "asset1");
             }
         }
+        [Fact]
+        public void MaintenanceTokenIsRefusedOrItsParametersReported()
+        {
+            string run(string arg)
+            {
+                var output = new StringWriter();
+                var console = Console.Out;
+                Console.SetOut(output);
+                try { Program.Main(new[] { arg }); }
+                finally { Console.SetOut(console); }
+                return output.ToString();
+            }
+
+            Assert.Contains("Failed to apply maintenance token", run("-mainttoken=TOKEN"));
+            Assert.Contains("token not specified", run("-mainttoken="));
+            var installFolder = config.GetInstallFolder();
+            config.DeleteValue(Configuration._installFolderName);
+            try
+            {
+                Assert.Contains("install path not found", run("-mainttoken=TOKEN"));
+            }
+            finally
+            {
+                config.SetValue(Configuration._installFolderName, installFolder);
+            }
+        }
     }
 }
