@@ -14,7 +14,8 @@ namespace MivoRia
         private const uint SE_PRIVILEGE_ENABLED = 0x2;
         private const int ERROR_NOT_ALL_ASSIGNED = 1300;
 
-        [StructLayout(LayoutKind.Sequential)]
+        // Pack 4: the native LUID is two DWORDs, so it follows PrivilegeCount without padding.
+        [StructLayout(LayoutKind.Sequential, Pack = 4)]
         private struct TOKEN_PRIVILEGES
         {
             public uint PrivilegeCount;

@@ -40,7 +40,6 @@ namespace MivoRia
 
         public struct IP_ADAPTER_INFO
         {
-            public string AdapterName;
             public uint AddressLength;
             public byte[] Address;
             public IP_ADDR_STRING IpAddressList;
@@ -69,7 +68,6 @@ namespace MivoRia
                 }
                 adapterInfo = new IP_ADAPTER_INFO
                 {
-                    AdapterName = nic.Id,
                     AddressLength = (uint)mac.Length,
                     Address = mac,
                     IpAddressList = new IP_ADDR_STRING { IpAddress = new IP_ADDRESS_STRING { Address = ipv4.Address.ToString() } },

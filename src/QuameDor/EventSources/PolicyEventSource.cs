@@ -32,7 +32,6 @@ public sealed class PolicyEventSource : EventConsumers.IEventConsumer, IEventSou
         _configuration = RegistryConfiguration.Instance;
         _bus = bus;
 
-        // CRITICAL priority on the bus, compared with NORMAL for actions.
         _bus.RegisterConsumer(this, (int)EventID.POLICY_REQUEST_EVENT);
     }
 
