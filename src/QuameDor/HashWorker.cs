@@ -19,11 +19,6 @@ namespace QuameDor
         /// </summary>
         public const string ZONE_IDENTIFIER_STREAM = ":Zone.Identifier";
 
-        // Same as FileSelection.EICAR_MAX_SIZE and FileSelection.EICAR; kept here while FileSelection is
-        // outside the build.
-        private const int EICAR_MAX_SIZE = 128;
-        private const string EICAR = "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
-
         // A marker larger than this is refused unread.
         private const long MAX_ZONE_IDENTIFIER_SIZE = 64 * 1024;
 
@@ -45,7 +40,7 @@ namespace QuameDor
         /// </summary>
         public static bool IsinterestingFile(FileStream stream, string filename)
         {
-            byte[] buffer = new byte[EICAR_MAX_SIZE];
+            byte[] buffer = new byte[FileSelection.EICAR_MAX_SIZE];
             stream.Position = 0;
             int read = stream.ReadAtLeast(buffer, buffer.Length, false);
 
@@ -55,8 +50,8 @@ namespace QuameDor
                 return true;
             }
 
-            if (stream.Length <= EICAR_MAX_SIZE
-                && Encoding.ASCII.GetString(buffer, 0, read).StartsWith(EICAR, StringComparison.Ordinal))
+            if (stream.Length <= FileSelection.EICAR_MAX_SIZE
+                && Encoding.ASCII.GetString(buffer, 0, read).StartsWith(FileSelection.EICAR, StringComparison.Ordinal))
             {
                 Log.Logger.Verbose($"{_moduleName}: Test file content found in {filename}");
                 return true;

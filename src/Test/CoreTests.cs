@@ -110,7 +110,8 @@ namespace Test
             Assert.Equal("asset1", config.GetAssetId());
             Assert.Contains(server.Sent(), r => r.StartsWith("POST /v202112/assets?idempotency_key=") && r.Contains("\"env1\""));
         }
-            [Fact]
+
+        [Fact]
         public async Task HeartbeatAppliesAndPersistsPolicy()
         {
             using var cts = new CancellationTokenSource();

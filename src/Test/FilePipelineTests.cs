@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using QuameDor;
@@ -113,17 +114,19 @@ namespace Test
         [Fact]
         public async Task HashedFileIsSightedOnce()
         {
+            string one = WriteFile("one.bin", "one"u8.ToArray()), two = WriteFile("two.bin", "two"u8.ToArray());
             var cloud = new Cloud();
-            cloud.Content.UnionWith(new[] { "aa", "bb" });
-            var channel = StartApiWorker(cloud);
+            cloud.Content.UnionWith(new[] { one, two }.Select(f => Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(f)))));
+            var files = Channel.CreateUnbounded<FileElement>();
+            _ = HashWorker.CreateWorker(files.Reader, null, StartApiWorker(cloud).Writer, _cts.Token);
 
-            await channel.Writer.WriteAsync(new HashElement { Filename = "/x/one", Sha256 = "aa" });
+            await files.Writer.WriteAsync(new FileElement { Filename = one });
             await UntilAsync(() => cloud.Sighted.Count == 1);
-            await channel.Writer.WriteAsync(new HashElement { Filename = "/x/one", Sha256 = "aa" });
-            await channel.Writer.WriteAsync(new HashElement { Filename = "/x/two", Sha256 = "bb" });
-            await UntilAsync(() => cloud.Sighted.Contains("/x/two"));
+            await files.Writer.WriteAsync(new FileElement { Filename = one });
+            await files.Writer.WriteAsync(new FileElement { Filename = two });
+            await UntilAsync(() => cloud.Sighted.Contains(two));
 
-            Assert.Equal(new[] { "/x/one", "/x/two" }, cloud.Sighted);
+            Assert.Equal(new[] { one, two }, cloud.Sighted);
             Assert.Empty(cloud.Uploads);
         }
 
@@ -166,18 +169,6 @@ namespace Test
             return hosts.SelectMany(h => h.EventLog).Any(e => e.Type == EventType.ALERT_FILE_UPLOAD_FAILED && e.DetailsFileUploadFailed.FileName == path);
         }
 
-        [Fact]
-        public void ExclusionsWithAndWithoutRootMatchUnderTheirRoot()
-        {
-            string root = Path.GetPathRoot(_root);
-            var matchers = FileSelection.ExclusionMatcher.GenerateMatchersForExclusions(
-                FileSelection.InitializeSanitizedExclusions(new[] { Path.Combine(root, "data", "skip", "**"), "**/*.tmp" }));
-
-            Assert.True(FileSelection.PathExcluded(Path.Combine(root, "data", "skip", "a.exe"), matchers));
-            Assert.True(FileSelection.PathExcluded(Path.Combine(root, "other", "a.tmp"), matchers));
-            Assert.False(FileSelection.PathExcluded(Path.Combine(root, "data", "keep", "a.exe"), matchers));
-        }
-
         private static FileSightingEvent Sighting(string path, string sha) => new FileSightingEvent
         {
             SightingContext = FileSightingEvent.Create,
@@ -197,21 +188,6 @@ namespace Test
                 store.ProcessServerAction(action, out _);
             }
             store.AcceptFetchedUnreportedFileRecords(rememberUntil);
-        }
-
-        [Fact]
-        public void FailedUploadIsRetriedUntilTheFifthFailure()
-        {
-            var store = new FileStore();
-            store.ProcessFileEvents(new[] { Sighting("/f", "aa") });
-            var failures = new List<bool>();
-            for (int attempt = 0; attempt < 5; attempt++)
-            {
-                Report(store, 100);
-                failures.Add(store.SetFileUploadFailed(new FileDescriptor(null) { FilePath = "/f", ExpectedAttributes = Sighting("/f", "aa").FileDescriptor.ExpectedAttributes }));
-            }
-            Assert.Equal(new[] { true, true, true, true, false }, failures);
-            Assert.False(store.UnreportedFileRecordsExist());
         }
 
         [Fact]

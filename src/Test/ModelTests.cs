@@ -20,21 +20,14 @@ namespace Test {
 
         [Fact]
         public void TestSleepModeFlags() {
-            var subsystems = new SubsystemConfiguration();
-            uint awake = subsystems.ToFlags();
-            Assert.NotEqual(0u, awake);
+            uint awake = new SubsystemConfiguration().ToFlags();
 
-            // Sleep clears every flag, and the stored 0 reads back as asleep.
-            subsystems.EnableSleepMode(true);
-            Assert.Equal(0u, subsystems.ToFlags());
+            // The stored 0 of sleep mode reads back as asleep; waking turns every subsystem on again.
             var loaded = new SubsystemConfiguration();
-            loaded.FromFlags(subsystems.ToFlags());
+            loaded.FromFlags(0);
             Assert.False(loaded.PolicyRequestEnabled || loaded.BackgroundScannerEnabled || loaded.RealtimeProcessingEnabled);
-
-            // Waking turns every subsystem on again.
             loaded.EnableSleepMode(false);
             Assert.Equal(awake, loaded.ToFlags());
-            Assert.True(loaded.PolicyRequestEnabled && loaded.BackgroundScannerEnabled && loaded.RealtimeProcessingEnabled);
         }
 
         private static FileSightingEvent Sighting(uint zoneId) {

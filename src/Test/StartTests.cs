@@ -42,6 +42,7 @@ namespace Test
                 config.SetValue(Configuration._assetIdName, "asset1");
             }
         }
+
         [Fact]
         public void MaintenanceTokenIsRefusedOrItsParametersReported()
         {
