@@ -82,7 +82,7 @@ namespace System.Diagnostics
         }
     }
 
-    public sealed class PerformanceCounter : IDisposable
+    public sealed class PerformanceCounter
     {
         private sealed class Cell
         {
@@ -94,7 +94,6 @@ namespace System.Diagnostics
         private readonly Cell _cell;
         private readonly bool _readOnly;
 
-        public string CategoryName { get; }
         public string CounterName { get; }
 
         public PerformanceCounter(string categoryName, string counterName, bool readOnly)
@@ -105,7 +104,6 @@ namespace System.Diagnostics
             {
                 throw new InvalidOperationException($"Counter {counterName} does not exist in category {categoryName}.");
             }
-            CategoryName = categoryName;
             CounterName = counterName;
             _readOnly = readOnly;
             lock (_cells)
@@ -129,16 +127,10 @@ namespace System.Diagnostics
             }
         }
 
-        public long Increment() => IncrementBy(1);
-
         public long IncrementBy(long value)
         {
             CheckWritable();
             return Interlocked.Add(ref _cell.Value, value);
-        }
-
-        public void Dispose()
-        {
         }
 
         internal static void Forget(string categoryName)

@@ -9,9 +9,7 @@ namespace Microsoft.Win32
 {
     public enum RegistryValueKind
     {
-        Unknown = 0,
         String = 1,
-        ExpandString = 2,
         Binary = 3,
         DWord = 4,
         MultiString = 7,
@@ -106,7 +104,7 @@ namespace Microsoft.Win32
             CheckWritable();
             object data = valueKind switch
             {
-                RegistryValueKind.String or RegistryValueKind.ExpandString => value.ToString(),
+                RegistryValueKind.String => value.ToString(),
                 RegistryValueKind.DWord => value is uint u ? unchecked((int)u) : Convert.ToInt32(value),
                 RegistryValueKind.QWord => value is ulong ul ? unchecked((long)ul) : Convert.ToInt64(value),
                 RegistryValueKind.Binary => (byte[])value,

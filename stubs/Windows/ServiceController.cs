@@ -60,15 +60,6 @@ namespace System.ServiceProcess
         {
         }
 
-        public void Start()
-        {
-            if (StartType == ServiceStartMode.Disabled)
-            {
-                throw new InvalidOperationException($"Cannot start service {ServiceName}: it is disabled.");
-            }
-            SetState(ServiceControllerStatus.Running);
-        }
-
         public void Stop()
         {
             OpenServiceKey().Dispose();

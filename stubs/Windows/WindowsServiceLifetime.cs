@@ -1,6 +1,6 @@
 // Stand-in for the Windows service host (Microsoft.Extensions.Hosting.WindowsServices): the
 // service runs in the foreground like a console program; OnStart runs before the hosted services
-// start, and Ctrl+C, SIGTERM or SIGQUIT stop the host, after which OnStop runs.
+// start, and Ctrl+C, SIGTERM or SIGQUIT stop the host.
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Extensions.Logging;
@@ -44,27 +44,13 @@ namespace Microsoft.Extensions.Hosting.WindowsServices
             return Task.CompletedTask;
         }
 
-        public Task StopAsync(CancellationToken cancellationToken)
-        {
-            OnStop();
-            return Task.CompletedTask;
-        }
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 
         protected virtual void OnStart(string[] args)
         {
         }
 
-        protected virtual void OnStop()
-        {
-        }
-
         public void Dispose()
-        {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        protected virtual void Dispose(bool disposing)
         {
             foreach (var signal in _signals)
             {
