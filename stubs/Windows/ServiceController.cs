@@ -1,7 +1,7 @@
 // Stand-in for the Windows service control manager client (System.ServiceProcess.ServiceController).
 // A service exists when its key SYSTEM\CurrentControlSet\Services\<name> is in the registry
-// stand-in; its start type is that key's "Start" value, as on Windows. The run state is kept in
-// this process (a service this process has not started or stopped reads as Stopped).
+// stand-in; its start type is that key's "Start" value, as on Windows. Nothing here runs services,
+// so every service reads as Stopped.
 using Microsoft.Win32;
 
 namespace System.ServiceProcess
@@ -24,8 +24,6 @@ namespace System.ServiceProcess
 
     public class ServiceController : IDisposable
     {
-        private static readonly Dictionary<string, ServiceControllerStatus> _states = new(StringComparer.OrdinalIgnoreCase);
-
         public string ServiceName { get; }
 
         public ServiceController(string name)
@@ -49,10 +47,7 @@ namespace System.ServiceProcess
             get
             {
                 OpenServiceKey().Dispose();
-                lock (_states)
-                {
-                    return _states.TryGetValue(ServiceName, out var state) ? state : ServiceControllerStatus.Stopped;
-                }
+                return ServiceControllerStatus.Stopped;
             }
         }
 
@@ -63,7 +58,6 @@ namespace System.ServiceProcess
         public void Stop()
         {
             OpenServiceKey().Dispose();
-            SetState(ServiceControllerStatus.Stopped);
         }
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
@@ -81,14 +75,6 @@ namespace System.ServiceProcess
 
         public void Dispose()
         {
-        }
-
-        private void SetState(ServiceControllerStatus state)
-        {
-            lock (_states)
-            {
-                _states[ServiceName] = state;
-            }
         }
 
         private RegistryKey OpenServiceKey() =>
