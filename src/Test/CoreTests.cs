@@ -16,7 +16,7 @@ namespace Test
 {
     /// <summary>
     /// The jobs of the core against an in-process server. The core's singletons read the registry
-    /// stand-in and the data folder, both under one temp folder, so these tests run in sequence.
+    /// stand-in (a temp folder for the run) and the data folder, so these tests run in sequence.
     /// </summary>
     [Collection("Configuration")]
     public partial class CoreTests
@@ -71,8 +71,7 @@ namespace Test
 
         static CoreTests()
         {
-            var dir = Directory.CreateTempSubdirectory("quamedor").FullName;
-            Environment.SetEnvironmentVariable("QUAMEDOR_REGISTRY_ROOT", dir);
+            var dir = Environment.GetEnvironmentVariable("QUAMEDOR_REGISTRY_ROOT");
             Environment.SetEnvironmentVariable("WINDIR", dir);
             var services = new ServiceCollection();
             services.AddHttpClient(HttpConstants.ASSET_NAMED_CLIENT, c => c.BaseAddress = new Uri("http://server"))

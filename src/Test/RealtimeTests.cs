@@ -11,13 +11,6 @@ namespace Test {
     [Collection("Configuration")]
     public class RealtimeTests {
 
-        static RealtimeTests() {
-            // Keeps the registry stand-in in a temp folder if this class runs first.
-            if (Environment.GetEnvironmentVariable("QUAMEDOR_REGISTRY_ROOT") == null) {
-                Environment.SetEnvironmentVariable("QUAMEDOR_REGISTRY_ROOT", Directory.CreateTempSubdirectory("quamedor").FullName);
-            }
-        }
-
         // The driver stand-in reads its watched folder with getenv, which Environment does not reach.
         [DllImport("libc", SetLastError = true)]
         private static extern int setenv(string name, string value, int overwrite);
