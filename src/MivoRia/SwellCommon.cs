@@ -8,13 +8,12 @@ namespace MivoRia
 {
     /// <summary>
     /// Paths, API addresses and log naming shared by the service. Settings are read from the
-    /// product's registry key; missing values fall back to the defaults below.
+    /// product's registry key.
     /// </summary>
     public static class SwellCommon
     {
         private static readonly string _moduleName = "SwellCommon";
         private static readonly string ProductKey = "SOFTWARE\\Alrelio\\QuameDor";
-        private static readonly string DefaultAPIServer = "http://localhost:5080";
 
         public enum LogFileType
         {
@@ -43,17 +42,18 @@ namespace MivoRia
             GetRegistryString(CommonNames.configuration_LockFile) ?? Path.Combine(GetAppDataPath(), "update.lock");
 
         /// <summary>
-        /// Base address of the cloud API from the registry value APIServer, without a trailing slash.
+        /// Base address of the cloud API from the registry value APIServer, without a trailing slash;
+        /// null when the value is not set.
         /// </summary>
-        public static string GetAssetAPI()
+        public static string? GetAssetAPI()
         {
             var server = GetRegistryString(CommonNames.configuration_APIServer);
-            return string.IsNullOrWhiteSpace(server) ? DefaultAPIServer : server.Trim().TrimEnd('/');
+            return string.IsNullOrWhiteSpace(server) ? null : server.Trim().TrimEnd('/');
         }
 
-        public static string GetRegistrationAPI() => GetAssetAPI();
+        public static string? GetRegistrationAPI() => GetAssetAPI();
 
-        public static string? GetHealthCheckAPI() => GetAssetAPI() + "/v1/health";
+        public static string? GetHealthCheckAPI() => GetAssetAPI() is string api ? api + "/v1/health" : null;
 
         public static string UserAgent => "QuameDor/" + GetExecutableVersion();
 

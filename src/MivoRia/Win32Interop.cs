@@ -199,24 +199,18 @@ namespace MivoRia
         /// </summary>
         public static string GetPathFromHandle(SafeFileHandle handle)
         {
-            if (OperatingSystem.IsWindows())
+            var path = new StringBuilder(MaxPath);
+            uint length = GetFinalPathNameByHandleW(handle, path, (uint)path.Capacity, 0);
+            if (length > path.Capacity)
             {
-                var path = new StringBuilder(MaxPath);
-                uint length = GetFinalPathNameByHandleW(handle, path, (uint)path.Capacity, 0);
-                if (length > path.Capacity)
-                {
-                    path.Capacity = (int)length;
-                    length = GetFinalPathNameByHandleW(handle, path, (uint)path.Capacity, 0);
-                }
-                if (length == 0)
-                {
-                    throw new Win32Exception(Marshal.GetLastWin32Error());
-                }
-                return path.ToString();
+                path.Capacity = (int)length;
+                length = GetFinalPathNameByHandleW(handle, path, (uint)path.Capacity, 0);
             }
-            // The kernel keeps each descriptor's current path as a link under /proc.
-            return new FileInfo($"/proc/self/fd/{handle.DangerousGetHandle()}").LinkTarget
-                ?? throw new IOException("No path for the handle");
+            if (length == 0)
+            {
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+            }
+            return path.ToString();
         }
 
         private static List<string> GetVolumePathNames(string volumeName)

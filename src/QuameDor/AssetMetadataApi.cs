@@ -82,6 +82,7 @@ namespace QuameDor
                     return false;
                 }
                 Log.Logger.Information(_moduleName + ": Metadata uploaded");
+                PerformanceCounters.Increment(PerformanceCounters.CounterType.MetadataUploads);
                 return true;
             }
             catch (Exception e)

@@ -9,31 +9,52 @@ namespace QuameDor
     /// </summary>
     public class ForwarderEventAnnotated
     {
-        [JsonPropertyName("seqno")] public ulong Seqno { get; set; }
-        [JsonPropertyName("type")] public EventType Type { get; set; }
-        [JsonPropertyName("kind")] public EventKind Kind { get; set; }
-        [JsonPropertyName("level")] public EventLevel Level { get; set; }
-        [JsonPropertyName("timestamp")] public DateTime Timestamp { get; set; }
-        [JsonPropertyName("details_file_upload_failed")] public AlertDetailsUploadFailed DetailsFileUploadFailed { get; set; }
-        [JsonPropertyName("details_file_sightings_failed")] public AlertDetailsFileSightingsFailed DetailsFileSightingsFailed { get; set; }
-        [JsonPropertyName("details_trace_assert")] public AlertDetailsTraceAssert DetailsTraceAssert { get; set; }
-        [JsonPropertyName("details_log_truncated")] public AlertDetailsLogTruncated DetailsLogTruncated { get; set; }
-        [JsonPropertyName("details_update_failed")] public AlertDetailsUpdateFailed DetailsUpdateFailed { get; set; }
-        [JsonPropertyName("details_restart_due_critical_error")] public AlertDetailsRestartDueCriticalError DetailsRestartDueCriticalError { get; set; }
-        [JsonPropertyName("details_driver_connect_failed")] public AlertDetailsDriverConnectFailed DetailsDriverConnectFailed { get; set; }
-        [JsonPropertyName("details_driver_configuration_failed")] public AlertDetailsDriverConfigurationFailed DetailsDriverEnableDisableFailed { get; set; }
-        [JsonPropertyName("details_rate_control_failed")] public AlertDetailsRateConlrolFailed DetailsRateConlrolFailed { get; set; }
-        [JsonPropertyName("details_audit_log")] public AuditLogDetails DetailsAuditLog { get; set; }
-        [JsonPropertyName("details_telemetry_performance_counters")] public TelemetryPerformanceCountersDetails DetailsTelemetryPerformanceCounters { get; set; }
+        [JsonPropertyName("seqno")]
+        public ulong Seqno { get; set; }
+        [JsonPropertyName("type")]
+        public EventType Type { get; set; }
+        [JsonPropertyName("kind")]
+        public EventKind Kind { get; set; }
+        [JsonPropertyName("level")]
+        public EventLevel Level { get; set; }
+        [JsonPropertyName("timestamp")]
+        public DateTime Timestamp { get; set; }
+        [JsonPropertyName("details_file_upload_failed")]
+        public AlertDetailsUploadFailed DetailsFileUploadFailed { get; set; }
+        [JsonPropertyName("details_file_sightings_failed")]
+        public AlertDetailsFileSightingsFailed DetailsFileSightingsFailed { get; set; }
+        [JsonPropertyName("details_trace_assert")]
+        public AlertDetailsTraceAssert DetailsTraceAssert { get; set; }
+        [JsonPropertyName("details_log_truncated")]
+        public AlertDetailsLogTruncated DetailsLogTruncated { get; set; }
+        [JsonPropertyName("details_update_failed")]
+        public AlertDetailsUpdateFailed DetailsUpdateFailed { get; set; }
+        [JsonPropertyName("details_restart_due_critical_error")]
+        public AlertDetailsRestartDueCriticalError DetailsRestartDueCriticalError { get; set; }
+        [JsonPropertyName("details_driver_connect_failed")]
+        public AlertDetailsDriverConnectFailed DetailsDriverConnectFailed { get; set; }
+        [JsonPropertyName("details_driver_configuration_failed")]
+        public AlertDetailsDriverConfigurationFailed DetailsDriverEnableDisableFailed { get; set; }
+        [JsonPropertyName("details_rate_control_failed")]
+        public AlertDetailsRateConlrolFailed DetailsRateConlrolFailed { get; set; }
+        [JsonPropertyName("details_audit_log")]
+        public AuditLogDetails DetailsAuditLog { get; set; }
+        [JsonPropertyName("details_telemetry_performance_counters")]
+        public TelemetryPerformanceCountersDetails DetailsTelemetryPerformanceCounters { get; set; }
     }
 
     public class AlertDetailsUploadFailed
     {
-        [JsonPropertyName("error_message")] public string ErrorMessage { get; set; }
-        [JsonPropertyName("upload_url")] public string UploadUrl { get; set; }
-        [JsonPropertyName("file_name")] public string FileName { get; set; }
-        [JsonPropertyName("file_size")] public ulong FileSize { get; set; }
-        [JsonPropertyName("hash")] public string Hash { get; set; }
+        [JsonPropertyName("error_message")]
+        public string ErrorMessage { get; set; }
+        [JsonPropertyName("upload_url")]
+        public string UploadUrl { get; set; }
+        [JsonPropertyName("file_name")]
+        public string FileName { get; set; }
+        [JsonPropertyName("file_size")]
+        public ulong FileSize { get; set; }
+        [JsonPropertyName("hash")]
+        public string Hash { get; set; }
 
         public AlertDetailsUploadFailed() { }
 
@@ -49,8 +70,10 @@ namespace QuameDor
 
     public class AlertDetailsFileSightingsFailed
     {
-        [JsonPropertyName("error_message")] public string ErrorMessage { get; set; }
-        [JsonPropertyName("status_code")] public uint StatusCode { get; set; }
+        [JsonPropertyName("error_message")]
+        public string ErrorMessage { get; set; }
+        [JsonPropertyName("status_code")]
+        public uint StatusCode { get; set; }
 
         public AlertDetailsFileSightingsFailed() { }
 
@@ -63,9 +86,12 @@ namespace QuameDor
 
     public class AlertDetailsTraceAssert
     {
-        [JsonPropertyName("function_name")] public string FunctionName { get; set; }
-        [JsonPropertyName("line_number")] public uint LineNumber { get; set; }
-        [JsonPropertyName("assert_clause")] public string AssertClause { get; set; }
+        [JsonPropertyName("function_name")]
+        public string FunctionName { get; set; }
+        [JsonPropertyName("line_number")]
+        public uint LineNumber { get; set; }
+        [JsonPropertyName("assert_clause")]
+        public string AssertClause { get; set; }
 
         public AlertDetailsTraceAssert() { }
 
@@ -79,7 +105,8 @@ namespace QuameDor
 
     public class AlertDetailsLogTruncated
     {
-        [JsonPropertyName("error_message")] public string ErrorMessage { get; set; }
+        [JsonPropertyName("error_message")]
+        public string ErrorMessage { get; set; }
 
         public AlertDetailsLogTruncated() { }
 
@@ -91,7 +118,8 @@ namespace QuameDor
 
     public class AlertDetailsUpdateFailed
     {
-        [JsonPropertyName("log_message")] public string LogMessage { get; set; }
+        [JsonPropertyName("log_message")]
+        public string LogMessage { get; set; }
 
         public AlertDetailsUpdateFailed() { }
 
@@ -103,7 +131,8 @@ namespace QuameDor
 
     public class AlertDetailsRestartDueCriticalError
     {
-        [JsonPropertyName("error_message")] public string ErrorMessage { get; set; }
+        [JsonPropertyName("error_message")]
+        public string ErrorMessage { get; set; }
 
         public AlertDetailsRestartDueCriticalError() { }
 
@@ -115,10 +144,14 @@ namespace QuameDor
 
     public class AlertDetailsDriverConnectFailed
     {
-        [JsonPropertyName("error_description")] public string ErrorDescription { get; set; }
-        [JsonPropertyName("error_code")] public uint ErrorCode { get; set; }
-        [JsonPropertyName("service_protocol_version")] public ulong ServiceProtocolVersion { get; set; }
-        [JsonPropertyName("driver_protocol_version")] public ulong DriverProtocolVersion { get; set; }
+        [JsonPropertyName("error_description")]
+        public string ErrorDescription { get; set; }
+        [JsonPropertyName("error_code")]
+        public uint ErrorCode { get; set; }
+        [JsonPropertyName("service_protocol_version")]
+        public ulong ServiceProtocolVersion { get; set; }
+        [JsonPropertyName("driver_protocol_version")]
+        public ulong DriverProtocolVersion { get; set; }
 
         public AlertDetailsDriverConnectFailed() { }
 
@@ -133,8 +166,10 @@ namespace QuameDor
 
     public class AlertDetailsDriverConfigurationFailed
     {
-        [JsonPropertyName("error_description")] public string ErrorDescription { get; set; }
-        [JsonPropertyName("enable_failed")] public bool EnableFailed { get; set; }
+        [JsonPropertyName("error_description")]
+        public string ErrorDescription { get; set; }
+        [JsonPropertyName("enable_failed")]
+        public bool EnableFailed { get; set; }
 
         public AlertDetailsDriverConfigurationFailed() { }
 
@@ -147,8 +182,10 @@ namespace QuameDor
 
     public class AlertDetailsRateConlrolFailed
     {
-        [JsonPropertyName("error_message")] public string ErrorMessage { get; set; }
-        [JsonPropertyName("error_code")] public uint ErrorCode { get; set; }
+        [JsonPropertyName("error_message")]
+        public string ErrorMessage { get; set; }
+        [JsonPropertyName("error_code")]
+        public uint ErrorCode { get; set; }
 
         public AlertDetailsRateConlrolFailed() { }
 
@@ -161,7 +198,8 @@ namespace QuameDor
 
     public class AuditLogDetails
     {
-        [JsonPropertyName("message")] public string Message { get; set; }
+        [JsonPropertyName("message")]
+        public string Message { get; set; }
 
         public AuditLogDetails() { }
 
@@ -173,10 +211,14 @@ namespace QuameDor
 
     public class TelemetryPerformanceCountersDetails
     {
-        [JsonPropertyName("sampling_start_time")] public DateTime SamplingStartTime { get; set; }
-        [JsonPropertyName("sampling_interval")] public TelemetryInterval SamplingInterval { get; set; }
-        [JsonPropertyName("counters")] public Dictionary<string, ulong> Counters { get; set; }
-        [JsonPropertyName("counters_revision")] public string CountersRevision { get; set; }
+        [JsonPropertyName("sampling_start_time")]
+        public DateTime SamplingStartTime { get; set; }
+        [JsonPropertyName("sampling_interval")]
+        public TelemetryInterval SamplingInterval { get; set; }
+        [JsonPropertyName("counters")]
+        public Dictionary<string, ulong> Counters { get; set; }
+        [JsonPropertyName("counters_revision")]
+        public string CountersRevision { get; set; }
 
         public TelemetryPerformanceCountersDetails() { }
 
@@ -194,8 +236,10 @@ namespace QuameDor
     /// </summary>
     public class TelemetryInterval
     {
-        [JsonPropertyName("seconds")] public ulong Seconds { get; set; }
-        [JsonPropertyName("nanos")] public int Nanos { get; set; }
+        [JsonPropertyName("seconds")]
+        public ulong Seconds { get; set; }
+        [JsonPropertyName("nanos")]
+        public int Nanos { get; set; }
 
         public TelemetryInterval() { }
 

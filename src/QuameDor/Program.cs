@@ -138,7 +138,7 @@ namespace QuameDor
 
                     services.AddHttpClient(http.HttpConstants.ASSET_NAMED_CLIENT, client =>
                     {
-                        client.BaseAddress = new Uri(SwellCommon.GetAssetAPI());
+                        client.BaseAddress = SwellCommon.GetAssetAPI() is string api ? new Uri(api) : null;
                         client.DefaultRequestHeaders.UserAgent.ParseAdd(SwellCommon.UserAgent);
                         client.Timeout = TimeSpan.FromSeconds(HttpClientPolicy.timeoutSeconds);
                     })

@@ -4,6 +4,7 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
+using MivoRia;
 using QuameDor;
 using QuameDor.ApiModels;
 using QuameDor.EventLog;
@@ -118,11 +119,13 @@ namespace Test
             config.IsInstallationModePolicyEvaluationPending = true;
             DriverConnection.GetInstance().IsDriverRunningStateEnforced = false;
             var metadata = server.Count("PUT /v1/assets/asset1/metadata");
+            var uploads = PerformanceCounters.GetValue(PerformanceCounters.CounterType.MetadataUploads);
             _ = HeartbeatWorker.CreateWorker(bus, config, cts.Token);
             Assert.True(SpinWait.SpinUntil(() => DriverConnection.GetInstance().IsDriverRunningStateEnforced, 10000));
             cts.Cancel();
 
             Assert.True(server.Count("PUT /v1/assets/asset1/metadata") > metadata);
+            Assert.True(PerformanceCounters.GetValue(PerformanceCounters.CounterType.MetadataUploads) > uploads);
             Assert.True(config.AssetPolicy.RealtimeScanEnabled);
             Assert.Equal(new[] { ".dll", ".exe" }, FileSelection.GetInstance().CopyExtension());
             Assert.Single(FileSelection.GetInstance().CopyRealtimeExclusions());

@@ -2,7 +2,7 @@
 // user of this process, named DOMAIN\user as Windows names accounts.
 namespace System.Security.Principal
 {
-    public class WindowsIdentity : IDisposable
+    public class WindowsIdentity
     {
         public string Name { get; }
 
@@ -18,9 +18,5 @@ namespace System.Security.Principal
 
         public static WindowsIdentity GetCurrent() =>
             new WindowsIdentity(Environment.UserDomainName + "\\" + Environment.UserName);
-
-        public void Dispose()
-        {
-        }
     }
 }

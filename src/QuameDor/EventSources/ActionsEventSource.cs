@@ -421,9 +421,11 @@ public sealed partial class ActionsEventSource : EventConsumers.IEventConsumer, 
                                             Path.Combine(GetAppDataPath(), "log_collection.zip");
                                         var fileName = Path.GetFileName(logCollectionFile);
                                         // FileShare.ReadWrite lets the zip be opened even if
-                                        // another handle still has it open for writing.
+                                        // another handle still has it open for writing;
+                                        // FileShare.Delete lets LogCollectionUploadedEventConsumer,
+                                        // dispatched below, delete it while this handle is open.
                                         await using (var fs = new FileStream(logCollectionFile,
-                                                         FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                                                         FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                                         using (var fileContent = new StreamContent(fs))
                                         {
                                             fileContent.Headers.ContentType =
