@@ -1,8 +1,12 @@
 using System.Runtime.InteropServices;
+using System.ServiceProcess;
 using System.Threading.Channels;
 using Xunit;
 using QuameDor;
 using QuameDor.ApiModels;
+using QuameDor.EventConsumers;
+using QuameDor.EventLog;
+using QuameDor.Events;
 
 namespace Test {
     /// <summary>
@@ -64,6 +68,21 @@ namespace Test {
 
             cts.Cancel();
             await worker;
+        }
+
+        [Fact]
+        public async Task TestPolicyDisablingDriverUnloadsFilter() {
+            var config = RegistryConfiguration.Instance;
+            var consumer = new PolicyEventConsumer(new EventBus(EventLogWriter.Instance), config, CancellationToken.None);
+            // The driver service's key, as the installer leaves it (a folder in the registry stand-in).
+            Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("QUAMEDOR_REGISTRY_ROOT"),
+                "HKEY_LOCAL_MACHINE/system/currentcontrolset/services", DriverLibrary.DRIVER_SERVICE_NAME));
+            using var driver = new MivoRia.ServiceManager(DriverLibrary.DRIVER_SERVICE_NAME);
+
+            await consumer.Receive(new PolicyEvent { Policy = new AssetPolicy { RealtimeScanEnabled = true } });
+            Assert.True(driver.GetState(out var state) && state == ServiceControllerStatus.Running);
+            await consumer.Receive(new PolicyEvent { Policy = new AssetPolicy { RealtimeScanEnabled = false } });
+            Assert.True(driver.GetState(out state) && state == ServiceControllerStatus.Stopped);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using QuameDor;
@@ -67,6 +68,61 @@ namespace Test
             finally
             {
                 config.SetValue(Configuration._installFolderName, installFolder);
+            }
+        }
+
+        static int RateControlAlerts()
+        {
+            var hosts = new List<ForwarderEventsQueue.HostEvents>();
+            ForwarderEventsQueue.GetInstance().Serialize(hosts);
+            return hosts.SelectMany(h => h.EventLog).Count(e => e.Type == EventType.ALERT_RATE_CONTROL_FAILED);
+        }
+
+        [Fact]
+        public void RateCapsAreSetThenRemoved()
+        {
+            var alerts = RateControlAlerts();
+            void apply(int cpu, int net, int iops, int mbps)
+            {
+                config.SetValue(Configuration._CPULimit, cpu);
+                config.SetValue(Configuration._NetLimit, net);
+                config.SetValue(Configuration._IOPSLimit, iops);
+                config.SetValue(Configuration._MBPSLimit, mbps);
+                // As StartPipeline sets them.
+                ServiceWorker.SetCPULimit(config.GetCPULimit());
+                ServiceWorker.LimitNetworkBandwidth(config.GetNetLimit());
+                config.GetDiskIoLimit(out int iopsLimit, out int mbpsLimit);
+                ServiceWorker.LimitProcessDiskIoUsage(iopsLimit, mbpsLimit);
+            }
+
+            apply(50, 100, 200, 10);
+            Assert.True(RateController.IsCPULimitConfigured && RateController.IsNetLimitConfigured && RateController.IsDiskLimitConfigured);
+            apply(0, 0, 0, 0);
+            Assert.False(RateController.IsCPULimitConfigured || RateController.IsNetLimitConfigured || RateController.IsDiskLimitConfigured);
+            Assert.Equal(alerts, RateControlAlerts());
+        }
+
+        [Fact]
+        public void ProcessPriorityClassIsAppliedUnlessRefused()
+        {
+            var process = Process.GetCurrentProcess();
+            try
+            {
+                foreach (var (value, expected) in new[] { ("High", ProcessPriorityClass.Normal), ("BelowNormal", ProcessPriorityClass.BelowNormal) })
+                {
+                    config.SetValue(Configuration._ProcessPriorityClass, value);
+                    // As StartPipeline applies it.
+                    var desired = config.GetDesiredProcessPriorityClass();
+                    if (desired != ProcessPriorityClass.Normal)
+                        process.PriorityClass = desired;
+                    process.Refresh();
+                    Assert.Equal(expected, process.PriorityClass);
+                }
+            }
+            finally
+            {
+                config.DeleteValue(Configuration._ProcessPriorityClass);
+                process.PriorityClass = ProcessPriorityClass.Normal;
             }
         }
     }

@@ -1,7 +1,9 @@
 // Stand-in for the Windows service control manager client (System.ServiceProcess.ServiceController).
 // A service exists when its key SYSTEM\CurrentControlSet\Services\<name> is in the registry
-// stand-in; its start type is that key's "Start" value, as on Windows. Nothing here runs services,
-// so every service reads as Stopped.
+// stand-in; its start type is that key's "Start" value, as on Windows. The driver service runs while
+// its filter is loaded through the driver stand-in's fltlib.dll (stubs/driver/swdriver.c), and Stop
+// unloads it; nothing here runs other services, so they read as Stopped.
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 namespace System.ServiceProcess
@@ -47,7 +49,7 @@ namespace System.ServiceProcess
             get
             {
                 OpenServiceKey().Dispose();
-                return ServiceControllerStatus.Stopped;
+                return FilterIsLoaded(ServiceName) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
             }
         }
 
@@ -58,6 +60,7 @@ namespace System.ServiceProcess
         public void Stop()
         {
             OpenServiceKey().Dispose();
+            FilterUnload(ServiceName);
         }
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
@@ -76,6 +79,12 @@ namespace System.ServiceProcess
         public void Dispose()
         {
         }
+
+        [DllImport("fltlib.dll", CharSet = CharSet.Unicode)]
+        private static extern bool FilterIsLoaded(string filterName);
+
+        [DllImport("fltlib.dll", CharSet = CharSet.Unicode)]
+        private static extern uint FilterUnload(string filterName);
 
         private RegistryKey OpenServiceKey() =>
             Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + ServiceName)

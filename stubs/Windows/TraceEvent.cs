@@ -89,8 +89,9 @@ namespace Microsoft.Diagnostics.Tracing
                     p = new Tracked { StartTime = startTime };
                     known[pid] = p;
                 }
-                else if (p.Exe == exe)
+                else if (p.Exe == exe || exe == null)
                 {
+                    // Same exe, or one that no longer resolves (a zombie): the same process.
                     if (readImages)
                     {
                         ReadImages(pid, p, report);

@@ -1,7 +1,8 @@
 /*
  * Stand-in for the kernel file-system filter driver ("swagent") and its user-mode libraries:
  * SWLib.dll (imported by src/QuameDor/DriverLibrary.cs) and fltlib.dll (FilterLoad/FilterUnload,
- * imported by src/MivoRia/FilterManager.cs). Built for Linux only.
+ * imported by src/MivoRia/FilterManager.cs; FilterIsLoaded tells stubs/Windows/ServiceController.cs
+ * whether the driver service runs). Built for Linux only.
  *
  * A handle from SWOpenDriver watches, with inotify, the folder named by the environment variable
  * QUAMEDOR_DRIVER_WATCH and its subfolders (opening fails with errno ENOENT when it is unset or not
@@ -462,4 +463,13 @@ EXPORT uint32_t FilterUnload(const uint16_t *name)
     if (!hr) g_filter_loaded = 0;
     pthread_mutex_unlock(&g_mu);
     return hr;
+}
+
+/* Not part of fltlib: the service control manager stand-in reads the driver service's state here. */
+EXPORT int FilterIsLoaded(const uint16_t *name)
+{
+    pthread_mutex_lock(&g_mu);
+    int loaded = g_filter_loaded && is_swagent(name);
+    pthread_mutex_unlock(&g_mu);
+    return loaded;
 }
