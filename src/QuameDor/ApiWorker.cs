@@ -41,40 +41,47 @@ namespace QuameDor
                 Log.Logger.Information($"{_moduleName}: Started");
                 FileStore fileStore = new FileStore();
                 using SemaphoreSlim uploadSlots = new SemaphoreSlim((int)Math.Max(1, configuration.GetMaxNumberOfUploaders()));
-                while (!hashReader.Completion.IsCompleted)
+                try
                 {
-                    if (fileStore.UnreportedFileRecordsExist())
+                    while (!hashReader.Completion.IsCompleted)
                     {
-                        // Records left for a retry go out after RetryDelay, or sooner with new files.
-                        using var delay = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-                        delay.CancelAfter(RetryDelay);
-                        try
+                        if (fileStore.UnreportedFileRecordsExist())
                         {
-                            await hashReader.WaitToReadAsync(delay.Token);
+                            // Records left for a retry go out after RetryDelay, or sooner with new files.
+                            using var delay = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                            delay.CancelAfter(RetryDelay);
+                            try
+                            {
+                                await hashReader.WaitToReadAsync(delay.Token);
+                            }
+                            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+                            {
+                            }
                         }
-                        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+                        else if (!await hashReader.WaitToReadAsync(cancellationToken))
+                        {
+                            break;
+                        }
+
+                        var fileEvents = new List<FileSightingEvent>();
+                        while (hashReader.TryRead(out HashElement hashElement))
+                        {
+                            fileEvents.Add(ToSightingEvent(hashElement));
+                        }
+                        ulong added = fileStore.ProcessFileEvents(fileEvents);
+                        PerformanceCounters.IncrementBy(PerformanceCounters.CounterType.FileSightings, (long)added);
+                        fileStore.RemoveExpiredFileRecords((ulong)DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+
+                        HttpClient client = httpClientFactory.CreateClient(HttpConstants.ASSET_NAMED_CLIENT);
+                        while (await ReportFileRecordsAsync(fileStore, client, assetId, uploadSlots, cancellationToken))
                         {
                         }
+                        PerformanceCounters.SetValue(PerformanceCounters.CounterType.FileSightingsUnreported, fileStore.UnreportedFileRecordCount);
                     }
-                    else if (!await hashReader.WaitToReadAsync(cancellationToken))
-                    {
-                        break;
-                    }
-
-                    var fileEvents = new List<FileSightingEvent>();
-                    while (hashReader.TryRead(out HashElement hashElement))
-                    {
-                        fileEvents.Add(ToSightingEvent(hashElement));
-                    }
-                    ulong added = fileStore.ProcessFileEvents(fileEvents);
-                    PerformanceCounters.IncrementBy(PerformanceCounters.CounterType.FileSightings, (long)added);
-                    fileStore.RemoveExpiredFileRecords((ulong)DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-
-                    HttpClient client = httpClientFactory.CreateClient(HttpConstants.ASSET_NAMED_CLIENT);
-                    while (await ReportFileRecordsAsync(fileStore, client, assetId, uploadSlots, cancellationToken))
-                    {
-                    }
-                    PerformanceCounters.SetValue(PerformanceCounters.CounterType.FileSightingsUnreported, fileStore.UnreportedFileRecordCount);
+                }
+                catch (OperationCanceledException)
+                {
+                    Log.Logger.Information($"{_moduleName}: Operation cancelled.");
                 }
                 Log.Logger.Information($"{_moduleName}: Stopped");
             }, cancellationToken);
@@ -82,7 +89,7 @@ namespace QuameDor
 
         private static FileSightingEvent ToSightingEvent(HashElement hashElement)
         {
-            var fileDescriptor = new FileDescriptor(null)
+            var fileDescriptor = new FileDescriptor()
             {
                 FilePath = hashElement.Filename,
                 ExpectedAttributes = new ExpectedAttributes
@@ -202,7 +209,7 @@ namespace QuameDor
 
             Log.Logger.Warning($"{_moduleName}: Upload of {uploadElement.Filename} failed: {error}");
             PerformanceCounters.Increment(PerformanceCounters.CounterType.FileUploadsFailed);
-            if (!fileStore.SetFileUploadFailed(new FileDescriptor(fileAction)))
+            if (!fileStore.SetFileUploadFailed(FileRecord.fromFileAction(fileAction)))
             {
                 string sha256 = fileAction.ExpectedAttributes?.Identifiers?.Select(i => i.GetValueOrDefault("sha256")).FirstOrDefault(h => h != null);
                 ForwarderEventsQueue.GetInstance().AddAlertFileUploadFailed(error, fileAction.UploadUrl, uploadElement.Filename, (ulong)fileSize, sha256);

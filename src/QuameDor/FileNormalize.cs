@@ -208,11 +208,12 @@ namespace QuameDor
 
         /// <summary>
         /// Lists the NT device targets for a DOS device name such as "C:" using QueryDosDeviceW.
-        /// The result is lazy, so the native call runs only as the caller enumerates it.
+        /// The result is lazy, so the native call runs only as the caller enumerates it. Other
+        /// systems have no DOS device names, so none are listed there.
         /// </summary>
         public static IEnumerable<string> GetNtDeviceNames(string dosDeviceName)
         {
-            if (string.IsNullOrWhiteSpace(dosDeviceName))
+            if (string.IsNullOrWhiteSpace(dosDeviceName) || !OperatingSystem.IsWindows())
             {
                 yield break;
             }

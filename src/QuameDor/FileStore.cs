@@ -53,9 +53,8 @@ namespace QuameDor
 
             public FileDescriptor toFileDescriptor()
             {
-                // The descriptor is built with a null action, and only the path, attributes and
-                // origin are copied.
-                var fileDescriptor = new FileDescriptor(null); // create without action
+                // Only the path, attributes and origin are copied.
+                var fileDescriptor = new FileDescriptor();
                 fileDescriptor.FilePath = FilePath;
                 fileDescriptor.ExpectedAttributes = ExpectedAttributes;
                 fileDescriptor.FileOriginDetails = FileOriginDetails;
@@ -199,7 +198,7 @@ namespace QuameDor
         }
 
         // Get a valid record from the filestore, or null if not found
-        private FileStoreRecord GetFileRecordLocked(FileDescriptor file)
+        private FileStoreRecord GetFileRecordLocked(FileRecord file)
         {
             FileStoreRecord existingFileRecord = null;
 
@@ -689,7 +688,7 @@ namespace QuameDor
         // Mark a request as failed
         // The remember_until will cause it to time out on the server.
         // Returns true when the upload will be retried.
-        public bool SetFileUploadFailed(FileDescriptor fileRecord)
+        public bool SetFileUploadFailed(FileRecord fileRecord)
         {
             bool retry = false;
             fileLock.EnterWriteLock();

@@ -10,6 +10,5 @@ namespace QuameDor
         public string Filename { get; set; }
         public string Sha256 { get; set; }
         public FileOrigin FileOrigin { get; set; }
-        public FileElementSource Source { get; set; }
     }
 }

@@ -18,31 +18,38 @@ namespace QuameDor
             return Task.Run(async () =>
             {
                 Log.Logger.Information($"{_moduleName}: Started");
-                await foreach (FileElement fileElement in fileReader.ReadAllAsync(cancellationToken))
+                try
                 {
-                    HashElement hashElement;
-                    try
+                    await foreach (FileElement fileElement in fileReader.ReadAllAsync(cancellationToken))
                     {
-                        hashElement = await HashFileAsync(fileElement, cancellationToken);
-                    }
-                    catch (IOException e) when (requeue != null)
-                    {
-                        Log.Logger.Debug($"{_moduleName}: Requeueing {fileElement.Filename}: {e.Message}");
-                        await requeue.WriteAsync(fileElement, cancellationToken);
-                        continue;
-                    }
-                    catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-                    {
-                        Log.Logger.Information($"{_moduleName}: Failed to hash {fileElement.Filename}: {e.Message}");
-                        PerformanceCounters.Increment(PerformanceCounters.CounterType.FileScanErrors);
-                        continue;
-                    }
+                        HashElement hashElement;
+                        try
+                        {
+                            hashElement = await HashFileAsync(fileElement, cancellationToken);
+                        }
+                        catch (IOException e) when (requeue != null)
+                        {
+                            Log.Logger.Debug($"{_moduleName}: Requeueing {fileElement.Filename}: {e.Message}");
+                            await requeue.WriteAsync(fileElement, cancellationToken);
+                            continue;
+                        }
+                        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                        {
+                            Log.Logger.Information($"{_moduleName}: Failed to hash {fileElement.Filename}: {e.Message}");
+                            PerformanceCounters.Increment(PerformanceCounters.CounterType.FileScanErrors);
+                            continue;
+                        }
 
-                    if (hashElement != null)
-                    {
-                        PerformanceCounters.Increment(PerformanceCounters.CounterType.FileScans);
-                        await hashWriter.WriteAsync(hashElement, cancellationToken);
+                        if (hashElement != null)
+                        {
+                            PerformanceCounters.Increment(PerformanceCounters.CounterType.FileScans);
+                            await hashWriter.WriteAsync(hashElement, cancellationToken);
+                        }
                     }
+                }
+                catch (OperationCanceledException)
+                {
+                    Log.Logger.Information($"{_moduleName}: Operation cancelled.");
                 }
                 Log.Logger.Information($"{_moduleName}: Stopped");
             }, cancellationToken);
@@ -79,7 +86,6 @@ namespace QuameDor
                     Filename = filename,
                     Sha256 = HashToString(hash),
                     FileOrigin = fileOrigin,
-                    Source = fileElement.Source,
                 };
             }
             finally

@@ -34,35 +34,42 @@ namespace QuameDor
 
                 bool resume = scanConfig.GetBackscanStatus() == BackscanStatus.IN_PROGRESS;
                 bool start = scanConfig.GetBackscanStatus() != BackscanStatus.COMPLETE;
-                while (!cancellationToken.IsCancellationRequested)
+                try
                 {
-                    if (!start)
+                    while (!cancellationToken.IsCancellationRequested)
                     {
-                        await _scanStartEvent.WaitAsync(cancellationToken);
-                    }
-                    start = false;
+                        if (!start)
+                        {
+                            await _scanStartEvent.WaitAsync(cancellationToken);
+                        }
+                        start = false;
 
-                    if (!configuration.SubsystemConfiguration.BackgroundScannerEnabled)
-                    {
-                        Log.Logger.Information($"{_moduleName}: Background scanning is not enabled");
-                        continue;
-                    }
-                    if (!scanConfig.ShouldScanVolumes())
-                    {
-                        Log.Logger.Information($"{_moduleName}: Volume scanning is turned off");
-                        scanConfig.SetBackscanStatus(BackscanStatus.DISABLED);
-                        continue;
-                    }
+                        if (!configuration.SubsystemConfiguration.BackgroundScannerEnabled)
+                        {
+                            Log.Logger.Information($"{_moduleName}: Background scanning is not enabled");
+                            continue;
+                        }
+                        if (!scanConfig.ShouldScanVolumes())
+                        {
+                            Log.Logger.Information($"{_moduleName}: Volume scanning is turned off");
+                            scanConfig.SetBackscanStatus(BackscanStatus.DISABLED);
+                            continue;
+                        }
 
-                    await ScanVolumesAsync(fileWriter, scanConfig, resume, cancellationToken);
-                    resume = false;
+                        await ScanVolumesAsync(fileWriter, scanConfig, resume, cancellationToken);
+                        resume = false;
+                    }
+                }
+                catch (OperationCanceledException)
+                {
+                    Log.Logger.Information($"{_moduleName}: Operation cancelled.");
                 }
             }, cancellationToken);
         }
 
         private static async Task ScanVolumesAsync(ChannelWriter<FileElement> fileWriter, ScanConfiguration scanConfig, bool resume, CancellationToken cancellationToken)
         {
-            Dictionary<string, List<string>> mappings = Win32Interop.GetVolumeMappings();
+            Dictionary<string, List<string>> mappings = GetVolumeMappings();
             FolderTracker tracker = new FolderTracker(resume ? LoadCheckpoint() : null);
             if (resume)
             {
@@ -75,6 +82,11 @@ namespace QuameDor
                 scanConfig.SetBackscanEndTime(null);
                 scanConfig.SetTotalVolumes(mappings.Count);
                 scanConfig.SetVolumesCompleteCount(0);
+                // A scan left by a stop resumes with the volumes this scan has finished, not an earlier one's.
+                foreach (string volume in mappings.Keys)
+                {
+                    scanConfig.MarkVolumeScanError(volume, "Not scanned yet");
+                }
                 scanConfig.SetBackscanStatus(BackscanStatus.IN_PROGRESS);
                 ForwarderEventsQueue.GetInstance().AddAuditLogBackscanStarted();
                 PerformanceCounters.Increment(PerformanceCounters.CounterType.ScanStarts);
@@ -87,7 +99,9 @@ namespace QuameDor
             ScanCounts counts = new ScanCounts();
             try
             {
-                foreach (var (volume, paths) in mappings)
+                // Deepest mount first: a volume's walk marks its root visited, which would hide the
+                // volumes mounted below it from their own walk.
+                foreach (var (volume, paths) in mappings.OrderByDescending(m => m.Value.Count == 0 ? 0 : m.Value[0].Length))
                 {
                     if (resume && scanConfig.IsVolumeScanComplete(volume))
                     {

@@ -111,6 +111,70 @@ namespace Test
             Assert.Equal(new[] { program, tool }, forwarded);
         }
 
+        private static List<ForwarderEventAnnotated> BackscanAudits()
+        {
+            var hosts = new List<ForwarderEventsQueue.HostEvents>();
+            ForwarderEventsQueue.GetInstance().Serialize(hosts);
+            return hosts.SelectMany(h => h.EventLog).Where(e => e.Type is EventType.AUDIT_BACKSCAN_STARTED or EventType.AUDIT_BACKSCAN_COMPLETED)
+                .OrderBy(e => e.Seqno).ToList();
+        }
+
+        // Runs ScanWorker as the service starts it until the backscan status is reached, then stops it.
+        private async Task ScanUntilAsync(Channel<FileElement> files, BackscanStatus status, bool scanAction = false)
+        {
+            using var stop = new CancellationTokenSource();
+            Task worker = ScanWorker.CreateWorker(files.Writer, stop.Token, RegistryConfiguration.Instance);
+            if (scanAction)
+            {
+                ScanWorker.SignalScanStart();
+            }
+            await UntilAsync(() => RegistryConfiguration.Instance.ScanConfig.GetBackscanStatus() == status);
+            stop.Cancel();
+            await worker;
+            files.Writer.TryComplete();
+        }
+
+        [Fact]
+        public async Task BackscanWalksEveryVolumeAndAResumedScanWalksThoseTheEarlierScanFinished()
+        {
+            byte[] program = "MZ"u8.ToArray().Concat(new byte[100]).ToArray();
+            string[] programs = { WriteFile("a", program), WriteFile("inner/b", program) };
+            // Two volumes, the second mounted inside the first.
+            ScanWorker.GetVolumeMappings = () => new()
+            {
+                [@"\\?\Volume{00000000-0000-0000-0000-0000000000a1}\"] = new() { _root + "/" },
+                [@"\\?\Volume{00000000-0000-0000-0000-0000000000a2}\"] = new() { _root + "/inner/" },
+            };
+            RegistryConfiguration.Instance.ScanConfig.SetBackscanStatus(BackscanStatus.UNSPECIFIED);
+            FileSelection.PolicyConsumedEvent.Set();
+            ForwarderEventsQueue.GetInstance().AddHostInfo(new HostInfo { HostName = "test" });
+            ulong seen = BackscanAudits().LastOrDefault()?.Seqno ?? 0;
+            try
+            {
+                var files = Channel.CreateUnbounded<FileElement>();
+                await ScanUntilAsync(files, BackscanStatus.COMPLETE);
+                Assert.Equal(programs, await files.Reader.ReadAllAsync().Select(e => e.Filename).OrderBy(f => f).ToListAsync());
+                Assert.Equal(2, RegistryConfiguration.Instance.ScanConfig.GetVolumesCompleteCount());
+
+                // A scan action starts a new scan, stopped before it walks anything (its queue is full);
+                // the next start resumes it.
+                var full = Channel.CreateBounded<FileElement>(1);
+                full.Writer.TryWrite(new FileElement());
+                await ScanUntilAsync(full, BackscanStatus.IN_PROGRESS, scanAction: true);
+                files = Channel.CreateUnbounded<FileElement>();
+                await ScanUntilAsync(files, BackscanStatus.COMPLETE);
+                Assert.Equal(programs, await files.Reader.ReadAllAsync().Select(e => e.Filename).OrderBy(f => f).ToListAsync());
+
+                const string completed = "BACKSCAN_COMPLETED, FilesFound=2, InterestingFilesFound=2";
+                Assert.Equal(new[] { "BACKSCAN_STARTED", completed, "BACKSCAN_STARTED", completed },
+                    BackscanAudits().Where(e => e.Seqno > seen).Select(e => e.DetailsAuditLog.Message));
+            }
+            finally
+            {
+                ScanWorker.GetVolumeMappings = MivoRia.Win32Interop.GetVolumeMappings;
+            }
+        }
+
         [Fact]
         public async Task HashedFileIsSightedOnce()
         {
@@ -172,7 +236,7 @@ namespace Test
         private static FileSightingEvent Sighting(string path, string sha) => new FileSightingEvent
         {
             SightingContext = FileSightingEvent.Create,
-            FileDescriptor = new FileDescriptor(null)
+            FileDescriptor = new FileDescriptor()
             {
                 FilePath = path,
                 ExpectedAttributes = new ExpectedAttributes { Identifiers = new() { new() { ["sha256"] = sha } } },

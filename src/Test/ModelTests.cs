@@ -31,7 +31,7 @@ namespace Test {
         }
 
         private static FileSightingEvent Sighting(uint zoneId) {
-            var file = new FileDescriptor(null) {
+            var file = new FileDescriptor() {
                 FilePath = @"C:\a.exe",
                 ExpectedAttributes = new ExpectedAttributes {
                     Identifiers = new List<Dictionary<string, string>> { new() { ["sha256"] = "ab" } }

@@ -61,6 +61,15 @@ namespace Test
         }
 
         [Fact]
+        public void VolumeNameIsNormalizedToItsMountPath()
+        {
+            QuameDor.FileNormalize.Init();
+            var (volume, paths) = Win32Interop.GetVolumeMappings().First();
+
+            Assert.Equal(paths[0] + "file", QuameDor.FileNormalize.NormalizeName(volume + "file"));
+        }
+
+        [Fact]
         public void KernelLogGenerationsAreDistinctFilesInTheLogFolder()
         {
             var head = SwellCommon.CreateLogFileName(SwellCommon.LogFileType.Kernel);
