@@ -175,6 +175,40 @@ namespace Test
         }
 
         [Fact]
+        public async Task UpdateRunsUpdaterAndAuditsItsLastLine()
+        {
+            var log = Path.Combine(MivoRia.SwellCommon.GetLogPath(), "swellupdate.log");
+            // The audit reads the version of quamedor.exe next to the running program, as the build lays it out.
+            File.Copy(typeof(Program).Assembly.Location, AppContext.BaseDirectory + "quamedor.exe", true);
+            using var package = new MemoryStream();
+            using (var zip = new ZipArchive(package, ZipArchiveMode.Create))
+            {
+                var entry = zip.CreateEntry("SwellUpdate.exe");
+                entry.ExternalAttributes = Convert.ToInt32("100755", 8) << 16;
+                using var script = new StreamWriter(entry.Open());
+                // Two lines, as README's test updater leaves; the last one is audited.
+                script.Write($"#!/bin/sh\nprintf 'SwellUpdate updating for action %s\\nSwellUpdate exiting with return code 0 level %s asset %s actionid: %s\\n' $3 $1 $2 $3 >> {log}\n");
+            }
+            server.Files["/swell.zip"] = package.ToArray();
+            var hash = Convert.ToHexString(SHA256.HashData(package.ToArray()));
+            server.Actions = $"{{\"actions\":[{{\"id\":8,\"update\":{{\"version\":{{\"major\":2}},\"download_url\":\"http://server/swell.zip\",\"binary_sha256\":\"{hash}\"}}}}]}}";
+            ForwarderEventsQueue.GetInstance().AddHostInfo(new HostInfo { HostName = "test" });
+            // The queue may hold events loaded from the data folder; only newer ones count.
+            var seen = ForwarderEventsQueue.GetInstance().Serialize(new());
+
+            using var cts = new CancellationTokenSource();
+            await new ActionsEventSource(factory, StartBus(cts.Token)) { Token = cts.Token }.Receive(new ActionRequestEvent());
+            cts.Cancel();
+            File.Delete(log);
+
+            var hosts = new List<ForwarderEventsQueue.HostEvents>();
+            ForwarderEventsQueue.GetInstance().Serialize(hosts);
+            var line = $"SwellUpdate exiting with return code 0 level {config.GetLogLevel()} asset asset1 actionid: 8";
+            Assert.Contains(hosts.SelectMany(h => h.EventLog), e => e.Seqno > seen && e.Type == EventType.AUDIT_UPDATE_COMPLETED
+                && e.DetailsAuditLog.Message.StartsWith(line + ". New version") && e.DetailsAuditLog.Message.EndsWith("ActionId=8"));
+        }
+
+        [Fact]
         public async Task UnavailableServerSuspendsUntilRetryAfter()
         {
             using var cts = new CancellationTokenSource();

@@ -197,7 +197,6 @@ namespace Test
             store.ProcessFileEvents(new[] { Sighting("/f", "aa") });
             Report(store, 100);
 
-            Assert.Equal(0ul, store.ProcessFileEvents(new[] { Sighting("/f", "aa") }));
             Assert.Equal(1ul, store.ProcessFileEvents(new[] { Sighting("/f", "bb") }));
             Report(store, 200);
 

@@ -47,12 +47,13 @@ namespace Test
         }
 
         [Fact]
-        public void OnlyExecutableOrTestFileContentIsInteresting()
+        public void AntivirusTestFileIsInterestingOnlyUpToItsMaximumSize()
         {
             string file = Path.GetTempFileName();
             try
             {
-                foreach (var (content, expected) in new[] { ("MZ" + new string('\0', 100), true), (new string('a', 100), false) })
+                string padded = FileSelection.EICAR.PadRight((int)FileSelection.EICAR_MAX_SIZE + 1);
+                foreach (var (content, expected) in new[] { (FileSelection.EICAR, true), (padded, false) })
                 {
                     File.WriteAllText(file, content);
                     using var stream = new FileStream(file, FileMode.Open, FileAccess.Read);

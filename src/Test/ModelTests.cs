@@ -19,15 +19,29 @@ namespace Test {
         }
 
         [Fact]
-        public void TestSleepModeFlags() {
-            uint awake = new SubsystemConfiguration().ToFlags();
+        public async Task TestEventQueueIsSavedAndLoadedBack() {
+            string file = Path.Combine(Directory.CreateTempSubdirectory("events").FullName, "events.json");
+            var queue = new ForwarderEventsQueue(file);
+            queue.AddHostInfo(new HostInfo { HostName = "host" });
+            queue.AddAlertUpdateFailed("update failed", "7");
+            queue.AddAuditLogSleepMode(true);
+            queue.AddTelemetryPerformanceCounters(DateTime.UtcNow, new TelemetryInterval(1, 0), new Dictionary<string, ulong> { ["FileScans"] = 3 }, 1003);
 
-            // The stored 0 of sleep mode reads back as asleep; waking turns every subsystem on again.
-            var loaded = new SubsystemConfiguration();
-            loaded.FromFlags(0);
-            Assert.False(loaded.PolicyRequestEnabled || loaded.BackgroundScannerEnabled || loaded.RealtimeProcessingEnabled);
-            loaded.EnableSleepMode(false);
-            Assert.Equal(awake, loaded.ToFlags());
+            // The writer the service runs saves the queue once events are added.
+            using var cts = new CancellationTokenSource();
+            var writer = queue.CreateWorker(cts.Token, 0);
+            Assert.True(SpinWait.SpinUntil(() => !queue.IsDirty(), 5000));
+            cts.Cancel();
+            await writer;
+
+            var loaded = new ForwarderEventsQueue(file);
+            var hosts = new List<ForwarderEventsQueue.HostEvents>();
+            loaded.Serialize(hosts);
+            var events = hosts.Single().EventLog;
+            Assert.Equal(new[] { EventType.ALERT_UPDATE_FAILED, EventType.AUDIT_SLEEP_MODE_ENABLED, EventType.TELEMETRY_PERFORMANCE_COUNTERS }, events.Select(e => e.Type));
+            Assert.Equal("update failed. ActionId=7", events[0].DetailsUpdateFailed.LogMessage);
+            Assert.True(loaded.GetTelemetryPerformanceCounters(out _, out _, out var revision, out _));
+            Assert.Equal(1003ul, revision);
         }
 
         private static FileSightingEvent Sighting(uint zoneId) {

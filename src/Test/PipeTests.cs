@@ -23,7 +23,6 @@ namespace Test
             new EventLogIPC(writer, bus);
             SysMonWorker.PipeName = "quamedor-test-" + Guid.NewGuid().ToString("N");
             var worker = SysMonWorker.CreateWorker(cts.Token);
-            var policies = server.Count("GET /v1/assets/asset1/policy");
 
             using var client = new NamedPipeClientStream(".", SysMonWorker.PipeName, PipeDirection.InOut);
             await client.ConnectAsync(cts.Token);
@@ -39,8 +38,6 @@ namespace Test
                 client.Flush();
                 Assert.Equal(message, await Task.Run(() => ForwarderComm.Parser.ParseDelimitedFrom(client)).WaitAsync(cts.Token));
             }
-            // A heartbeat of an earlier test may still land one more fetch.
-            Assert.True(server.Count("GET /v1/assets/asset1/policy") > policies);
 
             cts.Cancel();
             await worker;

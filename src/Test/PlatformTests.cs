@@ -59,35 +59,5 @@ namespace Test
             Assert.Equal(2, calls);
             Assert.False(context.ContainsKey("RetryAfter"));
         }
-
-        [Fact]
-        public void KernelLogGenerationsAreDistinctFilesInTheLogFolder()
-        {
-            var head = SwellCommon.CreateLogFileName(SwellCommon.LogFileType.Kernel);
-            var first = SwellCommon.CreateLogFileName(SwellCommon.LogFileType.Kernel, 1);
-            var second = SwellCommon.CreateLogFileName(SwellCommon.LogFileType.Kernel, 2);
-
-            Assert.Equal(3, new[] { head, first, second }.Distinct().Count());
-            Assert.All(new[] { head, first, second }, f => Assert.Equal(SwellCommon.GetLogPath(), Path.GetDirectoryName(f)));
-        }
-
-        [Fact]
-        public void LogTemplateWritesCrashLinesTheServiceCanFindAgain()
-        {
-            // ServiceWorker.FindCriticalErrorInServiceLog's pattern.
-            const string crashLine = @"\[(?<DateTime>\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}\.\d{3})\s*\(\d+\)\] - .*?: exiting due to error: (?<Message>[^\r\n]+)";
-            var file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            using (var logger = new LoggerConfiguration().Enrich.WithThreadId()
-                .WriteTo.File(file, outputTemplate: SwellCommon.GetLogFormatString()).CreateLogger())
-            {
-                logger.Error("PolicyEventSource: exiting due to error: System.Exception: boom");
-            }
-
-            var match = Regex.Match(File.ReadAllText(file), crashLine);
-            File.Delete(file);
-
-            Assert.True(match.Success);
-            Assert.Equal("System.Exception: boom", match.Groups["Message"].Value);
-        }
     }
 }

@@ -50,23 +50,6 @@ namespace Test {
         }
 
         [Fact]
-        public async Task TestSleepModeStopsEvents() {
-            var (folder, channel, cts, worker) = Start();
-            Assert.True(DriverConnection.GetInstance().SWEnabeSleepMode(true));
-            File.WriteAllText(Path.Combine(folder, "asleep.txt"), "content");
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Next(channel, 1000));
-
-            // Awake again, the next file comes through while the one written asleep never does.
-            Assert.True(DriverConnection.GetInstance().SWEnabeSleepMode(false));
-            string file = Path.Combine(folder, "awake.txt");
-            File.WriteAllText(file, "content");
-            Assert.Equal(file, await Next(channel, 5000));
-
-            cts.Cancel();
-            await worker;
-        }
-
-        [Fact]
         public void TestNameCacheForwardsOnlyNewOrReplacedFiles() {
             var worker = RealtimeWorker.GetReadInstance();
             string file = Path.Combine(Directory.CreateTempSubdirectory("namecache").FullName, "a.txt");

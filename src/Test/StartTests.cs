@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using MivoRia;
 using QuameDor;
 using QuameDor.http;
 using Xunit;
@@ -68,6 +70,20 @@ namespace Test
             {
                 config.SetValue(Configuration._installFolderName, installFolder);
             }
+        }
+
+        [Fact]
+        public void InstallCreatesCounterCategoryAndUninstallRemovesIt()
+        {
+            var category = PerformanceCounterInstaller.CounterCategory;
+            // Installed first, so that uninstall has a category to remove.
+            Program.Main(new[] { "install" });
+            Program.Main(new[] { "uninstall" });
+            Assert.False(PerformanceCounterCategory.Exists(category));
+
+            Program.Main(new[] { "install" });
+            Assert.Equal(Enum.GetNames<PerformanceCounters.CounterType>(),
+                new PerformanceCounterCategory(category).GetCounters().Select(c => c.CounterName));
         }
     }
 }
