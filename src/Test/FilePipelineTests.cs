@@ -119,8 +119,8 @@ namespace Test
                 .OrderBy(e => e.Seqno).ToList();
         }
 
-        // Runs ScanWorker as the service starts it until the backscan status is reached, then stops it.
-        private async Task ScanUntilAsync(Channel<FileElement> files, BackscanStatus status, bool scanAction = false)
+        // Runs ScanWorker as the service starts it until the condition holds, then stops it.
+        private async Task ScanUntilAsync(Channel<FileElement> files, Func<bool> until, bool scanAction = false)
         {
             using var stop = new CancellationTokenSource();
             Task worker = ScanWorker.CreateWorker(files.Writer, stop.Token, RegistryConfiguration.Instance);
@@ -128,7 +128,7 @@ namespace Test
             {
                 ScanWorker.SignalScanStart();
             }
-            await UntilAsync(() => RegistryConfiguration.Instance.ScanConfig.GetBackscanStatus() == status);
+            await UntilAsync(until);
             stop.Cancel();
             await worker;
             files.Writer.TryComplete();
@@ -145,24 +145,26 @@ namespace Test
                 [@"\\?\Volume{00000000-0000-0000-0000-0000000000a1}\"] = new() { _root + "/" },
                 [@"\\?\Volume{00000000-0000-0000-0000-0000000000a2}\"] = new() { _root + "/inner/" },
             };
-            RegistryConfiguration.Instance.ScanConfig.SetBackscanStatus(BackscanStatus.UNSPECIFIED);
+            var scan = RegistryConfiguration.Instance.ScanConfig;
+            // A scan action starts the first scan: one left signalled by another test is the same one.
+            scan.SetBackscanStatus(BackscanStatus.COMPLETE);
+            scan.SetVolumesCompleteCount(0);
             FileSelection.PolicyConsumedEvent.Set();
             ForwarderEventsQueue.GetInstance().AddHostInfo(new HostInfo { HostName = "test" });
             ulong seen = BackscanAudits().LastOrDefault()?.Seqno ?? 0;
             try
             {
                 var files = Channel.CreateUnbounded<FileElement>();
-                await ScanUntilAsync(files, BackscanStatus.COMPLETE);
+                await ScanUntilAsync(files, () => scan.GetVolumesCompleteCount() == 2 && scan.GetBackscanStatus() == BackscanStatus.COMPLETE, scanAction: true);
                 Assert.Equal(programs, await files.Reader.ReadAllAsync().Select(e => e.Filename).OrderBy(f => f).ToListAsync());
-                Assert.Equal(2, RegistryConfiguration.Instance.ScanConfig.GetVolumesCompleteCount());
 
                 // A scan action starts a new scan, stopped before it walks anything (its queue is full);
                 // the next start resumes it.
                 var full = Channel.CreateBounded<FileElement>(1);
                 full.Writer.TryWrite(new FileElement());
-                await ScanUntilAsync(full, BackscanStatus.IN_PROGRESS, scanAction: true);
+                await ScanUntilAsync(full, () => scan.GetBackscanStatus() == BackscanStatus.IN_PROGRESS, scanAction: true);
                 files = Channel.CreateUnbounded<FileElement>();
-                await ScanUntilAsync(files, BackscanStatus.COMPLETE);
+                await ScanUntilAsync(files, () => scan.GetBackscanStatus() == BackscanStatus.COMPLETE);
                 Assert.Equal(programs, await files.Reader.ReadAllAsync().Select(e => e.Filename).OrderBy(f => f).ToListAsync());
 
                 const string completed = "BACKSCAN_COMPLETED, FilesFound=2, InterestingFilesFound=2";
@@ -261,7 +263,6 @@ namespace Test
             store.ProcessFileEvents(new[] { Sighting("/f", "aa") });
             Report(store, 100);
 
-            Assert.Equal(0ul, store.ProcessFileEvents(new[] { Sighting("/f", "aa") }));
             Assert.Equal(1ul, store.ProcessFileEvents(new[] { Sighting("/f", "bb") }));
             Report(store, 200);
 

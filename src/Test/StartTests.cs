@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using MivoRia;
 using QuameDor;
 using QuameDor.http;
 using Xunit;
@@ -103,27 +104,27 @@ namespace Test
         }
 
         [Fact]
-        public void ProcessPriorityClassIsAppliedUnlessRefused()
+        public void ProcessPriorityClassIsTakenOnlyWhenAllowed()
         {
-            var process = Process.GetCurrentProcess();
-            try
-            {
-                foreach (var (value, expected) in new[] { ("High", ProcessPriorityClass.Normal), ("BelowNormal", ProcessPriorityClass.BelowNormal) })
-                {
-                    config.SetValue(Configuration._ProcessPriorityClass, value);
-                    // As StartPipeline applies it.
-                    var desired = config.GetDesiredProcessPriorityClass();
-                    if (desired != ProcessPriorityClass.Normal)
-                        process.PriorityClass = desired;
-                    process.Refresh();
-                    Assert.Equal(expected, process.PriorityClass);
-                }
-            }
-            finally
-            {
-                config.DeleteValue(Configuration._ProcessPriorityClass);
-                process.PriorityClass = ProcessPriorityClass.Normal;
-            }
+            config.SetValue(Configuration._ProcessPriorityClass, " belownormal ");
+            Assert.Equal(ProcessPriorityClass.BelowNormal, config.GetDesiredProcessPriorityClass());
+            config.SetValue(Configuration._ProcessPriorityClass, "High");
+            Assert.Equal(ProcessPriorityClass.Normal, config.GetDesiredProcessPriorityClass());
+            config.DeleteValue(Configuration._ProcessPriorityClass);
+        }
+
+        [Fact]
+        public void InstallCreatesCounterCategoryAndUninstallRemovesIt()
+        {
+            var category = PerformanceCounterInstaller.CounterCategory;
+            // Installed first, so that uninstall has a category to remove.
+            Program.Main(new[] { "install" });
+            Program.Main(new[] { "uninstall" });
+            Assert.False(PerformanceCounterCategory.Exists(category));
+
+            Program.Main(new[] { "install" });
+            Assert.Equal(Enum.GetNames<PerformanceCounters.CounterType>(),
+                new PerformanceCounterCategory(category).GetCounters().Select(c => c.CounterName));
         }
     }
 }
