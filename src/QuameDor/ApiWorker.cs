@@ -89,7 +89,7 @@ namespace QuameDor
 
         private static FileSightingEvent ToSightingEvent(HashElement hashElement)
         {
-            var fileDescriptor = new FileDescriptor()
+            var fileDescriptor = new FileDescriptor(null)
             {
                 FilePath = hashElement.Filename,
                 ExpectedAttributes = new ExpectedAttributes
@@ -209,7 +209,7 @@ namespace QuameDor
 
             Log.Logger.Warning($"{_moduleName}: Upload of {uploadElement.Filename} failed: {error}");
             PerformanceCounters.Increment(PerformanceCounters.CounterType.FileUploadsFailed);
-            if (!fileStore.SetFileUploadFailed(FileRecord.fromFileAction(fileAction)))
+            if (!fileStore.SetFileUploadFailed(new FileDescriptor(fileAction)))
             {
                 string sha256 = fileAction.ExpectedAttributes?.Identifiers?.Select(i => i.GetValueOrDefault("sha256")).FirstOrDefault(h => h != null);
                 ForwarderEventsQueue.GetInstance().AddAlertFileUploadFailed(error, fileAction.UploadUrl, uploadElement.Filename, (ulong)fileSize, sha256);

@@ -53,8 +53,9 @@ namespace QuameDor
 
             public FileDescriptor toFileDescriptor()
             {
-                // Only the path, attributes and origin are copied.
-                var fileDescriptor = new FileDescriptor();
+                // The descriptor is built with a null action, and only the path, attributes and
+                // origin are copied.
+                var fileDescriptor = new FileDescriptor(null); // create without action
                 fileDescriptor.FilePath = FilePath;
                 fileDescriptor.ExpectedAttributes = ExpectedAttributes;
                 fileDescriptor.FileOriginDetails = FileOriginDetails;
@@ -198,7 +199,7 @@ namespace QuameDor
         }
 
         // Get a valid record from the filestore, or null if not found
-        private FileStoreRecord GetFileRecordLocked(FileRecord file)
+        private FileStoreRecord GetFileRecordLocked(FileDescriptor file)
         {
             FileStoreRecord existingFileRecord = null;
 
@@ -688,7 +689,7 @@ namespace QuameDor
         // Mark a request as failed
         // The remember_until will cause it to time out on the server.
         // Returns true when the upload will be retried.
-        public bool SetFileUploadFailed(FileRecord fileRecord)
+        public bool SetFileUploadFailed(FileDescriptor fileRecord)
         {
             bool retry = false;
             fileLock.EnterWriteLock();

@@ -238,7 +238,7 @@ namespace Test
         private static FileSightingEvent Sighting(string path, string sha) => new FileSightingEvent
         {
             SightingContext = FileSightingEvent.Create,
-            FileDescriptor = new FileDescriptor()
+            FileDescriptor = new FileDescriptor(null)
             {
                 FilePath = path,
                 ExpectedAttributes = new ExpectedAttributes { Identifiers = new() { new() { ["sha256"] = sha } } },

@@ -45,7 +45,7 @@ namespace Test {
         }
 
         private static FileSightingEvent Sighting(uint zoneId) {
-            var file = new FileDescriptor() {
+            var file = new FileDescriptor(null) {
                 FilePath = @"C:\a.exe",
                 ExpectedAttributes = new ExpectedAttributes {
                     Identifiers = new List<Dictionary<string, string>> { new() { ["sha256"] = "ab" } }

@@ -4,20 +4,19 @@
  * SetIoRateControlInformationJobObject, GetCurrentProcess, CloseHandle). Built by gcc with the
  * project (non-Windows) as libkernel32.dll.so next to the program. Built for Linux only.
  *
- * A job keeps the CPU, network and disk I/O rate settings it is given and prints each one as a line
- * on standard error; it does not throttle. Failures set errno, which .NET reads as the last error.
+ * One job at a time: it keeps the CPU, network and disk I/O rate settings it is given and prints
+ * each one as a line on standard error; it does not throttle. Failures set errno, which .NET reads
+ * as the last error.
  */
 #include <errno.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
-#include <unistd.h>
 
 #define EXPORT __attribute__((visibility("default")))
-#define MAX_JOBS 16
 #define CURRENT_PROCESS ((void *)(intptr_t)-1) /* the pseudo handle Windows gives */
 
-enum { E_INVALID_HANDLE = 6, E_BAD_LENGTH = 24, E_NOT_SUPPORTED = 50, E_INVALID_PARAMETER = 87 };
+enum { E_INVALID_HANDLE = 6, E_BAD_LENGTH = 24, E_INVALID_PARAMETER = 87 };
 enum { CPU_RATE_CONTROL = 15, NET_RATE_CONTROL = 32 }; /* JOBOBJECTINFOCLASS values */
 
 typedef struct { uint32_t flags, rate; } cpu_t;                 /* JOBOBJECT_CPU_RATE_CONTROL_INFORMATION */
@@ -28,17 +27,16 @@ typedef struct {                                                 /* ..._IO_RATE_
     uint32_t base_io_size, flags;
 } io_t;
 
-typedef struct { int used, assigned; cpu_t cpu; net_t net; io_t io; } job_t;
+typedef struct { int open; cpu_t cpu; net_t net; io_t io; } job_t;
 
 static pthread_mutex_t g_mu = PTHREAD_MUTEX_INITIALIZER;
-static job_t g_jobs[MAX_JOBS];
+static job_t g_job; /* its handle is its address */
 
-/* Handles are slot numbers + 1. Returns the job locked, or NULL with errno set. */
+/* Returns the job locked, or NULL with errno set when h is not the open job. */
 static job_t *lock_job(void *h)
 {
-    intptr_t i = (intptr_t)h - 1;
     pthread_mutex_lock(&g_mu);
-    if (i >= 0 && i < MAX_JOBS && g_jobs[i].used) return &g_jobs[i];
+    if (h == &g_job && g_job.open) return &g_job;
     pthread_mutex_unlock(&g_mu);
     errno = E_INVALID_HANDLE;
     return NULL;
@@ -47,12 +45,9 @@ static job_t *lock_job(void *h)
 EXPORT void *CreateJobObject(void *attributes, const uint16_t *name)
 {
     pthread_mutex_lock(&g_mu);
-    intptr_t i = 0;
-    while (i < MAX_JOBS && g_jobs[i].used) i++;
-    if (i < MAX_JOBS) g_jobs[i] = (job_t){.used = 1};
+    g_job = (job_t){.open = 1};
     pthread_mutex_unlock(&g_mu);
-    if (i == MAX_JOBS) { errno = EMFILE; return NULL; }
-    return (void *)(i + 1);
+    return &g_job;
 }
 
 EXPORT void *GetCurrentProcess(void)
@@ -62,13 +57,10 @@ EXPORT void *GetCurrentProcess(void)
 
 EXPORT int AssignProcessToJobObject(void *job, void *process)
 {
-    job_t *j = lock_job(job);
-    if (!j) return 0;
-    int ok = process == CURRENT_PROCESS;
-    if (ok) j->assigned = 1;
+    if (!lock_job(job)) return 0;
     pthread_mutex_unlock(&g_mu);
-    if (!ok) errno = E_INVALID_HANDLE;
-    return ok;
+    if (process != CURRENT_PROCESS) { errno = E_INVALID_HANDLE; return 0; }
+    return 1;
 }
 
 EXPORT int SetInformationJobObject(void *job, int info_class, const void *info, uint32_t length)
@@ -93,30 +85,25 @@ EXPORT int SetInformationJobObject(void *job, int info_class, const void *info, 
     return !error;
 }
 
-/* Only settings for all volumes (no volume name) are kept. */
 EXPORT uint32_t SetIoRateControlInformationJobObject(void *job, const io_t *info)
 {
     job_t *j = lock_job(job);
     if (!j) return 0;
-    int ok = info->volume == NULL;
-    if (ok) {
-        j->io = *info;
-        fprintf(stderr, "kernel32 stand-in: job %p: I/O rate control, flags 0x%x, max IOPS %lld, "
-                "max bandwidth %lld bytes/s, reservation IOPS %lld, base I/O size %u\n", job, info->flags,
-                (long long)info->max_iops, (long long)info->max_bandwidth,
-                (long long)info->reservation_iops, info->base_io_size);
-    }
+    j->io = *info;
+    fprintf(stderr, "kernel32 stand-in: job %p: I/O rate control, flags 0x%x, max IOPS %lld, "
+            "max bandwidth %lld bytes/s, reservation IOPS %lld, base I/O size %u\n", job, info->flags,
+            (long long)info->max_iops, (long long)info->max_bandwidth,
+            (long long)info->reservation_iops, info->base_io_size);
     pthread_mutex_unlock(&g_mu);
-    if (!ok) errno = E_NOT_SUPPORTED;
-    return ok;
+    return 1;
 }
 
-/* Only job handles are closed here; the slot is then free for a new job. */
+/* Only the job handle is closed here; a new job can then be made. */
 EXPORT int CloseHandle(void *handle)
 {
     job_t *j = lock_job(handle);
     if (!j) return 0;
-    j->used = 0;
+    j->open = 0;
     pthread_mutex_unlock(&g_mu);
     return 1;
 }

@@ -140,16 +140,13 @@ namespace System.Management
 
     public class PropertyData
     {
-        public object Value { get; set; }
+        public object Value { get; }
     }
 
     public static class ManagementDateTimeConverter
     {
-        /// <summary>A DMTF date (yyyyMMddHHmmss.ffffff and the UTC offset in minutes) as local time.</summary>
-        public static DateTime ToDateTime(string dmtfDate)
-        {
-            var time = DateTime.ParseExact(dmtfDate.Substring(0, 21), "yyyyMMddHHmmss.ffffff", CultureInfo.InvariantCulture);
-            return new DateTimeOffset(time, TimeSpan.FromMinutes(int.Parse(dmtfDate.Substring(21), CultureInfo.InvariantCulture))).LocalDateTime;
-        }
+        /// <summary>Never reached here: no ManagementObject is made, since Get throws.</summary>
+        public static DateTime ToDateTime(string dmtfDate) =>
+            throw new PlatformNotSupportedException("No WMI dates can be converted here: " + dmtfDate);
     }
 }
