@@ -200,9 +200,15 @@ namespace Test
             var seen = ForwarderEventsQueue.GetInstance().Serialize(new());
 
             using var cts = new CancellationTokenSource();
-            await new ActionsEventSource(factory, StartBus(cts.Token)) { Token = cts.Token }.Receive(new ActionRequestEvent());
-            cts.Cancel();
-            File.Delete(log);
+            try
+            {
+                await new ActionsEventSource(factory, StartBus(cts.Token)) { Token = cts.Token }.Receive(new ActionRequestEvent());
+            }
+            finally
+            {
+                cts.Cancel();
+                File.Delete(log);
+            }
 
             var hosts = new List<ForwarderEventsQueue.HostEvents>();
             ForwarderEventsQueue.GetInstance().Serialize(hosts);

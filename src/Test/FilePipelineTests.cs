@@ -123,11 +123,11 @@ namespace Test
         private async Task ScanUntilAsync(Channel<FileElement> files, Func<bool> until, bool scanAction = false)
         {
             using var stop = new CancellationTokenSource();
-            Task worker = ScanWorker.CreateWorker(files.Writer, stop.Token, RegistryConfiguration.Instance);
             if (scanAction)
             {
                 ScanWorker.SignalScanStart();
             }
+            Task worker = ScanWorker.CreateWorker(files.Writer, stop.Token, RegistryConfiguration.Instance);
             await UntilAsync(until);
             stop.Cancel();
             await worker;
@@ -146,7 +146,8 @@ namespace Test
                 [@"\\?\Volume{00000000-0000-0000-0000-0000000000a2}\"] = new() { _root + "/inner/" },
             };
             var scan = RegistryConfiguration.Instance.ScanConfig;
-            // A scan action starts the first scan: one left signalled by another test is the same one.
+            // A scan action starts the first scan. It is signalled before the worker starts, so a
+            // signal that another test left is the same one.
             scan.SetBackscanStatus(BackscanStatus.COMPLETE);
             scan.SetVolumesCompleteCount(0);
             FileSelection.PolicyConsumedEvent.Set();

@@ -11,6 +11,10 @@ namespace Test
     // Part of CoreTests, to share its server and configuration and run in sequence with it.
     public partial class CoreTests
     {
+        static IHost BuildHost() => Program.CreateHostBuilder(Array.Empty<string>())
+            .ConfigureServices(s => s.AddHttpClient(HttpConstants.ASSET_NAMED_CLIENT).ConfigurePrimaryHttpMessageHandler(() => server))
+            .Build();
+
         [Fact]
         public async Task HostBuildsAndServiceWorkerStartsAndStops()
         {
@@ -21,9 +25,7 @@ namespace Test
             var registrations = server.Count("POST /v202112/assets");
             try
             {
-                using var host = Program.CreateHostBuilder(Array.Empty<string>())
-                    .ConfigureServices(s => s.AddHttpClient(HttpConstants.ASSET_NAMED_CLIENT).ConfigurePrimaryHttpMessageHandler(() => server))
-                    .Build();
+                using var host = BuildHost();
                 var worker = host.Services.GetServices<IHostedService>().OfType<ServiceWorker>().Single();
                 await host.StartAsync();
                 // The refused registration keeps the worker waiting to retry until it is stopped.
@@ -80,37 +82,58 @@ namespace Test
         }
 
         [Fact]
-        public void RateCapsAreSetThenRemoved()
+        public async Task ServiceCapsItsRatesAndPriorityWhileItRunsAndLiftsThemAtStop()
         {
             var alerts = RateControlAlerts();
-            void apply(int cpu, int net, int iops, int mbps)
+            var values = new Dictionary<string, object>
             {
-                config.SetValue(Configuration._CPULimit, cpu);
-                config.SetValue(Configuration._NetLimit, net);
-                config.SetValue(Configuration._IOPSLimit, iops);
-                config.SetValue(Configuration._MBPSLimit, mbps);
-                // As StartPipeline sets them.
-                ServiceWorker.SetCPULimit(config.GetCPULimit());
-                ServiceWorker.LimitNetworkBandwidth(config.GetNetLimit());
-                config.GetDiskIoLimit(out int iopsLimit, out int mbpsLimit);
-                ServiceWorker.LimitProcessDiskIoUsage(iopsLimit, mbpsLimit);
-            }
+                [Configuration._CPULimit] = 50, [Configuration._NetLimit] = 100, [Configuration._IOPSLimit] = 200,
+                [Configuration._MBPSLimit] = 10, [Configuration._ProcessPriorityClass] = "BelowNormal",
+                // No scan of the machine starts, whatever scan signal another test left.
+                [ScanConfiguration._backscanStatusName] = (int)BackscanStatus.COMPLETE, [ScanConfiguration._fullVolumeScanName] = 0,
+            };
+            foreach (var (name, value) in values)
+                config.SetValue(name, value);
+            server.Actions = "{}";
+            SysMonWorker.PipeName = "quamedor-test-" + Guid.NewGuid().ToString("N");
+            try
+            {
+                using var host = BuildHost();
+                var worker = host.Services.GetServices<IHostedService>().OfType<ServiceWorker>().Single();
+                await host.StartAsync();
+                Assert.True(SpinWait.SpinUntil(() => Process.GetCurrentProcess().PriorityClass == ProcessPriorityClass.BelowNormal, 10000));
+                Assert.True(RateController.IsCPULimitConfigured && RateController.IsNetLimitConfigured && RateController.IsDiskLimitConfigured);
 
-            apply(50, 100, 200, 10);
-            Assert.True(RateController.IsCPULimitConfigured && RateController.IsNetLimitConfigured && RateController.IsDiskLimitConfigured);
-            apply(0, 0, 0, 0);
-            Assert.False(RateController.IsCPULimitConfigured || RateController.IsNetLimitConfigured || RateController.IsDiskLimitConfigured);
-            Assert.Equal(alerts, RateControlAlerts());
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+                await host.StopAsync(cts.Token);
+                await worker.ExecuteTask.WaitAsync(TimeSpan.FromSeconds(10));
+                Assert.False(RateController.IsCPULimitConfigured || RateController.IsNetLimitConfigured || RateController.IsDiskLimitConfigured);
+                Assert.Equal(ProcessPriorityClass.Normal, Process.GetCurrentProcess().PriorityClass);
+                Assert.Equal(alerts, RateControlAlerts());
+            }
+            finally
+            {
+                foreach (var name in values.Keys)
+                    config.DeleteValue(name);
+                config.ClientFactory = factory;
+                DriverConnection.GetInstance().CancellationToken = CancellationToken.None;
+            }
         }
 
         [Fact]
         public void ProcessPriorityClassIsTakenOnlyWhenAllowed()
         {
-            config.SetValue(Configuration._ProcessPriorityClass, " belownormal ");
-            Assert.Equal(ProcessPriorityClass.BelowNormal, config.GetDesiredProcessPriorityClass());
-            config.SetValue(Configuration._ProcessPriorityClass, "High");
-            Assert.Equal(ProcessPriorityClass.Normal, config.GetDesiredProcessPriorityClass());
-            config.DeleteValue(Configuration._ProcessPriorityClass);
+            try
+            {
+                config.SetValue(Configuration._ProcessPriorityClass, " belownormal ");
+                Assert.Equal(ProcessPriorityClass.BelowNormal, config.GetDesiredProcessPriorityClass());
+                config.SetValue(Configuration._ProcessPriorityClass, "High");
+                Assert.Equal(ProcessPriorityClass.Normal, config.GetDesiredProcessPriorityClass());
+            }
+            finally
+            {
+                config.DeleteValue(Configuration._ProcessPriorityClass);
+            }
         }
 
         [Fact]
