@@ -11,28 +11,19 @@ namespace Test
     // Part of CoreTests, to share its server and configuration and run in sequence with it.
     public partial class CoreTests
     {
-        static IHost BuildHost() => Program.CreateHostBuilder(Array.Empty<string>())
-            .ConfigureServices(s => s.AddHttpClient(HttpConstants.ASSET_NAMED_CLIENT).ConfigurePrimaryHttpMessageHandler(() => server))
-            .Build();
-
-        [Fact]
-        public async Task HostBuildsAndServiceWorkerStartsAndStops()
+        // Builds and starts the service's host on the test server, runs whileRunning, then stops it
+        // and waits for ServiceWorker to end.
+        static async Task RunServiceAsync(Func<ServiceWorker, Task> whileRunning)
         {
-            config.DeleteValue(Configuration._assetIdName);
-            config.SetValue(Configuration._envIdName, "env1");
-            config.SetValue(Configuration._tokenName, "refused");
             SysMonWorker.PipeName = "quamedor-test-" + Guid.NewGuid().ToString("N");
-            var registrations = server.Count("POST /v202112/assets");
             try
             {
-                using var host = BuildHost();
+                using var host = Program.CreateHostBuilder(Array.Empty<string>())
+                    .ConfigureServices(s => s.AddHttpClient(HttpConstants.ASSET_NAMED_CLIENT).ConfigurePrimaryHttpMessageHandler(() => server))
+                    .Build();
                 var worker = host.Services.GetServices<IHostedService>().OfType<ServiceWorker>().Single();
                 await host.StartAsync();
-                // The refused registration keeps the worker waiting to retry until it is stopped.
-                for (int i = 0; i < 100 && server.Count("POST /v202112/assets") == registrations; i++)
-                    await Task.Delay(100);
-                Assert.False(worker.ExecuteTask.IsCompleted);
-                Assert.Equal(registrations + 1, server.Count("POST /v202112/assets"));
+                await whileRunning(worker);
 
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
                 await host.StopAsync(cts.Token);
@@ -43,6 +34,29 @@ namespace Test
             {
                 config.ClientFactory = factory;
                 DriverConnection.GetInstance().CancellationToken = CancellationToken.None;
+            }
+        }
+
+        [Fact]
+        public async Task HostBuildsAndServiceWorkerStartsAndStops()
+        {
+            config.DeleteValue(Configuration._assetIdName);
+            config.SetValue(Configuration._envIdName, "env1");
+            config.SetValue(Configuration._tokenName, "refused");
+            var registrations = server.Count("POST /v202112/assets");
+            try
+            {
+                await RunServiceAsync(async worker =>
+                {
+                    // The refused registration keeps the worker waiting to retry until it is stopped.
+                    for (int i = 0; i < 100 && server.Count("POST /v202112/assets") == registrations; i++)
+                        await Task.Delay(100);
+                    Assert.False(worker.ExecuteTask.IsCompleted);
+                    Assert.Equal(registrations + 1, server.Count("POST /v202112/assets"));
+                });
+            }
+            finally
+            {
                 config.SetValue(Configuration._assetIdName, "asset1");
             }
         }
@@ -95,18 +109,14 @@ namespace Test
             foreach (var (name, value) in values)
                 config.SetValue(name, value);
             server.Actions = "{}";
-            SysMonWorker.PipeName = "quamedor-test-" + Guid.NewGuid().ToString("N");
             try
             {
-                using var host = BuildHost();
-                var worker = host.Services.GetServices<IHostedService>().OfType<ServiceWorker>().Single();
-                await host.StartAsync();
-                Assert.True(SpinWait.SpinUntil(() => Process.GetCurrentProcess().PriorityClass == ProcessPriorityClass.BelowNormal, 10000));
-                Assert.True(RateController.IsCPULimitConfigured && RateController.IsNetLimitConfigured && RateController.IsDiskLimitConfigured);
-
-                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-                await host.StopAsync(cts.Token);
-                await worker.ExecuteTask.WaitAsync(TimeSpan.FromSeconds(10));
+                await RunServiceAsync(worker =>
+                {
+                    Assert.True(SpinWait.SpinUntil(() => Process.GetCurrentProcess().PriorityClass == ProcessPriorityClass.BelowNormal, 10000));
+                    Assert.True(RateController.IsCPULimitConfigured && RateController.IsNetLimitConfigured && RateController.IsDiskLimitConfigured);
+                    return Task.CompletedTask;
+                });
                 Assert.False(RateController.IsCPULimitConfigured || RateController.IsNetLimitConfigured || RateController.IsDiskLimitConfigured);
                 Assert.Equal(ProcessPriorityClass.Normal, Process.GetCurrentProcess().PriorityClass);
                 Assert.Equal(alerts, RateControlAlerts());
@@ -115,8 +125,6 @@ namespace Test
             {
                 foreach (var name in values.Keys)
                     config.DeleteValue(name);
-                config.ClientFactory = factory;
-                DriverConnection.GetInstance().CancellationToken = CancellationToken.None;
             }
         }
 
