@@ -52,7 +52,7 @@ namespace MivoRia
 				}
 
                 PerformanceCounterCategory category = new PerformanceCounterCategory(PerformanceCounterInstaller.CounterCategory);
-                var counters = category.GetCounters().Select(c => c.CounterName).ToArray();
+                var counters = category.GetCounters().Select(c => { using (c) { return c.CounterName; } }).ToArray();
 
 				var expectedCounters = Enum.GetValues(typeof(CounterType));
                 if (counters.Length != expectedCounters.Length)
@@ -79,7 +79,7 @@ namespace MivoRia
                     // the current revision.
                     if (counter == CounterType.InternalCountersRevision.ToString())
                     {
-                        var counterRevision = new PerformanceCounter(PerformanceCounterInstaller.CounterCategory, ((CounterType)i).ToString(), false);
+                        using var counterRevision = new PerformanceCounter(PerformanceCounterInstaller.CounterCategory, ((CounterType)i).ToString(), false);
                         if (counterRevision.RawValue != 0 && counterRevision.RawValue != (int)CountersRevision)
 						{
 							Log.Logger.Error($"{_moduleName}: The performance counter category '{PerformanceCounterInstaller.CounterCategory}' has schema version {counterRevision.RawValue}; expected '{CountersRevision}'.");

@@ -15,6 +15,43 @@ namespace MivoRia
         private const uint CRYPTCAT_OPEN_EXISTING = 0x00000004;
         private const uint CRYPTCAT_VERSION_1 = 0x00000100;
         private const uint CRYPTCAT_VERSION_2 = 0x00000200;
+        private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
+        private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+        private const uint WTD_UI_NONE = 2;
+        private const uint WTD_REVOKE_NONE = 0;
+        private const uint WTD_CHOICE_FILE = 1;
+        private const uint WTD_STATEACTION_VERIFY = 1;
+        private const uint WTD_STATEACTION_CLOSE = 2;
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WINTRUST_FILE_INFO
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WINTRUST_DATA
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint dwUIChoice;
+            public uint fdwRevocationChecks;
+            public uint dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint dwProvFlags;
+            public uint dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid pgActionID, ref WINTRUST_DATA pWVTData);
 
         [DllImport("wintrust.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern IntPtr CryptCATOpen(
@@ -126,10 +163,11 @@ namespace MivoRia
                     CRYPTCAT_VERSION_1,
                     0);
 
-                // A zero handle means the open failed. The error is read straight away, before any
+                // An invalid handle means the open failed. The error is read straight away, before any
                 // other call can overwrite the last-error value.
-                if (catalogHandle == IntPtr.Zero)
+                if (catalogHandle == IntPtr.Zero || catalogHandle == INVALID_HANDLE_VALUE)
                 {
+                    catalogHandle = IntPtr.Zero;
                     int error = Marshal.GetLastWin32Error();
                     Console.WriteLine($"CryptCATOpen Error: 0x{error:X8}");
                     return false;
@@ -176,7 +214,42 @@ namespace MivoRia
                 return false; // No catalog file found
             }
 
-            return true;
+            // The catalog lists the file; it vouches for it only when its own signature is valid
+            // and chains to a trusted root.
+            return IsCatalogSignatureTrusted(catalogFilePath);
+        }
+
+        private static bool IsCatalogSignatureTrusted(string catalogFilePath)
+        {
+            var fileInfo = new WINTRUST_FILE_INFO
+            {
+                cbStruct = (uint)Marshal.SizeOf<WINTRUST_FILE_INFO>(),
+                pcwszFilePath = catalogFilePath
+            };
+            IntPtr fileInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>());
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, fileInfoPtr, false);
+                var trustData = new WINTRUST_DATA
+                {
+                    cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>(),
+                    dwUIChoice = WTD_UI_NONE,
+                    fdwRevocationChecks = WTD_REVOKE_NONE,
+                    dwUnionChoice = WTD_CHOICE_FILE,
+                    pFile = fileInfoPtr,
+                    dwStateAction = WTD_STATEACTION_VERIFY
+                };
+                var action = WINTRUST_ACTION_GENERIC_VERIFY_V2;
+                int result = WinVerifyTrust(INVALID_HANDLE_VALUE, ref action, ref trustData);
+                trustData.dwStateAction = WTD_STATEACTION_CLOSE;
+                WinVerifyTrust(INVALID_HANDLE_VALUE, ref action, ref trustData);
+                return result == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure<WINTRUST_FILE_INFO>(fileInfoPtr);
+                Marshal.FreeHGlobal(fileInfoPtr);
+            }
         }
     }
 

@@ -82,7 +82,7 @@ namespace System.Diagnostics
         }
     }
 
-    public sealed class PerformanceCounter
+    public sealed class PerformanceCounter : IDisposable
     {
         private sealed class Cell
         {
@@ -131,6 +131,11 @@ namespace System.Diagnostics
         {
             CheckWritable();
             return Interlocked.Add(ref _cell.Value, value);
+        }
+
+        // Values live in the process, not behind a handle: there is nothing to release.
+        public void Dispose()
+        {
         }
 
         internal static void Forget(string categoryName)
