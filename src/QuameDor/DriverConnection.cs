@@ -808,8 +808,9 @@ namespace QuameDor
                     if (returnCode != 0)
                     {
                         Log.Logger.Error($"{_moduleName}: Failed to configure kernel tracing: {returnCode}");
-                        // _logEnabled has already been switched here, so a failed driver call
-                        // leaves the flag showing the requested state.
+                        // _logEnabled was switched above; a failed driver call switches it back, so
+                        // the next request configures the driver again.
+                        Interlocked.Exchange(ref _logEnabled, iDisabled);
                         return false;
                     }
                 }

@@ -35,9 +35,9 @@ namespace QuameDor
 
             int refCount = _host.PathTracker.RemoveReference(_fileName);
             Log.Logger.Debug($"{nameof(LockFile)}: File {_fileName} has been unlocked; {refCount} reader(s) remain");
-            // The driver unlock is requested on every release, even while refCount shows other
-            // readers remain.
-            bool success = _host.LockFile(_fileName, false);
+            // Only the release that takes the count to 0 asks the driver to unlock; while other
+            // readers remain the file stays locked.
+            bool success = 0 < refCount || _host.LockFile(_fileName, false);
             // Cleared before the result is checked, so a failed unlock cannot be retried through
             // this object.
             _host = null;

@@ -214,9 +214,9 @@ namespace QuameDor
                     rootString = null;
                 }
             }
-            // normalizedString is null here when an exception was caught above, and Length then
-            // throws.
-            if (normalizedString.Length == 0)
+            // normalizedString is null here when an exception was caught above; the entry is then
+            // returned as (null, null) and dropped by the caller.
+            if (normalizedString?.Length == 0)
             {
                 normalizedString = null;
             }
@@ -340,10 +340,9 @@ namespace QuameDor
             try
             {
                 // A sorted copy is stored because ShouldForwardExtension uses BinarySearch. Both
-                // use the default culture-sensitive, case-sensitive comparison, so ".EXE" does not
-                // match ".exe".
+                // compare ignoring case, so ".EXE" matches ".exe".
                 _extensions = new(extensions);
-                _extensions.Sort();
+                _extensions.Sort(StringComparer.OrdinalIgnoreCase);
             }
             finally
             {
@@ -372,7 +371,7 @@ namespace QuameDor
             _lock.EnterReadLock();
             try
             {
-                if ((_extensions != null) && _extensions.BinarySearch(extension) >= 0)
+                if ((_extensions != null) && _extensions.BinarySearch(extension, StringComparer.OrdinalIgnoreCase) >= 0)
                 {
                     result = true;
                 }

@@ -767,51 +767,60 @@ namespace QuameDor
         // Self-test - false positive will loop a lot.
         public bool SelfTest()
         {
-            // check reported contains timestamp
-            foreach (var fileCacheRecord in fileCollection.Values)
+            // The read lock keeps writers from changing the map and lists while they are walked.
+            fileLock.EnterReadLock();
+            try
             {
-                if(0 == fileCacheRecord.validThroughTimestamp)
+                // check reported contains timestamp
+                foreach (var fileCacheRecord in fileCollection.Values)
                 {
-                    if (null != fileCacheRecord.unreportedListNode && null == fileCacheRecord.reportedListNode)
+                    if(0 == fileCacheRecord.validThroughTimestamp)
                     {
-                        continue;
+                        if (null != fileCacheRecord.unreportedListNode && null == fileCacheRecord.reportedListNode)
+                        {
+                            continue;
+                        }
+                        else
+                        {
+                            Log.Logger.Error($"File store::SelfTest {fileCacheRecord.FilePath} has timestamp 0 but reported={fileCacheRecord.reportedListNode} and unreported={fileCacheRecord.unreportedListNode}");
+                            return false;
+                        }
                     }
                     else
                     {
-                        Log.Logger.Error($"File store::SelfTest {fileCacheRecord.FilePath} has timestamp 0 but reported={fileCacheRecord.reportedListNode} and unreported={fileCacheRecord.unreportedListNode}");
+                        if (null == fileCacheRecord.reportedListNode || null != fileCacheRecord.unreportedListNode)
+                        { 
+                            Log.Logger.Error($"File store::SelfTest {fileCacheRecord.FilePath} has timestamp > 0 but reported={fileCacheRecord.reportedListNode} and unreported={fileCacheRecord.unreportedListNode}");
+                            return false;
+                        }
+                    }
+                }
+
+                // check unreported has no timestamp
+                foreach (FileStoreRecord fileRecord in unreportedRecords)
+                {
+                    if (0 != fileRecord.validThroughTimestamp)
+                    {
+                        Log.Logger.Error($"File store::SelfTest Unreported record {fileRecord.FilePath} has timestamp {fileRecord.validThroughTimestamp}");
                         return false;
                     }
                 }
-                else
+
+                // check increasing timestamps
+                UInt64 minimumTime = 0;
+                foreach (FileStoreRecord fileRecord in reportedRecords)
                 {
-                    if (null == fileCacheRecord.reportedListNode || null != fileCacheRecord.unreportedListNode)
-                    { 
-                        Log.Logger.Error($"File store::SelfTest {fileCacheRecord.FilePath} has timestamp > 0 but reported={fileCacheRecord.reportedListNode} and unreported={fileCacheRecord.unreportedListNode}");
+                    if(fileRecord.validThroughTimestamp < minimumTime)
+                    {
+                        Log.Logger.Error($"File store::SelfTest Reported list is out of order - {fileRecord.validThroughTimestamp} < {minimumTime}");
                         return false;
                     }
+                    minimumTime = fileRecord.validThroughTimestamp;
                 }
             }
-
-            // check unreported has no timestamp
-            foreach (FileStoreRecord fileRecord in unreportedRecords)
+            finally
             {
-                if (0 != fileRecord.validThroughTimestamp)
-                {
-                    Log.Logger.Error($"File store::SelfTest Unreported record {fileRecord.FilePath} has timestamp {fileRecord.validThroughTimestamp}");
-                    return false;
-                }
-            }
-
-            // check increasing timestamps
-            UInt64 minimumTime = 0;
-            foreach (FileStoreRecord fileRecord in reportedRecords)
-            {
-                if(fileRecord.validThroughTimestamp < minimumTime)
-                {
-                    Log.Logger.Error($"File store::SelfTest Reported list is out of order - {fileRecord.validThroughTimestamp} < {minimumTime}");
-                    return false;
-                }
-                minimumTime = fileRecord.validThroughTimestamp;
+                fileLock.ExitReadLock();
             }
 
             // Count of referenced records behind the map should equal the total

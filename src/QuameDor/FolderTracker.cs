@@ -52,7 +52,7 @@ namespace QuameDor
         {
             get
             {
-                // Only children are checked, so a visited root node alone still reports empty.
+                // Every path starts with its root's node ("/", "C:\"), so a visited root is a child too.
                 lock (_lock) { return _root.Children.Count == 0; }
             }
         }
@@ -196,10 +196,9 @@ namespace QuameDor
                 // This node represents a complete path
                 if (currentPath.Count > 0)
                 {
-                    // Components are joined without a leading separator. On Unix the returned
-                    // paths therefore lack the root "/", while Windows paths start with the drive
-                    // component.
-                    string path = string.Join(_separator.ToString(), currentPath);
+                    // The first component is the root ("/", "C:\" or "\\server\share"), so the
+                    // joined path is a full path.
+                    string path = Path.Combine(currentPath.ToArray());
                     result.Add(path);
                 }
                 // Descendants of a visited node have already been cleared when it was marked, so
@@ -232,15 +231,16 @@ namespace QuameDor
             // Get full path - this handles drive changes automatically
             string fullPath = Path.GetFullPath(path);
             
-            // Remove trailing separator
-            return fullPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // Remove trailing separator, except that of a root such as "/"
+            return Path.TrimEndingDirectorySeparator(fullPath);
         }
 
         private string[] SplitPath(string normalizedPath)
         {
-            // Split path by directory separator
-            return normalizedPath.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, 
-                StringSplitOptions.RemoveEmptyEntries);
+            // Split path by directory separator; the root is kept whole as the first component
+            string root = Path.GetPathRoot(normalizedPath);
+            return normalizedPath.Substring(root.Length).Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, 
+                StringSplitOptions.RemoveEmptyEntries).Prepend(root).ToArray();
         }
 
         private class TrieNode

@@ -571,7 +571,7 @@ namespace QuameDor
 
             AlertDetailsUpdateFailed updateStatus = new AlertDetailsUpdateFailed
             {
-                LogMessage = string.Format(logMessage + ". ActionId=" + actionId)
+                LogMessage = string.Format("{0}. ActionId={1}", logMessage, actionId)
             };
             Log.Logger.Information("UpdateFailed alert: LogMessage="+ updateStatus.LogMessage);
 
@@ -666,7 +666,7 @@ namespace QuameDor
         {
             var forwarderEvent = CreateForwarderEvent(EventType.AUDIT_UPDATE_REQUESTED);
 
-            AuditLogDetails auditLog = new AuditLogDetails { Message = string.Format($"UPDATE_REQUESTED: DownloadUrl={downloadUrl}, BinarySha256={binarySha256}, Version={Version}") };
+            AuditLogDetails auditLog = new AuditLogDetails { Message = string.Format("UPDATE_REQUESTED: DownloadUrl={0}, BinarySha256={1}, Version={2}", downloadUrl, binarySha256, Version) };
 
             forwarderEvent.eventDetails.auditLog = auditLog;
             Log.Logger.Information("AuditLog event: Message=" + auditLog.Message);
@@ -741,7 +741,7 @@ namespace QuameDor
         {
             var forwarderEvent = CreateForwarderEvent(EventType.AUDIT_UPDATE_COMPLETED);
 
-            AuditLogDetails auditLog = new AuditLogDetails { Message = string.Format($"{logMessage}. New version: Major={Major}, Minor={Minor}, Patch={Patch}, ActionId={actionId}") };
+            AuditLogDetails auditLog = new AuditLogDetails { Message = string.Format("{0}. New version: Major={1}, Minor={2}, Patch={3}, ActionId={4}", logMessage, Major, Minor, Patch, actionId) };
 
             forwarderEvent.eventDetails.auditLog = auditLog;
             Log.Logger.Information("AuditLog event: Message=" + auditLog.Message);
@@ -823,35 +823,42 @@ namespace QuameDor
         public bool
         GetTelemetryPerformanceCounters(out DateTime samplingStartTime, out TelemetryInterval? samplingInterval, out ulong countersRevision, out Dictionary<string, ulong>? counters)
         {
-            // This is read without taking queueLock, so it can see a snapshot that a writer is
-            // replacing at the same moment.
-            if (telemetryEvent == null)
+            // Read under queueLock, so a writer cannot replace or discard the snapshot meanwhile.
+            queueLock.EnterReadLock();
+            try
             {
-                samplingStartTime = DateTime.MinValue;
-                countersRevision = 0;
-                counters = null;
-                samplingInterval = null;
-                return false;
+                if (telemetryEvent == null)
+                {
+                    samplingStartTime = DateTime.MinValue;
+                    countersRevision = 0;
+                    counters = null;
+                    samplingInterval = null;
+                    return false;
+                }
+
+                // The revision text is written as "win:<n>". Anything that cannot be parsed comes back
+                // as 0.
+                countersRevision = CountersRevisionFromString(telemetryEvent.Value.eventDetails.telemetryPerformanceCounters.CountersRevision);
+                samplingStartTime = telemetryEvent.Value.eventDetails.telemetryPerformanceCounters.SamplingStartTime;
+                counters = new Dictionary<string, ulong>(telemetryEvent.Value.eventDetails.telemetryPerformanceCounters.Counters);
+                samplingInterval = new TelemetryInterval(telemetryEvent.Value.eventDetails.telemetryPerformanceCounters.SamplingInterval);
+
+                return true;
             }
-
-            // The revision text is written as "win:<n>". Anything that cannot be parsed comes back
-            // as 0.
-            countersRevision = CountersRevisionFromString(telemetryEvent.Value.eventDetails.telemetryPerformanceCounters.CountersRevision);
-            samplingStartTime = telemetryEvent.Value.eventDetails.telemetryPerformanceCounters.SamplingStartTime;
-            counters = new Dictionary<string, ulong>(telemetryEvent.Value.eventDetails.telemetryPerformanceCounters.Counters);
-            samplingInterval = new TelemetryInterval(telemetryEvent.Value.eventDetails.telemetryPerformanceCounters.SamplingInterval);
-
-            return true;
+            finally
+            {
+                queueLock.ExitReadLock();
+            }
         }
 
         public static ForwarderEventsQueue GetInstance()
         {
-            // Creation is not synchronised, so two threads calling this for the first time can
-            // each build an instance, and each one loads the file.
+            // Two threads may both build a candidate (each loads the file); CompareExchange keeps
+            // only the first one stored, so every caller gets the same queue.
             if (_instance == null)
             {
                 string fileName = System.IO.Path.Combine(System.IO.Path.Combine(SwellCommon.GetAppDataPath(), "events"), "events.json");
-                _instance = new ForwarderEventsQueue(fileName);
+                System.Threading.Interlocked.CompareExchange(ref _instance, new ForwarderEventsQueue(fileName), null);
             }
 
             return _instance;
@@ -994,23 +1001,23 @@ namespace QuameDor
                 eventDiscardedCount += 1;
             }
 
-            // Discard events from the alert queue as long as:
+            // Discard events from the alert queue, oldest (tail) first, as long as:
             //  - The queue is not empty &&
             //  - The sequence number is larger than the host last accepted event
-            while ((0 < alerts.Count) && (nextValidEventSeqNo > alerts.First.Value))
+            while ((0 < alerts.Count) && (nextValidEventSeqNo > alerts.Last.Value))
             {
-                eventCollection.Remove(alerts.First.Value);
-                alerts.RemoveFirst();
+                eventCollection.Remove(alerts.Last.Value);
+                alerts.RemoveLast();
                 eventDiscardedCount += 1;
             }
 
-            // Discard events from the audit log as long as:
+            // Discard events from the audit log, oldest (tail) first, as long as:
             //  - The queue is not empty &&
             //  - The sequence number is larger than the host last accepted event
-            while ((0 < auditLogs.Count) && (nextValidEventSeqNo > auditLogs.First.Value))
+            while ((0 < auditLogs.Count) && (nextValidEventSeqNo > auditLogs.Last.Value))
             {
-                eventCollection.Remove(auditLogs.First.Value);
-                auditLogs.RemoveFirst();
+                eventCollection.Remove(auditLogs.Last.Value);
+                auditLogs.RemoveLast();
                 eventDiscardedCount += 1;
             }
 
@@ -1021,13 +1028,15 @@ namespace QuameDor
         ResequenceEventsLocked(ulong newNextEventSeqNo)
         {
             nextEventSeqNo = newNextEventSeqNo;
+            // The file holds the old numbers, so nothing counts as persisted until it is rewritten.
+            lastPersistedEventNo = 0;
 
             LinkedList<ulong> newAlertCollection = new LinkedList<ulong>();
             LinkedList<ulong> newAuditLogCollection = new LinkedList<ulong>();
 
             SortedDictionary<ulong, ForwarderEvent> newEventCollection = new SortedDictionary<ulong, ForwarderEvent>();
 
-            foreach (ulong seqNo in alerts)
+            foreach (ulong seqNo in alerts.Reverse())
             {
                 ForwarderEvent forwarderEvent;
 
@@ -1035,14 +1044,14 @@ namespace QuameDor
                 {
                     forwarderEvent.seqno = nextEventSeqNo++;
                     newEventCollection[forwarderEvent.seqno] = forwarderEvent;
-                    // The old list is walked newest-first, and AddFirst reverses it, so the
-                    // rebuilt list is still newest at the head: alerts [9,7,4] with a new start of
-                    // 1 become keys 1,2,3, and the new list reads [3,2,1].
+                    // The old list is walked oldest-first and AddFirst puts each at the head, so
+                    // the rebuilt list is still newest at the head: alerts [9,7,4] with a new
+                    // start of 1 become 4->1, 7->2, 9->3, and the new list reads [3,2,1].
                     newAlertCollection.AddFirst(forwarderEvent.seqno);
                 }
             }
 
-            foreach (ulong seqNo in auditLogs)
+            foreach (ulong seqNo in auditLogs.Reverse())
             {
                 ForwarderEvent forwarderEvent;
 
@@ -1286,6 +1295,10 @@ namespace QuameDor
             {
                 List<HostEvents> l = new List<HostEvents>();
 
+                // Every number handed out before the snapshot is in it or already discarded, so
+                // the file holds the queue up to this one even when the queue is empty.
+                ulong lastEventNo = nextEventSeqNo - 1;
+
                 // Create write only serializable object, up to and including the last sequence number
                 ulong largestEventNo = Serialize(l);
 
@@ -1316,7 +1329,7 @@ namespace QuameDor
                     }
 
                     // Remember the last event we persisted, so that we can compare the boundaries
-                    lastPersistedEventNo = largestEventNo;
+                    lastPersistedEventNo = Math.Max(largestEventNo, lastEventNo);
                 }
             }
             catch (Exception e)

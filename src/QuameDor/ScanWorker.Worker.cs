@@ -230,7 +230,8 @@ namespace QuameDor
         {
             try
             {
-                // The tracker gives paths without the leading separator of a Unix root.
+                // The tracker gives full paths; a path saved without the leading separator of a
+                // Unix root (as older checkpoints hold them) is taken from "/".
                 return File.ReadAllLines(CheckpointPath)
                     .Select(p => Path.IsPathRooted(p) ? p : Path.DirectorySeparatorChar + p).ToList();
             }

@@ -90,7 +90,8 @@ namespace Test
         public async Task ScanForwardsTheFilesThePolicySelects()
         {
             FileSelection.GetInstance().SetExtension(new[] { ".exe" });
-            FileSelection.GetInstance().SetBackscanExclusions(new[] { Path.Combine(_root, "skip", "**"), "**/*.tmp.exe" });
+            // An entry that cannot be made a full path (a NUL character) is dropped; the others apply.
+            FileSelection.GetInstance().SetBackscanExclusions(new[] { Path.Combine(_root, "skip", "**"), "bad\0entry", "**/*.tmp.exe" });
             byte[] text = System.Text.Encoding.ASCII.GetBytes(new string('t', 100));
             string tool = WriteFile("a/tool.exe", text);
             string program = WriteFile("a/b/program", "MZ"u8.ToArray().Concat(text).ToArray());
@@ -109,6 +110,8 @@ namespace Test
 
             var forwarded = await channel.Reader.ReadAllAsync().Select(e => e.Filename).OrderBy(f => f).ToListAsync();
             Assert.Equal(new[] { program, tool }, forwarded);
+            // The checkpoint the tracker gives holds the walked folder as a full path.
+            Assert.Equal(new[] { _root }, tracker.GetVisitedPaths());
         }
 
         private static List<ForwarderEventAnnotated> BackscanAudits()

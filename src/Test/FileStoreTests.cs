@@ -126,7 +126,7 @@ namespace Test
 
             // Dictionary
             string objectStoreKey = objectStore.Keys.First();
-            Assert.Equal(orderedListKey, initialFilePath); // Values are the same.
+            Assert.Equal(objectStoreKey, initialFilePath); // Values are the same.
             Assert.True(ReferenceEquals(initialFilePath, objectStoreKey)); // Dictionary stores the same object.
             Assert.False(ReferenceEquals(new string(initialFilePath), objectStoreKey)); // A copy is a different object.
 

@@ -44,6 +44,47 @@ namespace Test {
             Assert.Equal(1003ul, revision);
         }
 
+        private static IEnumerable<string> Messages(ForwarderEventsQueue queue) {
+            var hosts = new List<ForwarderEventsQueue.HostEvents>();
+            queue.Serialize(hosts);
+            return hosts.Single().EventLog.Select(e => $"{e.Seqno}:{e.DetailsUpdateFailed?.LogMessage}");
+        }
+
+        [Fact]
+        public async Task TestEventQueueDiscardsAcceptedEventsRenumbersTheRestAndSavesTheEmptyQueue() {
+            var folder = Directory.CreateTempSubdirectory("events");
+            var queue = new ForwarderEventsQueue(Path.Combine(folder.FullName, "events.json"));
+            using var cts = new CancellationTokenSource();
+            try {
+                queue.AddHostInfo(new HostInfo { HostName = "host" });
+                queue.AddAlertUpdateFailed("bad manifest {", "1");
+                queue.AddAlertUpdateFailed("b", "2");
+                queue.AddAlertUpdateFailed("c", "3");
+                Assert.Equal(new[] { "1:bad manifest {. ActionId=1", "2:b. ActionId=2", "3:c. ActionId=3" }, Messages(queue));
+
+                // The server accepted the two oldest events, and next expects 3.
+                queue.DiscardAcceptedEvents(2, 3);
+                queue.AddAlertUpdateFailed("d", "4");
+                Assert.Equal(new[] { "3:c. ActionId=3", "4:d. ActionId=4" }, Messages(queue));
+
+                // The server accepted none and expects 1: the queue is renumbered in its order.
+                queue.DiscardAcceptedEvents(0, 1);
+                Assert.Equal(new[] { "1:c. ActionId=3", "2:d. ActionId=4" }, Messages(queue));
+
+                // Once the server has every event, the writer saves the empty queue and is done.
+                queue.DiscardAcceptedEvents(2, 3);
+                Assert.Empty(Messages(queue));
+                var writer = queue.CreateWorker(cts.Token, 0);
+                Assert.True(SpinWait.SpinUntil(() => !queue.IsDirty(), 5000));
+                cts.Cancel();
+                await writer;
+            }
+            finally {
+                cts.Cancel();
+                folder.Delete(true);
+            }
+        }
+
         private static FileSightingEvent Sighting(uint zoneId) {
             var file = new FileDescriptor(null) {
                 FilePath = @"C:\a.exe",

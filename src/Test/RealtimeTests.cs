@@ -69,6 +69,27 @@ namespace Test {
         }
 
         [Fact]
+        public async Task TestLockedFileStaysLockedUntilItsLastHolderUnlocks() {
+            var (folder, channel, cts, worker) = Start();
+            string file = Path.Combine(folder, "locked.bin");
+            File.WriteAllText(file, "content");
+            try {
+                var first = DriverConnection.GetInstance().SWLockFile(file);
+                var second = DriverConnection.GetInstance().SWLockFile(file);
+                first.Unlock();
+                // The driver's lock holds the file against other openers until the second unlock.
+                Assert.Throws<IOException>(() => File.ReadAllText(file));
+                second.Unlock();
+                Assert.Equal("content", File.ReadAllText(file));
+            }
+            finally {
+                cts.Cancel();
+                await worker;
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void TestNameCacheForwardsOnlyNewOrReplacedFiles() {
             var worker = RealtimeWorker.GetReadInstance();
             string file = Path.Combine(Directory.CreateTempSubdirectory("namecache").FullName, "a.txt");

@@ -285,7 +285,7 @@ EXPORT uint32_t SWGetDriverStatistics(void *h, int32_t len, stats_t *out)
 }
 
 /* Locking takes flock(LOCK_EX) on the file; allowing concurrent readers turns it into LOCK_SH.
-   Unlocking a file that is not locked succeeds (FileLocker unlocks on every release). */
+   Unlocking a file that is not locked succeeds. */
 EXPORT uint32_t SWLockFile(void *h, const char *file, int lock)
 {
     drv_t *d = get(h);
