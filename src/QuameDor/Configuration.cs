@@ -327,7 +327,7 @@ namespace QuameDor
                 // added.
                 request.Headers.Add("Authorization", token);
 
-                var createAssetResponseRaw = await Client.SendAsync(request, cancellationToken);
+                using var createAssetResponseRaw = await Client.SendAsync(request, cancellationToken);
 
                 if (!createAssetResponseRaw.IsSuccessStatusCode)
                 {
@@ -802,7 +802,7 @@ namespace QuameDor
                     int_value = (int)AssetPolicy.ForwarderMode.ACTIVE;
                     break;
                 default:
-                    Log.Error($"{_moduleName}: Unknown sleep mode: {int_value}");
+                    Log.Error($"{_moduleName}: Unknown sleep mode: {(int)eInstallationMode}");
                     return false;
             }
 

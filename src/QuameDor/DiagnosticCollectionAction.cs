@@ -558,13 +558,21 @@ public static class DiagnosticCollectionAction
         // Capture and archive the swell logs...
         Log.Logger.Information($"{_moduleName}: Stopping and re-starting kernel trace to collect Swell logs");
         // Kernel tracing is switched off while the log folder is listed and copied, and switched
-        // back on after the last file is copied.
+        // back on after the last file is copied, or after a failed listing or copy, which ends
+        // the copying.
         DriverConnection.GetInstance().SWEnableKernelTrace(false);
         String logDir = Path.Combine(SwellCommon.GetAppDataPath(), "logs");
-        String[] mergedFileList = Directory.GetFiles(logDir);
-        foreach (var mergedFile in mergedFileList)
+        try
         {
-            File.Copy(mergedFile, Path.Combine(tempDir, Path.GetFileName(mergedFile)), true);
+            String[] mergedFileList = Directory.GetFiles(logDir);
+            foreach (var mergedFile in mergedFileList)
+            {
+                File.Copy(mergedFile, Path.Combine(tempDir, Path.GetFileName(mergedFile)), true);
+            }
+        }
+        catch (Exception e)
+        {
+            Log.Logger.Warning($"{_moduleName}: Unable to collect Swell logs: {e.Message}");
         }
 
         DriverConnection.GetInstance().SWEnableKernelTrace(true);

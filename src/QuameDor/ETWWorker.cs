@@ -63,8 +63,8 @@ namespace QuameDor
         }
 
         /// <summary>
-        /// Awaits only the Task.Run that starts the loop, so the Task returned completes once the
-        /// loop is running and not when it ends.
+        /// Task.Run unwraps the loop's task, so the Task returned completes when the loop ends and
+        /// faults with it, as for the other workers whose tasks ServiceWorker watches.
         /// </summary>
         private async Task<ETWWorker> Init()
         {

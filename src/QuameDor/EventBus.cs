@@ -119,6 +119,11 @@ public class EventBus
             {
                 Log.Logger.Information(_moduleName + ": Operation cancelled.");
             }
+            catch (Exception e)
+            {
+                // A failed dispatch of one event does not end the loop for the events after it.
+                Log.Logger.Error($"{_moduleName}: Failed to dispatch event: {e.Message}");
+            }
         }
     }
 

@@ -91,7 +91,9 @@ namespace QuameDor
                 if (resumeDate > now)
                 {
                     // Stretches the wait to reach the resume time, e.g. a resume 90 seconds away
-                    // gives 90000 ms; a past resume date keeps the caller's interval.
+                    // gives 90000 ms; a past resume date keeps the caller's interval. A resume
+                    // further than int.MaxValue ms away gives int.MaxValue (the cast saturates),
+                    // and the worker waits again for the rest.
                     communicationIntervalMs = (int)Math.Round(((DateTimeOffset)resumeDate).Subtract(now).TotalMilliseconds);
                 }
             }

@@ -99,8 +99,9 @@ namespace QuameDor
             catch (Exception ex)
             {
                 Serilog.Log.Error(_moduleName + ": CreateJob failed: " + ex.Message);
-                // Empty string means failure; the callback stored above may stay in TaskStore even
-                // though the job was not scheduled.
+                // Empty string means failure; the callback stored above is removed, as no job was
+                // scheduled for it.
+                TaskStore.Jobs.TryRemove(jobId, out _);
                 jobId = string.Empty;
             }
 
@@ -122,9 +123,8 @@ namespace QuameDor
                     .WithCronSchedule(cronSchedule, x => x.WithMisfireHandlingInstructionFireAndProceed())
                     .Build();
 
-                await scheduler.RescheduleJob(triggerKey, trigger);
-
-                succeeded = true;
+                // RescheduleJob returns null when no trigger has this id, so nothing was rescheduled.
+                succeeded = await scheduler.RescheduleJob(triggerKey, trigger) != null;
             }
             catch (Exception ex)
             {

@@ -92,10 +92,12 @@ namespace QuameDor
                     Type type = value.GetType();
                     if (type.Equals(typeof(string)))
                         basekey.SetValue(key, value, RegistryValueKind.String);
+                    // The registry converts a DWord or QWord value to a signed integer, so an
+                    // unsigned one is passed with its bits as they are.
                     else if (type.Equals(typeof(int)) || type.Equals(typeof(uint)))
-                        basekey.SetValue(key, value, RegistryValueKind.DWord);
+                        basekey.SetValue(key, value is uint u ? unchecked((int)u) : value, RegistryValueKind.DWord);
                     else if (type.Equals(typeof(long)) || type.Equals(typeof(ulong)))
-                        basekey.SetValue(key, value, RegistryValueKind.QWord);
+                        basekey.SetValue(key, value is ulong ul ? unchecked((long)ul) : value, RegistryValueKind.QWord);
                     else if (type.Equals(typeof(byte[])))
                         basekey.SetValue(key, value, RegistryValueKind.Binary);
                     else return false;

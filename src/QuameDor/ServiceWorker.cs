@@ -103,8 +103,10 @@ namespace QuameDor
 
                 Task startupCompletedTask = _startupCompleted.Task;
                 // Waits up to 30 seconds for StartPipeline to finish startup before base.StopAsync
-                // cancels the pipeline; if startup never completes, only an error is logged.
-                if (startupCompletedTask !=
+                // cancels the pipeline; if startup never completes, only an error is logged. While
+                // the asset is not registered, registration is retried until cancelled and no
+                // pipeline starts, so there is nothing to wait for.
+                if (configuration.IsAssetRegistered() && startupCompletedTask !=
                     await Task.WhenAny(
                         startupCompletedTask,
                         Task.Delay(TimeSpan.FromSeconds(30), cancellationToken)))
@@ -271,7 +273,7 @@ namespace QuameDor
                 string message = $"Failed to limit CPU rate: {e.Message}";
                 // Win32 failures report their error code, and any other failure reports 0.
                 ForwarderEventsQueue.GetInstance()
-                    .AddAlertRateControlFailed(message, (uint)e.ErrorCode);
+                    .AddAlertRateControlFailed(message, (uint)e.NativeErrorCode);
             }
             catch (Exception e)
             {
@@ -300,7 +302,7 @@ namespace QuameDor
             {
                 string message = $"Failed to limit DiskIo rate: {e.Message}";
                 ForwarderEventsQueue.GetInstance()
-                    .AddAlertRateControlFailed(message, (uint)e.ErrorCode);
+                    .AddAlertRateControlFailed(message, (uint)e.NativeErrorCode);
             }
             catch (Exception e)
             {
@@ -331,7 +333,7 @@ namespace QuameDor
             {
                 string message = $"Failed to limit network rate: {e.Message}";
                 ForwarderEventsQueue.GetInstance()
-                    .AddAlertRateControlFailed(message, (uint)e.ErrorCode);
+                    .AddAlertRateControlFailed(message, (uint)e.NativeErrorCode);
             }
             catch (Exception e)
             {
@@ -415,7 +417,9 @@ namespace QuameDor
             {
                 FullMode = BoundedChannelFullMode.Wait,
                 SingleReader = true,
-                SingleWriter = true,
+                // Each file channel has two writers: ScanWorker and the realtime HashWorker's
+                // requeue, RealtimeWorker and ETWWorker.
+                SingleWriter = false,
                 AllowSynchronousContinuations = false,
             };
 
@@ -643,11 +647,12 @@ namespace QuameDor
                 remaining -= bytesToRead;
                 fs.Seek(remaining, SeekOrigin.Begin);
                 fs.Read(buffer, 0, bytesToRead);
-                for (int i = bytesToRead - 1; i >= 0; i--)
+                for (int i = bytesToRead - 1; i >= -1; i--)
                 {
                     // Bytes are cast straight to char, so only single-byte text is read correctly;
-                    // the scan walks backwards, so the newest matching line wins.
-                    char ch = (char)buffer[i];
+                    // the scan walks backwards, so the newest matching line wins. Index -1 stands
+                    // for a line break before the buffer, so its first line is evaluated too.
+                    char ch = i < 0 ? '\n' : (char)buffer[i];
                     if (ch == '\n' || ch == '\r')
                     {
                         // Lines of 30 characters or fewer are skipped; both empty gaps between
@@ -783,14 +788,15 @@ namespace QuameDor
                     if (succeeded)
                     {
                         // The version is expected to be in the form "major.minor.patch...";
-                        // uint.Parse throws on a part such as "0b80", and the catch below then
-                        // skips both the audit and the timestamp save.
+                        // only the leading digits of the patch part count, so "0b80" or
+                        // "3-beta+5" give 0 or 3. A part without them makes uint.Parse throw,
+                        // and the catch below then skips both the audit and the timestamp save.
                         string[] parts = configuration.GetSwellVersion().Split(".");
                         // Fewer than three dot-separated parts fall back to version 0.0.0.
                         if (parts.Length < 3) // version is formatted as "0.0.0b80"
                             parts = new string[] { "0", "0", "0" };
                         PerformanceCounters.Increment(PerformanceCounters.CounterType.UpdatesCompleted);
-                        ForwarderEventsQueue.GetInstance().AddAuditLogUpdateCompleted(uint.Parse(parts[0]), uint.Parse(parts[1]), uint.Parse(parts[2]), logMessage, actionId);
+                        ForwarderEventsQueue.GetInstance().AddAuditLogUpdateCompleted(uint.Parse(parts[0]), uint.Parse(parts[1]), uint.Parse(Regex.Match(parts[2], @"^\d+").Value), logMessage, actionId);
                     }
                     else
                     {
@@ -940,12 +946,14 @@ namespace QuameDor
             }
             finally
             {
-                if (updateLogTimer != null)
+                // The variable is read once, as a callback that is already running may set it to
+                // null; disabling and disposing a timer that the callback has disposed does
+                // nothing.
+                Timer timer = updateLogTimer;
+                if (timer != null)
                 {
-                    // The timer is disabled before disposal; a callback that is already running
-                    // may still set the field to null.
-                    updateLogTimer.Change(Timeout.Infinite, Timeout.Infinite);
-                    updateLogTimer.Dispose();
+                    timer.Change(Timeout.Infinite, Timeout.Infinite);
+                    timer.Dispose();
                 }
                 Log.Logger.Information(_moduleName + ": Exiting");
             }

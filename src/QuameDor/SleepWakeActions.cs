@@ -19,7 +19,7 @@ namespace Actions
                 PerformanceCounters.Increment(PerformanceCounters.CounterType.ActionWake);
 
             bool success = RegistryConfiguration.Instance.EnableSleepMode(bEnable);
-            Log.Logger.Fatal($"{_moduleName}: Attempted to set sleep mode to {bEnable}. Result {success}");
+            Log.Logger.Information($"{_moduleName}: Attempted to set sleep mode to {bEnable}. Result {success}");
 
             return success;
         }

@@ -1,12 +1,17 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using MivoRia;
 using QuameDor;
+using QuameDor.Actions;
 using QuameDor.ApiModels;
+using QuameDor.EventConsumers;
 using QuameDor.EventLog;
 using QuameDor.Events;
 using QuameDor.EventSources;
@@ -32,10 +37,12 @@ namespace Test
             public string Actions = "{}";
             public HttpStatusCode ActionsStatus = HttpStatusCode.OK;
             public Dictionary<string, byte[]> Files = new();
+            public Action<string> Requested;
 
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
             {
                 var path = request.RequestUri.PathAndQuery;
+                Requested?.Invoke(path);
                 var body = request.Content == null ? "" : await request.Content.ReadAsStringAsync(token);
                 lock (Requests) Requests.Add($"{request.Method} {path} {body}");
                 var response = new HttpResponseMessage(HttpStatusCode.OK);
@@ -215,6 +222,129 @@ namespace Test
             var line = $"SwellUpdate exiting with return code 0 level {config.GetLogLevel()} asset asset1 actionid: 8";
             Assert.Contains(hosts.SelectMany(h => h.EventLog), e => e.Seqno > seen && e.Type == EventType.AUDIT_UPDATE_COMPLETED
                 && e.DetailsAuditLog.Message.StartsWith(line + ". New version") && e.DetailsAuditLog.Message.EndsWith("ActionId=8"));
+        }
+
+        // The driver stand-in reads its watched folder with getenv, which Environment does not reach.
+        [DllImport("libc")]
+        static extern int setenv(string name, string value, int overwrite);
+
+        [Fact]
+        public async Task UpdateCancelledBeforeItsUpdaterStartsTurnsAntiTamperBackOn()
+        {
+            setenv("QUAMEDOR_DRIVER_WATCH", Directory.CreateTempSubdirectory("tamper").FullName, 1);
+            var driver = DriverConnection.GetInstance();
+            Assert.Equal(0u, driver.OpenDriverConnectionIf());
+            // Tracing restarted for this handle, so that its diagnostics reach the kernel log.
+            driver.SWEnableKernelTrace(false);
+            driver.SWEnableKernelTrace(true);
+            var package = Zip("SwellUpdate.exe");
+            server.Files["/cancel.zip"] = package;
+            server.Actions = $"{{\"actions\":[{{\"id\":9,\"update\":{{\"version\":{{\"major\":2}},\"download_url\":\"http://server/cancel.zip\",\"binary_sha256\":\"{Convert.ToHexString(SHA256.HashData(package))}\"}}}}]}}";
+            using var cts = new CancellationTokenSource();
+            // The service stops while the package downloads.
+            server.Requested = path => { if (path == "/cancel.zip") cts.Cancel(); };
+            try
+            {
+                await new ActionsEventSource(factory, StartBus(cts.Token)) { Token = cts.Token }.Receive(new ActionRequestEvent());
+                driver.SWPrintDiagnostics();
+                var kernelLog = MivoRia.SwellCommon.CreateLogFileName(MivoRia.SwellCommon.LogFileType.Kernel);
+                Assert.Contains("tamper 1,", File.ReadLines(kernelLog).Last(l => l.Contains("diagnostics:")));
+            }
+            finally
+            {
+                server.Requested = null;
+                driver.CloseDriverConnection();
+            }
+        }
+
+        [Fact]
+        public void UpdateOfAPreReleaseVersionIsAudited()
+        {
+            var log = Path.Combine(MivoRia.SwellCommon.GetLogPath(), "swellupdate.log");
+            var exe = AppContext.BaseDirectory + "quamedor.exe";
+            // quamedor.exe of a pre-release build, whose file version's patch part carries a suffix.
+            var assembly = new PersistedAssemblyBuilder(new AssemblyName("quamedor"), typeof(object).Assembly);
+            assembly.SetCustomAttribute(new CustomAttributeBuilder(typeof(AssemblyFileVersionAttribute).GetConstructor(new[] { typeof(string) }), new object[] { "2.1.3-beta+5" }));
+            assembly.DefineDynamicModule("quamedor");
+            ForwarderEventsQueue.GetInstance().AddHostInfo(new HostInfo { HostName = "test" });
+            var seen = ForwarderEventsQueue.GetInstance().Serialize(new());
+            try
+            {
+                assembly.Save(exe);
+                config.DeleteValue(Configuration._lastUpdateTime);
+                File.WriteAllText(log, "SwellUpdate updating for action 10\nSwellUpdate exiting with return code 0 actionid: 10\n");
+                ServiceWorker.DetectAndAuditProductUpdate(config);
+            }
+            finally
+            {
+                File.Delete(log);
+                // Back to the copy of the assembly that the build lays there.
+                File.Copy(typeof(Program).Assembly.Location, exe, true);
+            }
+
+            var hosts = new List<ForwarderEventsQueue.HostEvents>();
+            ForwarderEventsQueue.GetInstance().Serialize(hosts);
+            Assert.Contains(hosts.SelectMany(h => h.EventLog), e => e.Seqno > seen && e.Type == EventType.AUDIT_UPDATE_COMPLETED
+                && e.DetailsAuditLog.Message.EndsWith("New version: Major=2, Minor=1, Patch=3, ActionId=10"));
+        }
+
+        [Fact]
+        public void LogCollectionGoesOnPastALockedLogFile()
+        {
+            var locked = Path.Combine(MivoRia.SwellCommon.GetLogPath(), $"locked-{Guid.NewGuid():N}.log");
+            var folders = Directory.GetDirectories(MivoRia.SwellCommon.GetAppDataPath());
+            try
+            {
+                using (new FileStream(locked, FileMode.Create, FileAccess.Write, FileShare.None))
+                    Assert.True(DiagnosticCollectionAction.RunLogCollection());
+                // Its temporary folder is removed.
+                Assert.Empty(Directory.GetDirectories(MivoRia.SwellCommon.GetAppDataPath()).Except(folders));
+            }
+            finally
+            {
+                File.Delete(locked);
+            }
+        }
+
+        class TestEvent(int id) : IEvent
+        {
+            public int GetEventId() => id;
+        }
+
+        // Records each event it takes, and fails as it takes a FILE_EXCLUDED_EVENT.
+        class TestConsumer : IEventConsumer
+        {
+            public readonly List<int> Received = new();
+
+            public Task<bool> Receive(IEvent e)
+            {
+                lock (Received) Received.Add(e.GetEventId());
+                if (e.GetEventId() == (int)EventID.FILE_EXCLUDED_EVENT)
+                    throw new InvalidOperationException("consumer failed");
+                return Task.FromResult(true);
+            }
+        }
+
+        [Fact]
+        public async Task BusDispatchesOnAfterAConsumerFailsOrAnEventHasNoName()
+        {
+            using var cts = new CancellationTokenSource();
+            var bus = StartBus(cts.Token);
+            var consumer = new TestConsumer();
+            // 7 is no EventID, so the event log has no name for it.
+            var ids = new[] { (int)EventID.FILE_EXCLUDED_EVENT, 7, (int)EventID.POLICY_ACTIVE_EVENT };
+            try
+            {
+                foreach (var id in ids)
+                    bus.RegisterConsumer(consumer, id);
+                foreach (var id in ids)
+                    await bus.DispatchEvent(new TestEvent(id));
+                Assert.True(SpinWait.SpinUntil(() => { lock (consumer.Received) return consumer.Received.Count == ids.Length; }, 5000));
+            }
+            finally
+            {
+                cts.Cancel();
+            }
         }
 
         [Fact]

@@ -194,8 +194,8 @@ public sealed partial class ActionsEventSource : EventConsumers.IEventConsumer, 
 
         // anti-tamper needs to be disabled for the updater to succeed
         Log.Logger.Information(_moduleName + ": Disabling anti-tamper before running update");
-        // Anti-tamper stays disabled after this point. This method never turns it back on, so
-        // every path that returns later leaves it off.
+        // Anti-tamper stays disabled for the updater; only a cancellation before the updater is
+        // launched turns it back on.
         DriverConnection.GetInstance().SetAntitamperState(false);
 
         // A busy installer is only logged. The update still proceeds after the wait.
@@ -209,6 +209,7 @@ public sealed partial class ActionsEventSource : EventConsumers.IEventConsumer, 
         if (Token.IsCancellationRequested)
         {
             Log.Logger.Warning(_moduleName + ": Update is canceled. Exiting...");
+            DriverConnection.GetInstance().SetAntitamperState(true);
             return;
         }
 

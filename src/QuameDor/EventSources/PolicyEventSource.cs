@@ -52,6 +52,9 @@ public sealed class PolicyEventSource : EventConsumers.IEventConsumer, IEventSou
             return false;
         }
 
+        // Disposed with its content on every return below.
+        using var response = policyResponse;
+
         if (!policyResponse.IsSuccessStatusCode)
         {
             var errString = await policyResponse.Content.ReadAsStringAsync(Token);
