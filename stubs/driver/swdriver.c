@@ -393,7 +393,7 @@ static uint8_t *handle_event(drv_t *d, struct inotify_event *e)
         } else if ((r = make_record(d, e->mask & IN_CREATE ? EV_FILE_CREATED : EV_FILE_WRITTEN,
                                     path, &size))) {
             d->stats.processed++;
-            trace(d, 5, TR_EVENTS, "event %d type %d %s", d->seq, e->mask & IN_CREATE ? 2 : 4, path);
+            trace(d, 5, TR_EVENTS, "event %d type %d %s", d->seq, e->mask & IN_CREATE ? EV_FILE_CREATED : EV_FILE_WRITTEN, path);
         }
     }
     free(path);
