@@ -133,7 +133,7 @@ namespace MivoRia
             {
                 // The cast relies on TableIndex values matching these indices. The names are
                 // labels only; for example, index 6 is TableIndex.MethodDef.
-                int rowCount = GetTableRowCount(reader, (System.Reflection.Metadata.Ecma335.TableIndex)Index);
+                int rowCount = GetTableRowCount(reader, (TableIndex)Index);
                 sb.AppendLine($"{Index,2}(0x{Index:x}): {TableName,-26} cRecs: {rowCount,4}(0x{rowCount:x})");
             }
         }
@@ -143,50 +143,50 @@ namespace MivoRia
         /// ENCLog, ENCMap) always give 0. Any exception from the reader also gives 0, so every dump
         /// line is still written.
         /// </summary>
-        private static int GetTableRowCount(MetadataReader reader, System.Reflection.Metadata.Ecma335.TableIndex tableIndex)
+        private static int GetTableRowCount(MetadataReader reader, TableIndex tableIndex)
         {
             try
             {
                 return tableIndex switch
                 {
-                    System.Reflection.Metadata.Ecma335.TableIndex.Module => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.Module),
-                    System.Reflection.Metadata.Ecma335.TableIndex.TypeRef => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.TypeRef),
-                    System.Reflection.Metadata.Ecma335.TableIndex.TypeDef => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.TypeDef),
-                    System.Reflection.Metadata.Ecma335.TableIndex.Field => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.Field),
-                    System.Reflection.Metadata.Ecma335.TableIndex.MethodDef => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.MethodDef),
-                    System.Reflection.Metadata.Ecma335.TableIndex.Param => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.Param),
-                    System.Reflection.Metadata.Ecma335.TableIndex.InterfaceImpl => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.InterfaceImpl),
-                    System.Reflection.Metadata.Ecma335.TableIndex.MemberRef => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.MemberRef),
-                    System.Reflection.Metadata.Ecma335.TableIndex.Constant => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.Constant),
-                    System.Reflection.Metadata.Ecma335.TableIndex.CustomAttribute => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.CustomAttribute),
-                    System.Reflection.Metadata.Ecma335.TableIndex.FieldMarshal => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.FieldMarshal),
-                    System.Reflection.Metadata.Ecma335.TableIndex.DeclSecurity => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.DeclSecurity),
-                    System.Reflection.Metadata.Ecma335.TableIndex.ClassLayout => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.ClassLayout),
-                    System.Reflection.Metadata.Ecma335.TableIndex.FieldLayout => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.FieldLayout),
-                    System.Reflection.Metadata.Ecma335.TableIndex.StandAloneSig => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.StandAloneSig),
-                    System.Reflection.Metadata.Ecma335.TableIndex.EventMap => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.EventMap),
-                    System.Reflection.Metadata.Ecma335.TableIndex.Event => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.Event),
-                    System.Reflection.Metadata.Ecma335.TableIndex.PropertyMap => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.PropertyMap),
-                    System.Reflection.Metadata.Ecma335.TableIndex.Property => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.Property),
-                    System.Reflection.Metadata.Ecma335.TableIndex.MethodSemantics => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.MethodSemantics),
-                    System.Reflection.Metadata.Ecma335.TableIndex.MethodImpl => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.MethodImpl),
-                    System.Reflection.Metadata.Ecma335.TableIndex.ModuleRef => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.ModuleRef),
-                    System.Reflection.Metadata.Ecma335.TableIndex.TypeSpec => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.TypeSpec),
-                    System.Reflection.Metadata.Ecma335.TableIndex.ImplMap => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.ImplMap),
-                    System.Reflection.Metadata.Ecma335.TableIndex.FieldRva => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.FieldRva),
-                    System.Reflection.Metadata.Ecma335.TableIndex.Assembly => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.Assembly),
-                    System.Reflection.Metadata.Ecma335.TableIndex.AssemblyProcessor => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.AssemblyProcessor),
-                    System.Reflection.Metadata.Ecma335.TableIndex.AssemblyOS => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.AssemblyOS),
-                    System.Reflection.Metadata.Ecma335.TableIndex.AssemblyRef => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.AssemblyRef),
-                    System.Reflection.Metadata.Ecma335.TableIndex.AssemblyRefProcessor => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.AssemblyRefProcessor),
-                    System.Reflection.Metadata.Ecma335.TableIndex.AssemblyRefOS => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.AssemblyRefOS),
-                    System.Reflection.Metadata.Ecma335.TableIndex.File => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.File),
-                    System.Reflection.Metadata.Ecma335.TableIndex.ExportedType => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.ExportedType),
-                    System.Reflection.Metadata.Ecma335.TableIndex.ManifestResource => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.ManifestResource),
-                    System.Reflection.Metadata.Ecma335.TableIndex.NestedClass => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.NestedClass),
-                    System.Reflection.Metadata.Ecma335.TableIndex.GenericParam => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.GenericParam),
-                    System.Reflection.Metadata.Ecma335.TableIndex.MethodSpec => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.MethodSpec),
-                    System.Reflection.Metadata.Ecma335.TableIndex.GenericParamConstraint => reader.GetTableRowCount(System.Reflection.Metadata.Ecma335.TableIndex.GenericParamConstraint),
+                    TableIndex.Module => reader.GetTableRowCount(TableIndex.Module),
+                    TableIndex.TypeRef => reader.GetTableRowCount(TableIndex.TypeRef),
+                    TableIndex.TypeDef => reader.GetTableRowCount(TableIndex.TypeDef),
+                    TableIndex.Field => reader.GetTableRowCount(TableIndex.Field),
+                    TableIndex.MethodDef => reader.GetTableRowCount(TableIndex.MethodDef),
+                    TableIndex.Param => reader.GetTableRowCount(TableIndex.Param),
+                    TableIndex.InterfaceImpl => reader.GetTableRowCount(TableIndex.InterfaceImpl),
+                    TableIndex.MemberRef => reader.GetTableRowCount(TableIndex.MemberRef),
+                    TableIndex.Constant => reader.GetTableRowCount(TableIndex.Constant),
+                    TableIndex.CustomAttribute => reader.GetTableRowCount(TableIndex.CustomAttribute),
+                    TableIndex.FieldMarshal => reader.GetTableRowCount(TableIndex.FieldMarshal),
+                    TableIndex.DeclSecurity => reader.GetTableRowCount(TableIndex.DeclSecurity),
+                    TableIndex.ClassLayout => reader.GetTableRowCount(TableIndex.ClassLayout),
+                    TableIndex.FieldLayout => reader.GetTableRowCount(TableIndex.FieldLayout),
+                    TableIndex.StandAloneSig => reader.GetTableRowCount(TableIndex.StandAloneSig),
+                    TableIndex.EventMap => reader.GetTableRowCount(TableIndex.EventMap),
+                    TableIndex.Event => reader.GetTableRowCount(TableIndex.Event),
+                    TableIndex.PropertyMap => reader.GetTableRowCount(TableIndex.PropertyMap),
+                    TableIndex.Property => reader.GetTableRowCount(TableIndex.Property),
+                    TableIndex.MethodSemantics => reader.GetTableRowCount(TableIndex.MethodSemantics),
+                    TableIndex.MethodImpl => reader.GetTableRowCount(TableIndex.MethodImpl),
+                    TableIndex.ModuleRef => reader.GetTableRowCount(TableIndex.ModuleRef),
+                    TableIndex.TypeSpec => reader.GetTableRowCount(TableIndex.TypeSpec),
+                    TableIndex.ImplMap => reader.GetTableRowCount(TableIndex.ImplMap),
+                    TableIndex.FieldRva => reader.GetTableRowCount(TableIndex.FieldRva),
+                    TableIndex.Assembly => reader.GetTableRowCount(TableIndex.Assembly),
+                    TableIndex.AssemblyProcessor => reader.GetTableRowCount(TableIndex.AssemblyProcessor),
+                    TableIndex.AssemblyOS => reader.GetTableRowCount(TableIndex.AssemblyOS),
+                    TableIndex.AssemblyRef => reader.GetTableRowCount(TableIndex.AssemblyRef),
+                    TableIndex.AssemblyRefProcessor => reader.GetTableRowCount(TableIndex.AssemblyRefProcessor),
+                    TableIndex.AssemblyRefOS => reader.GetTableRowCount(TableIndex.AssemblyRefOS),
+                    TableIndex.File => reader.GetTableRowCount(TableIndex.File),
+                    TableIndex.ExportedType => reader.GetTableRowCount(TableIndex.ExportedType),
+                    TableIndex.ManifestResource => reader.GetTableRowCount(TableIndex.ManifestResource),
+                    TableIndex.NestedClass => reader.GetTableRowCount(TableIndex.NestedClass),
+                    TableIndex.GenericParam => reader.GetTableRowCount(TableIndex.GenericParam),
+                    TableIndex.MethodSpec => reader.GetTableRowCount(TableIndex.MethodSpec),
+                    TableIndex.GenericParamConstraint => reader.GetTableRowCount(TableIndex.GenericParamConstraint),
                     _ => 0
                 };
             }

@@ -115,7 +115,7 @@ namespace MivoRia
 
             // Build the path to the catalog
             string windowsAppPath = inputFileName.Substring(0, packageNameEnd + 1);
-            string appCatalogString = System.IO.Path.Combine(windowsAppPath, "AppxMetadata", "CodeIntegrity.cat");
+            string appCatalogString = Path.Combine(windowsAppPath, "AppxMetadata", "CodeIntegrity.cat");
 
             if (!File.Exists(appCatalogString))
             {
