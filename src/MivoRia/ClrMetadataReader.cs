@@ -249,9 +249,9 @@ namespace MivoRia
                 extAssemblies[name] = sb1.ToString();
             }
 
-            foreach (var assemblyRefHandle in extAssemblies)
+            foreach (var extAssembly in extAssemblies)
             {
-                sb.Append(assemblyRefHandle.Value);
+                sb.Append(extAssembly.Value);
             }
 
             // Print the assembly definition
