@@ -70,13 +70,12 @@ namespace MivoRia
                 var counterList = new CounterCreationDataCollection();
                 foreach (var counterInfo in expectedCounters)
                 {
-                    var ccd = new CounterCreationData
+                    counterList.Add(new CounterCreationData
                     {
                         CounterName = counterInfo.Name,
                         CounterHelp = counterInfo.Help,
                         CounterType = PerformanceCounterType.NumberOfItems64
-                    };
-                    counterList.Add(ccd);
+                    });
                 }
 
                 try
