@@ -41,11 +41,11 @@ public class EventBus
         // Dictionary.Add throws on a duplicate key, so this must run once and before
         // RegisterConsumer creates any of these IDs.
         EventConsumersMap.Add(
-            1,
+            (int)EventID.POLICY_EVENT,
             new List<IEventConsumer> { new PolicyEventConsumer(this, configuration, cancellationToken) });
-        EventConsumersMap.Add(4,
+        EventConsumersMap.Add((int)EventID.POLICY_ACTIVE_EVENT,
             new List<IEventConsumer> { new PolicyActiveEventConsumer() });
-        EventConsumersMap.Add(6,
+        EventConsumersMap.Add((int)EventID.LOG_COLLECTION_UPLOADED_EVENT,
             new List<IEventConsumer> { new LogCollectionUploadedEventConsumer() });
     }
 

@@ -1,11 +1,12 @@
 using Serilog;
 using QuameDor.Events;
+using static QuameDor.GlobalVariables;
 
 namespace QuameDor
 {
     public partial class HeartbeatWorker
     {
-        private const int HEARTBEAT_INTERVAL_MS = 5 * 60 * 1000;
+        private const int HEARTBEAT_INTERVAL_MS = 5 * 60 * MILLISECONDS_PER_SECOND;
 
         /// <summary>
         /// Sends metadata and requests the policy every interval. While server communication is

@@ -1,6 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
+using static QuameDor.GlobalVariables;
 
 namespace QuameDor
 {
@@ -43,7 +44,7 @@ namespace QuameDor
         async private Task YieldAsync(int communicationIntervalMs, WaitHandle? serverCommunucationSuspendedEvent)
         {
             // Integer division, so intervals under one second log as 0 seconds; 2500 ms logs as 2.
-            Log.Logger.Information($"{_moduleName}: Waiting {communicationIntervalMs / 1000} seconds to re-send metadata and request policy.");
+            Log.Logger.Information($"{_moduleName}: Waiting {communicationIntervalMs / MILLISECONDS_PER_SECOND} seconds to re-send metadata and request policy.");
             if (serverCommunucationSuspendedEvent == null)
             {
                 await Task.Delay(communicationIntervalMs, _cancellationToken);
@@ -57,7 +58,7 @@ namespace QuameDor
                 {
                     // Infinite timeout (-1) and execute-once; TrySetResult keeps a late or
                     // repeated callback from throwing on an already completed source.
-                    eventWaitHandle = ThreadPool.RegisterWaitForSingleObject(serverCommunucationSuspendedEvent, (state, timedOut) => ((TaskCompletionSource<bool>)state!).TrySetResult(!timedOut), tcs, -1, true);
+                    eventWaitHandle = ThreadPool.RegisterWaitForSingleObject(serverCommunucationSuspendedEvent, (state, timedOut) => ((TaskCompletionSource<bool>)state!).TrySetResult(!timedOut), tcs, Timeout.Infinite, true);
                     // WhenAny never throws, so a cancelled delay ends the wait quietly instead of
                     // raising OperationCanceledException here.
                     await Task.WhenAny(delayTask, tcs.Task);

@@ -90,7 +90,7 @@ namespace QuameDor
         {
             // Out-of-range or unreadable status values map to UNSPECIFIED instead of being cast
             // blindly.
-            if ( _configuration.GetIntValue(_backscanStatusName, out int status ) && status >=0 && status < 6 )
+            if ( _configuration.GetIntValue(_backscanStatusName, out int status ) && status >=0 && status < (int)BackscanStatus.MAX )
             {
                 return (BackscanStatus) status;
             }

@@ -19,6 +19,7 @@ using MivoRia;
 using QuameDor.ApiModels;
 using QuameDor.EventLog;
 using QuameDor.EventSources;
+using static QuameDor.GlobalVariables;
 
 namespace QuameDor
 {
@@ -187,7 +188,7 @@ namespace QuameDor
                     if (!result)
                     {
                         Log.Logger.Warning(_moduleName + ": Asset registration failed, waiting");
-                        await Task.Delay(30 * 1000, cancellationToken);
+                        await Task.Delay(30 * MILLISECONDS_PER_SECOND, cancellationToken);
                     }
                 }
             }
@@ -489,7 +490,7 @@ namespace QuameDor
                                 Environment.Exit(1);
                             }
                         }
-                    } while (!await Task.Run(() => cancellationToken.WaitHandle.WaitOne(10 * 1000)));
+                    } while (!await Task.Run(() => cancellationToken.WaitHandle.WaitOne(10 * MILLISECONDS_PER_SECOND)));
                 }
             }
 
@@ -920,7 +921,7 @@ namespace QuameDor
                     DetectAndAuditProductUpdate(configuration, SwellUpdateLog);
                     updateLogTimer.Dispose();
                     updateLogTimer = null;
-                }, null, 30 * 1000, Timeout.Infinite);
+                }, null, 30 * MILLISECONDS_PER_SECOND, Timeout.Infinite);
             }
             DetectAndAlertRestartDueCriticalError();
 

@@ -306,7 +306,7 @@ public sealed partial class ActionsEventSource : EventConsumers.IEventConsumer, 
                     {
                         // RetryAfter is present only if a policy stored it in the context.
                         // Otherwise suspension is requested with null.
-                        var retryAfter = context.ContainsKey("RetryAfter") ? context["RetryAfter"] : null;
+                        var retryAfter = context.ContainsKey(HttpClientPolicy.RetryAfterKey) ? context[HttpClientPolicy.RetryAfterKey] : null;
                         _configuration.SuspendServerCommunication(retryAfter);
                     }
 

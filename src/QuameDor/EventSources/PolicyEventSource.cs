@@ -91,7 +91,7 @@ public sealed class PolicyEventSource : EventConsumers.IEventConsumer, IEventSou
                 if (string.IsNullOrEmpty(currentEnvId))
                 {
                     Log.Verbose(_moduleName + ": Storing EnvId via Policy: " + assetPolicy.EnvironmentId);
-                    _configuration.SetValue("EnvId", assetPolicy.EnvironmentId);
+                    _configuration.SetValue(Configuration._envIdName, assetPolicy.EnvironmentId);
                 }
             }
             catch (Exception ex)
