@@ -514,14 +514,14 @@ namespace QuameDor
         {
             // Both values are read before either is zeroed. A missing value yields 0 independently
             // of the other one.
-            var i = GetIntValue(_IOPSLimit, out maxIOPS);
-            var m = GetIntValue(_MBPSLimit, out maxMBPS);
+            var hasIops = GetIntValue(_IOPSLimit, out maxIOPS);
+            var hasMbps = GetIntValue(_MBPSLimit, out maxMBPS);
 
-            if (!i)
+            if (!hasIops)
             {
                 maxIOPS = 0;
             }
-            if (!m)
+            if (!hasMbps)
             {
                 maxMBPS = 0;
             }
@@ -667,11 +667,11 @@ namespace QuameDor
             return System.Diagnostics.FileVersionInfo.GetVersionInfo(fullCurrentPath + "quamedor.exe").FileVersion;
         }
 
-        public virtual async System.Threading.Tasks.Task<bool> SendMetadata(System.Threading.CancellationToken _cancellationToken)
+        public virtual async System.Threading.Tasks.Task<bool> SendMetadata(System.Threading.CancellationToken cancellationToken)
         {
             var api = AssetMetadataApi.GetInstance(this);
 
-            var success = await api.UploadMetadata(Client, _cancellationToken);
+            var success = await api.UploadMetadata(Client, cancellationToken);
 
             return success;
         }

@@ -238,11 +238,11 @@ public static class DiagnosticCollectionAction
                         {
                             //  If the value is an array, treat it specially
                             StringBuilder sb = new StringBuilder();
-                            foreach (var x in (Array)value)
+                            foreach (var element in (Array)value)
                             {
                                 // Each element is followed by ", ", and the later Trim removes
                                 // only the space, so {"A","B"} becomes "A, B,".
-                                sb.Append(x.ToString());
+                                sb.Append(element.ToString());
                                 sb.Append(", ");
                             }
                             convertedValue = sb.ToString();
@@ -491,13 +491,13 @@ public static class DiagnosticCollectionAction
             {
                 // Dumps are located only through the LocalDumps key for QuameDor.exe. Without
                 // that key, no dumps are collected.
-                using (Microsoft.Win32.RegistryKey? key2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\Windows Error Reporting\\LocalDumps\\QuameDor.exe"))
+                using (Microsoft.Win32.RegistryKey? dumpKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\Windows Error Reporting\\LocalDumps\\QuameDor.exe"))
                 {
-                    if (key2 != null)
+                    if (dumpKey != null)
                     {
                         Log.Logger.Information($"{_moduleName}: Collecting QuameDor.exe dump");
 
-                        string? dumpFolder = (string?)key2.GetValue("DumpFolder");
+                        string? dumpFolder = (string?)dumpKey.GetValue("DumpFolder");
                         // A missing DumpFolder value or folder makes GetFiles throw. The catch
                         // below logs it, and collection moves on to the event logs.
                         string[] dumps = Directory.GetFiles(dumpFolder, "quamedor*.dmp", new System.IO.EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive });

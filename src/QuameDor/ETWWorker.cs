@@ -40,9 +40,9 @@ namespace QuameDor
         /// </summary>
         private static ETWWorker _instance = null;
 
-        public static bool GetInstance(out ETWWorker p)
+        public static bool GetInstance(out ETWWorker worker)
         {
-            p = _instance;
+            worker = _instance;
             return _instance != null;
         }
 
@@ -72,11 +72,11 @@ namespace QuameDor
             return this;
         }
 
-        public static Task<ETWWorker> CreateWorker(ChannelWriter<FileElement> fileQ, CancellationToken cancellationToken, Configuration configuraiton)
+        public static Task<ETWWorker> CreateWorker(ChannelWriter<FileElement> fileQ, CancellationToken cancellationToken, Configuration configuration)
         {
-            var Worker = new ETWWorker(fileQ, cancellationToken, configuraiton);
+            var worker = new ETWWorker(fileQ, cancellationToken, configuration);
 
-            return Worker.Init();
+            return worker.Init();
         }
 
         /// <summary>
@@ -88,11 +88,11 @@ namespace QuameDor
             bool success = false;
             bool etwAllowedToRun = IsETWAllowedToRun();
             // We don't start ETW processing until the driver is down
-            bool driverAlloweToRun = DriverConnection.GetInstance().IsDriverAllowedToRun();
+            bool driverAllowedToRun = DriverConnection.GetInstance().IsDriverAllowedToRun();
 
-            bool enableETW = etwAllowedToRun && !driverAlloweToRun;
+            bool enableETW = etwAllowedToRun && !driverAllowedToRun;
 
-            Log.Logger.Debug($"{_moduleName}: Evaluating ETW state - start[{enableETW}] ETWAllowed[{etwAllowedToRun}] DriverAllowed[{driverAlloweToRun}]");
+            Log.Logger.Debug($"{_moduleName}: Evaluating ETW state - start[{enableETW}] ETWAllowed[{etwAllowedToRun}] DriverAllowed[{driverAllowedToRun}]");
 
             if (enableETW)
             {
@@ -121,10 +121,10 @@ namespace QuameDor
 
             // An override of 1 from the policy or, failing that, from the configuration store
             // turns ETW off; with no override at all ETW runs.
-            int checkStart;
-            if (!aPolicy.GetOverride(ForwarderOverrideType.ETWOverrides, out checkStart))
+            int etwOverride;
+            if (!aPolicy.GetOverride(ForwarderOverrideType.ETWOverrides, out etwOverride))
             {
-                if (!_configuration.GetIntValue(ForwarderOverrideType.ETWOverrides.ToString(), out checkStart))
+                if (!_configuration.GetIntValue(ForwarderOverrideType.ETWOverrides.ToString(), out etwOverride))
                 {
                     // default should be to run.  if the support team has explicitly forced us to turn of
                     // etw we only care about that value
@@ -132,7 +132,7 @@ namespace QuameDor
                 }
             }
 
-            if (checkStart == 1)
+            if (etwOverride == 1)
             {
                 return false;
             }

@@ -41,11 +41,11 @@ namespace QuameDor
         /// Returns when the interval elapses or, if an event is given, as soon as it is signalled,
         /// whichever comes first.
         /// </summary>
-        async private Task YieldAsync(int communicationIntervalMs, WaitHandle? serverCommunucationSuspendedEvent)
+        async private Task YieldAsync(int communicationIntervalMs, WaitHandle? serverCommunicationSuspendedEvent)
         {
             // Integer division, so intervals under one second log as 0 seconds; 2500 ms logs as 2.
             Log.Logger.Information($"{_moduleName}: Waiting {communicationIntervalMs / MILLISECONDS_PER_SECOND} seconds to re-send metadata and request policy.");
-            if (serverCommunucationSuspendedEvent == null)
+            if (serverCommunicationSuspendedEvent == null)
             {
                 await Task.Delay(communicationIntervalMs, _cancellationToken);
             }
@@ -58,7 +58,7 @@ namespace QuameDor
                 {
                     // Infinite timeout (-1) and execute-once; TrySetResult keeps a late or
                     // repeated callback from throwing on an already completed source.
-                    eventWaitHandle = ThreadPool.RegisterWaitForSingleObject(serverCommunucationSuspendedEvent, (state, timedOut) => ((TaskCompletionSource<bool>)state!).TrySetResult(!timedOut), tcs, Timeout.Infinite, true);
+                    eventWaitHandle = ThreadPool.RegisterWaitForSingleObject(serverCommunicationSuspendedEvent, (state, timedOut) => ((TaskCompletionSource<bool>)state!).TrySetResult(!timedOut), tcs, Timeout.Infinite, true);
                     // WhenAny never throws, so a cancelled delay ends the wait quietly instead of
                     // raising OperationCanceledException here.
                     await Task.WhenAny(delayTask, tcs.Task);
@@ -76,15 +76,15 @@ namespace QuameDor
         /// When not suspended, hands back the event that can cut a normal wait short; when
         /// suspended, returns null so the wait runs its full length.
         /// </summary>
-        private bool IsServerCommunicationSuspended(ref int communicationIntervalMs, out WaitHandle? serverCommunucationSuspendedEvent)
+        private bool IsServerCommunicationSuspended(ref int communicationIntervalMs, out WaitHandle? serverCommunicationSuspendedEvent)
         {
             if (!_configuration.IsServerCommunicationSuspended)
             {
-                serverCommunucationSuspendedEvent = _configuration.GetServerCommunicationSuspendedEvent();
+                serverCommunicationSuspendedEvent = _configuration.GetServerCommunicationSuspendedEvent();
                 return false;
             }
 
-            serverCommunucationSuspendedEvent = null;
+            serverCommunicationSuspendedEvent = null;
             DateTimeOffset? resumeDate = _configuration.ServerCommunicationResumeDate;
             if (resumeDate != null)
             {

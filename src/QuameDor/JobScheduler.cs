@@ -54,13 +54,13 @@ namespace QuameDor
 
         public static async Task<JobScheduler> StartAsync()
         {
-            var JobScheduler = new JobScheduler();
+            var jobScheduler = new JobScheduler();
 
             IScheduler scheduler = await new StdSchedulerFactory().GetScheduler();
-            JobScheduler.scheduler = scheduler;
-            await JobScheduler.scheduler.Start();
+            jobScheduler.scheduler = scheduler;
+            await jobScheduler.scheduler.Start();
 
-            return JobScheduler;
+            return jobScheduler;
         }
 
         public async Task StopAsync()

@@ -52,20 +52,20 @@ namespace QuameDor
         private bool GetValueSafe<T>(string valueName, out T value)
         {
             value = default(T);
-            System.Object o = GetValue(valueName);
+            System.Object stored = GetValue(valueName);
             Type t = typeof(T);
-            if (o == null)
+            if (stored == null)
             {
                 return false;
             }
             // A value stored under the wrong registry kind is reported as absent rather than
             // converted, e.g. a DWord read through GetStringValue fails.
-            if (!(o is T))
+            if (!(stored is T))
             {
-                Log.Logger.Warning($"{_modulename}: {valueName} is a {o.GetType()} instead of a {t}");
+                Log.Logger.Warning($"{_modulename}: {valueName} is a {stored.GetType()} instead of a {t}");
                 return false;
             }
-            value = (T)o;
+            value = (T)stored;
             return true;
         }
 
@@ -111,7 +111,7 @@ namespace QuameDor
 
         }
 
-        public override bool CopyValueToDriverCache(string value)
+        public override bool CopyValueToDriverCache(string valueName)
         {
             try
             {
@@ -125,12 +125,12 @@ namespace QuameDor
                         {
                             return false;
                         }
-                        Object o = source.GetValue(value);
+                        Object value = source.GetValue(valueName);
                         // The value is copied with its original registry kind, so the driver reads
                         // the same type the product key holds. If the value is absent,
                         // GetValueKind throws and the copy reports false.
-                        RegistryValueKind kind = source.GetValueKind(value);
-                        basekey.SetValue(value, o, kind);
+                        RegistryValueKind kind = source.GetValueKind(valueName);
+                        basekey.SetValue(valueName, value, kind);
                     }
                 }
             }

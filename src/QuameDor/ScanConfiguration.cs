@@ -19,9 +19,9 @@ namespace QuameDor
         private Configuration _configuration;
         private static readonly string _modulename = "ScanConfiguration";
 
-        public ScanConfiguration(Configuration c)
+        public ScanConfiguration(Configuration configuration)
         {
-            _configuration = c;
+            _configuration = configuration;
         }
 
         /// <summary>
@@ -145,16 +145,16 @@ namespace QuameDor
         //logic of knowing volume serial numbers etc.
         public bool IncrementVolumesCompleteCount()
         {
-            int c = GetVolumesCompleteCount();
+            int count = GetVolumesCompleteCount();
             // A missing or unreadable count (-1) restarts at 1. Any other negative stored value
             // would also restart at 1.
-            if (c < 0)
+            if (count < 0)
             {
-                c = 1;
+                count = 1;
             }
-            else c++;
+            else count++;
 
-            return SetVolumesCompleteCount(c); 
+            return SetVolumesCompleteCount(count); 
         }
         public bool SetVolumesCompleteCount(int volumes)
         {

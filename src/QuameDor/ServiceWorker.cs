@@ -431,14 +431,14 @@ namespace QuameDor
             Channel<FileElement> realtimeFileChannel = Channel.CreateBounded<FileElement>(channelOptions);
 
             // SingleWriter is false because both HashWorkers write to the hash channel.
-            BoundedChannelOptions channelOptions2 = new(_hashQueueSize)
+            BoundedChannelOptions hashChannelOptions = new(_hashQueueSize)
             {
                 FullMode = BoundedChannelFullMode.Wait,
                 SingleReader = true,
                 SingleWriter = false,
                 AllowSynchronousContinuations = false,
             };
-            Channel<HashElement> hashFileChannel = Channel.CreateBounded<HashElement>(channelOptions2);
+            Channel<HashElement> hashFileChannel = Channel.CreateBounded<HashElement>(hashChannelOptions);
 
             Log.Logger.Debug(_moduleName + ": Creating pipeline workers");
 
@@ -472,21 +472,21 @@ namespace QuameDor
 
             // Wait for cancellation request, or until a worker thread faults
             {
-                Task[] v = taskList.ToArray();
+                Task[] workers = taskList.ToArray();
                 Task cancellationTask = Task.Delay(Timeout.Infinite, cancellationToken);
                 // Waiting ends either on cancellation or on the first worker that finishes. In the
                 // second case, workers are polled every 10 seconds, and any fault before
                 // cancellation exits the process with code 1, so the service can be restarted.
-                Task task = await Task.WhenAny(Task.Run(() => Task.WhenAny(v)), cancellationTask);
+                Task task = await Task.WhenAny(Task.Run(() => Task.WhenAny(workers)), cancellationTask);
                 if (task != cancellationTask)
                 {
                     do
                     {
-                        foreach (Task v2 in v)
+                        foreach (Task worker in workers)
                         {
-                            if (v2.IsFaulted && v2.Exception is not null && !cancellationToken.IsCancellationRequested)
+                            if (worker.IsFaulted && worker.Exception is not null && !cancellationToken.IsCancellationRequested)
                             {
-                                Log.Logger.Error(_moduleName + ": exiting due to error: " + v2.Exception.ToString());
+                                Log.Logger.Error(_moduleName + ": exiting due to error: " + worker.Exception.ToString());
                                 Environment.Exit(1);
                             }
                         }
@@ -619,8 +619,8 @@ namespace QuameDor
             updatedDateTime = File.GetLastWriteTimeUtc(SwellUpdateLog);
             // An update is reported only when the update log was written after the last recorded
             // time; a missing or unparsable stored time counts as a new update.
-            if (LoadProductLastUpdatedTime(configuration, out DateTime previousArstDateTime) &&
-                updatedDateTime <= previousArstDateTime)
+            if (LoadProductLastUpdatedTime(configuration, out DateTime previousUpdatedDateTime) &&
+                updatedDateTime <= previousUpdatedDateTime)
             {
                 return false;
             }
