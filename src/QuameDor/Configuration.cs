@@ -225,11 +225,9 @@ namespace QuameDor
             // Picks the adapter with the lowest Index among those having both a MAC address and a
             // DNS host name. First() throws InvalidOperationException when no adapter matches, and
             // the cast to uint assumes Index is always populated.
-            ManagementObject firstAdapter = searcher.Get().Cast<ManagementObject>().ToList().OrderBy(
+            return searcher.Get().Cast<ManagementObject>().ToList().OrderBy(
                 o => (uint)o.Properties["Index"].Value
             ).First();
-
-            return firstAdapter;
         }
 
         public async System.Threading.Tasks.Task<bool> RegisterAsset(System.Threading.CancellationToken cancellationToken)
@@ -333,7 +331,6 @@ namespace QuameDor
                 {
                     var content_str = await createAssetResponseRaw.Content.ReadAsStringAsync();
 
-                    var http_status = createAssetResponseRaw.StatusCode;
                     Log.Logger.Error($"{_moduleName}: Create asset API failed. The response from {SwellCommon.GetRegistrationAPI()} was: {createAssetResponseRaw.StatusCode}: {content_str}");
                     return false;
                 }
@@ -671,9 +668,7 @@ namespace QuameDor
         {
             var api = AssetMetadataApi.GetInstance(this);
 
-            var success = await api.UploadMetadata(Client, cancellationToken);
-
-            return success;
+            return await api.UploadMetadata(Client, cancellationToken);
         }
 
         /// <summary>

@@ -116,7 +116,7 @@ public static class DiagnosticCollectionAction
 
                     try
                     {
-                        bool started = process.Start();
+                        process.Start();
 
                         process.WaitForExit();
 

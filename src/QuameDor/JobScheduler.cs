@@ -56,8 +56,7 @@ namespace QuameDor
         {
             var jobScheduler = new JobScheduler();
 
-            IScheduler scheduler = await new StdSchedulerFactory().GetScheduler();
-            jobScheduler.scheduler = scheduler;
+            jobScheduler.scheduler = await new StdSchedulerFactory().GetScheduler();
             await jobScheduler.scheduler.Start();
 
             return jobScheduler;

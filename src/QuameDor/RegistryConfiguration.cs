@@ -40,8 +40,7 @@ namespace QuameDor
                     // If the product key does not exist, OpenSubKey returns null and this line
                     // throws; the catch turns that into a null result, so a missing key reads as
                     // "value not set".
-                    System.Object value = key.GetValue(valueName);
-                    return value;
+                    return key.GetValue(valueName);
                 }
             }
             catch

@@ -219,9 +219,9 @@ namespace QuameDor
                 {
                     ForwarderVersion = new ForwarderVersion
                     {
-                        Major = (uint)metadata.ForwarderVersion.Major,
-                        Minor = (uint)metadata.ForwarderVersion.Minor,
-                        Patch = (uint)metadata.ForwarderVersion.Patch,
+                        Major = metadata.ForwarderVersion.Major,
+                        Minor = metadata.ForwarderVersion.Minor,
+                        Patch = metadata.ForwarderVersion.Patch,
                     },
                     FreeformOS = metadata.WindowsDescription,
                     HostName = metadata.DnsHostname
