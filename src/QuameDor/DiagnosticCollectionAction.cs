@@ -564,10 +564,10 @@ public static class DiagnosticCollectionAction
         String logDir = Path.Combine(SwellCommon.GetAppDataPath(), "logs");
         try
         {
-            String[] mergedFileList = Directory.GetFiles(logDir);
-            foreach (var mergedFile in mergedFileList)
+            String[] logFiles = Directory.GetFiles(logDir);
+            foreach (var logFile in logFiles)
             {
-                File.Copy(mergedFile, Path.Combine(tempDir, Path.GetFileName(mergedFile)), true);
+                File.Copy(logFile, Path.Combine(tempDir, Path.GetFileName(logFile)), true);
             }
         }
         catch (Exception e)
