@@ -80,8 +80,7 @@ public class EventLog
     /// </summary>
     public void WaitForEvent(Event e)
     {
-        List<Event> eventList = new List<Event>();
-        eventList = eventLog.GetOrAdd(e.Type, _ => new List<Event>());
+        List<Event> eventList = eventLog.GetOrAdd(e.Type, _ => new List<Event>());
         bool foundEvent = false;
 
         while(!foundEvent)
