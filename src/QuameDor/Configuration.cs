@@ -225,11 +225,9 @@ namespace QuameDor
             // Picks the adapter with the lowest Index among those having both a MAC address and a
             // DNS host name. First() throws InvalidOperationException when no adapter matches, and
             // the cast to uint assumes Index is always populated.
-            ManagementObject firstAdapter = searcher.Get().Cast<ManagementObject>().ToList().OrderBy(
+            return searcher.Get().Cast<ManagementObject>().ToList().OrderBy(
                 o => (uint)o.Properties["Index"].Value
             ).First();
-
-            return firstAdapter;
         }
 
         public async System.Threading.Tasks.Task<bool> RegisterAsset(System.Threading.CancellationToken cancellationToken)
@@ -333,7 +331,6 @@ namespace QuameDor
                 {
                     var content_str = await createAssetResponseRaw.Content.ReadAsStringAsync();
 
-                    var http_status = createAssetResponseRaw.StatusCode;
                     Log.Logger.Error($"{_moduleName}: Create asset API failed. The response from {SwellCommon.GetRegistrationAPI()} was: {createAssetResponseRaw.StatusCode}: {content_str}");
                     return false;
                 }
@@ -514,14 +511,14 @@ namespace QuameDor
         {
             // Both values are read before either is zeroed. A missing value yields 0 independently
             // of the other one.
-            var i = GetIntValue(_IOPSLimit, out maxIOPS);
-            var m = GetIntValue(_MBPSLimit, out maxMBPS);
+            var hasIops = GetIntValue(_IOPSLimit, out maxIOPS);
+            var hasMbps = GetIntValue(_MBPSLimit, out maxMBPS);
 
-            if (!i)
+            if (!hasIops)
             {
                 maxIOPS = 0;
             }
-            if (!m)
+            if (!hasMbps)
             {
                 maxMBPS = 0;
             }
@@ -667,13 +664,11 @@ namespace QuameDor
             return System.Diagnostics.FileVersionInfo.GetVersionInfo(fullCurrentPath + "quamedor.exe").FileVersion;
         }
 
-        public virtual async System.Threading.Tasks.Task<bool> SendMetadata(System.Threading.CancellationToken _cancellationToken)
+        public virtual async System.Threading.Tasks.Task<bool> SendMetadata(System.Threading.CancellationToken cancellationToken)
         {
             var api = AssetMetadataApi.GetInstance(this);
 
-            var success = await api.UploadMetadata(Client, _cancellationToken);
-
-            return success;
+            return await api.UploadMetadata(Client, cancellationToken);
         }
 
         /// <summary>

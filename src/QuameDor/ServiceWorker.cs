@@ -19,6 +19,7 @@ using MivoRia;
 using QuameDor.ApiModels;
 using QuameDor.EventLog;
 using QuameDor.EventSources;
+using static QuameDor.GlobalVariables;
 
 namespace QuameDor
 {
@@ -187,7 +188,7 @@ namespace QuameDor
                     if (!result)
                     {
                         Log.Logger.Warning(_moduleName + ": Asset registration failed, waiting");
-                        await Task.Delay(30 * 1000, cancellationToken);
+                        await Task.Delay(30 * MILLISECONDS_PER_SECOND, cancellationToken);
                     }
                 }
             }
@@ -218,9 +219,9 @@ namespace QuameDor
                 {
                     ForwarderVersion = new ForwarderVersion
                     {
-                        Major = (uint)metadata.ForwarderVersion.Major,
-                        Minor = (uint)metadata.ForwarderVersion.Minor,
-                        Patch = (uint)metadata.ForwarderVersion.Patch,
+                        Major = metadata.ForwarderVersion.Major,
+                        Minor = metadata.ForwarderVersion.Minor,
+                        Patch = metadata.ForwarderVersion.Patch,
                     },
                     FreeformOS = metadata.WindowsDescription,
                     HostName = metadata.DnsHostname
@@ -430,14 +431,14 @@ namespace QuameDor
             Channel<FileElement> realtimeFileChannel = Channel.CreateBounded<FileElement>(channelOptions);
 
             // SingleWriter is false because both HashWorkers write to the hash channel.
-            BoundedChannelOptions channelOptions2 = new(_hashQueueSize)
+            BoundedChannelOptions hashChannelOptions = new(_hashQueueSize)
             {
                 FullMode = BoundedChannelFullMode.Wait,
                 SingleReader = true,
                 SingleWriter = false,
                 AllowSynchronousContinuations = false,
             };
-            Channel<HashElement> hashFileChannel = Channel.CreateBounded<HashElement>(channelOptions2);
+            Channel<HashElement> hashFileChannel = Channel.CreateBounded<HashElement>(hashChannelOptions);
 
             Log.Logger.Debug(_moduleName + ": Creating pipeline workers");
 
@@ -471,25 +472,25 @@ namespace QuameDor
 
             // Wait for cancellation request, or until a worker thread faults
             {
-                Task[] v = taskList.ToArray();
+                Task[] workers = taskList.ToArray();
                 Task cancellationTask = Task.Delay(Timeout.Infinite, cancellationToken);
                 // Waiting ends either on cancellation or on the first worker that finishes. In the
                 // second case, workers are polled every 10 seconds, and any fault before
                 // cancellation exits the process with code 1, so the service can be restarted.
-                Task task = await Task.WhenAny(Task.Run(() => Task.WhenAny(v)), cancellationTask);
+                Task task = await Task.WhenAny(Task.Run(() => Task.WhenAny(workers)), cancellationTask);
                 if (task != cancellationTask)
                 {
                     do
                     {
-                        foreach (Task v2 in v)
+                        foreach (Task worker in workers)
                         {
-                            if (v2.IsFaulted && v2.Exception is not null && !cancellationToken.IsCancellationRequested)
+                            if (worker.IsFaulted && worker.Exception is not null && !cancellationToken.IsCancellationRequested)
                             {
-                                Log.Logger.Error(_moduleName + ": exiting due to error: " + v2.Exception.ToString());
+                                Log.Logger.Error(_moduleName + ": exiting due to error: " + worker.Exception.ToString());
                                 Environment.Exit(1);
                             }
                         }
-                    } while (!await Task.Run(() => cancellationToken.WaitHandle.WaitOne(10 * 1000)));
+                    } while (!await Task.Run(() => cancellationToken.WaitHandle.WaitOne(10 * MILLISECONDS_PER_SECOND)));
                 }
             }
 
@@ -618,8 +619,8 @@ namespace QuameDor
             updatedDateTime = File.GetLastWriteTimeUtc(SwellUpdateLog);
             // An update is reported only when the update log was written after the last recorded
             // time; a missing or unparsable stored time counts as a new update.
-            if (LoadProductLastUpdatedTime(configuration, out DateTime previousArstDateTime) &&
-                updatedDateTime <= previousArstDateTime)
+            if (LoadProductLastUpdatedTime(configuration, out DateTime previousUpdatedDateTime) &&
+                updatedDateTime <= previousUpdatedDateTime)
             {
                 return false;
             }
@@ -920,7 +921,7 @@ namespace QuameDor
                     DetectAndAuditProductUpdate(configuration, SwellUpdateLog);
                     updateLogTimer.Dispose();
                     updateLogTimer = null;
-                }, null, 30 * 1000, Timeout.Infinite);
+                }, null, 30 * MILLISECONDS_PER_SECOND, Timeout.Infinite);
             }
             DetectAndAlertRestartDueCriticalError();
 
