@@ -465,20 +465,16 @@ namespace QuameDor
         /// </summary>
         private bool InitializeDriverCommPort()
         {
-            ulong driverVersion = 0, currentVersion = 0;
+            ulong serviceVersion = 0, driverVersion = 0;
 
-            var logPath = SwellCommon.GetLogPath();
-
-            var kernelLogFile = SwellCommon.CreateLogFileName(SwellCommon.LogFileType.Kernel);
-            
-            var kernelTraceStatus = DriverLibrary.SWInitializeDriverComm(_driverHandle, ref driverVersion, ref currentVersion);
+            var initializeStatus = DriverLibrary.SWInitializeDriverComm(_driverHandle, ref serviceVersion, ref driverVersion);
             // The driver and the service must agree on the protocol version exactly; any
             // difference rejects the connection.
-            if(kernelTraceStatus != (uint)DriverLibrary.ReturnCodes.ERROR_SUCCESS || driverVersion != currentVersion)
+            if(initializeStatus != (uint)DriverLibrary.ReturnCodes.ERROR_SUCCESS || serviceVersion != driverVersion)
             {
                 if (CompareAndSetDriverStateAlert(DriverStateAlerts.ConnectFailed))
                 {
-                    ForwarderEventsQueue.GetInstance().AddAlertDriverConnectFailed("Could not initialize driver.", kernelTraceStatus, driverVersion, currentVersion);
+                    ForwarderEventsQueue.GetInstance().AddAlertDriverConnectFailed("Could not initialize driver.", initializeStatus, serviceVersion, driverVersion);
                 }
 
                 return false;
