@@ -150,7 +150,7 @@ namespace QuameDor
             int checkDriverRun;
             if (GetDriverOverrides(out checkDriverRun))
             {
-                if (checkDriverRun == 1)
+                if (checkDriverRun == (int)DriverOverrides.DriverDisable)
                 {
                     return false;
                 }
