@@ -109,8 +109,7 @@ namespace QuameDor
             // stored, and the loser's constructor has already run with no other effect.
             if(_instance == null)
             {
-                DriverConnection candidateInstance = new DriverConnection();
-                System.Threading.Interlocked.CompareExchange(ref _instance, candidateInstance, null);
+                System.Threading.Interlocked.CompareExchange(ref _instance, new DriverConnection(), null);
             }
 
             return _instance;
