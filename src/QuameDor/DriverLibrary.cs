@@ -51,10 +51,10 @@ namespace QuameDor
         public static extern uint SWTraceControl(IntPtr DriverHandle, IntPtr logFileName , ulong Tracelevel, ulong TraceFlags);
         
         [DllImport(DriverLibraryName, EntryPoint = "SWLockFile", CallingConvention = CallingConvention.StdCall)]
-        public static extern uint SWLockFile(IntPtr DriverHandle, IntPtr logFileName , bool bLock);
+        public static extern uint SWLockFile(IntPtr DriverHandle, IntPtr fileName , bool bLock);
         
         [DllImport(DriverLibraryName, EntryPoint = "SWOpenFileAllowConcurrentReaders", CallingConvention = CallingConvention.StdCall)]
-        public static extern uint SWOpenFileAllowConcurrentReaders(IntPtr DriverHandle, IntPtr logFileName);
+        public static extern uint SWOpenFileAllowConcurrentReaders(IntPtr DriverHandle, IntPtr fileName);
         
         /// <summary>
         /// The extension list is passed as a UTF-16 string; the other string arguments are passed
