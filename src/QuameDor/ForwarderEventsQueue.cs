@@ -444,7 +444,7 @@ namespace QuameDor
             if (!AlertExistsLocked(EventType.ALERT_LOG_TRUNCATED))
             {
                 // Handle possibility that there is no room in the alert queue. if full, discard the last alert
-                if (alerts.Count >= 50)
+                if (alerts.Count >= MaxNumberOfAlerts)
                 {
                     // Remove the last event from collection
                     eventCollection.Remove(alerts.Last.Value);
