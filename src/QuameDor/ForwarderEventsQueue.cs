@@ -970,9 +970,7 @@ namespace QuameDor
 
             hostInfoList.Add(hostInfo);
 
-            uint hostInfoListCount = (uint)hostInfoList.Count;
-
-            return hostInfoListCount;
+            return (uint)hostInfoList.Count;
         }
 
         public uint AddHostInfo(HostInfo hostInfo)
@@ -1211,9 +1209,7 @@ namespace QuameDor
                 HostName = hostName
             };
 
-            uint hostId = AddHostInfoLocked(hostInfo);
-
-            return hostId;
+            return AddHostInfoLocked(hostInfo);
         }
 
         // Load single host event under lock
