@@ -894,7 +894,7 @@ namespace QuameDor
 
         // Convert the contacts events data structure to serializable format. Largest event identified in 'seqno' parameters
         public ulong
-        Serialize(List<HostEvents> l)
+        Serialize(List<HostEvents> hostEventsList)
         {
             ulong largestEventNo = 0;
             queueLock.EnterReadLock();
@@ -918,7 +918,7 @@ namespace QuameDor
                             EventLog = hostEvents
                         };
 
-                        l.Add(serializableHostEvents);
+                        hostEventsList.Add(serializableHostEvents);
 
                     }
                 }
@@ -1289,19 +1289,19 @@ namespace QuameDor
         {
             try
             {
-                List<HostEvents> l = new List<HostEvents>();
+                List<HostEvents> hostEventsList = new List<HostEvents>();
 
                 // Every number handed out before the snapshot is in it or already discarded, so
                 // the file holds the queue up to this one even when the queue is empty.
                 ulong lastEventNo = nextEventSeqNo - 1;
 
                 // Create write only serializable object, up to and including the last sequence number
-                ulong largestEventNo = Serialize(l);
+                ulong largestEventNo = Serialize(hostEventsList);
 
                 // When no host has been registered, Serialize adds no entries and no file is
                 // written, so the file already on disk is left as it was and lastPersistedEventNo
                 // is not advanced.
-                if (0 < l.Count)
+                if (0 < hostEventsList.Count)
                 {
                     string? parentDirectory = System.IO.Path.GetDirectoryName(_eventsFilePath);
 
@@ -1315,7 +1315,7 @@ namespace QuameDor
 
                     // Serialize all the way up until the last sequence number
                     var options = new JsonSerializerOptions { WriteIndented = true };
-                    string jsonString = JsonSerializer.Serialize(l, options);
+                    string jsonString = JsonSerializer.Serialize(hostEventsList, options);
 
                     // FileMode.Create truncates the existing file. FileShare.ReadWrite lets other
                     // processes keep the file open for reading while it is being written.
