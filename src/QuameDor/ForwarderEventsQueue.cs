@@ -46,7 +46,7 @@ namespace QuameDor
 
         // StartTickCount and StartUtcTime are used as reference point. 
         // Event's timestamp calculated by adding the (System.Environment.TickCount64-startTickCount) to the startUtcTime
-        private ulong startTickCount = unchecked((ulong)System.Environment.TickCount64);
+        private ulong startTickCount = (ulong)System.Environment.TickCount64;
 
         private DateTime startUtcTime = System.DateTime.UtcNow;
 
@@ -416,7 +416,7 @@ namespace QuameDor
             // The time is taken as a start time plus monotonic elapsed milliseconds, so changes to
             // the wall clock after start do not reorder event timestamps. For example, 1500 ms
             // after start gives startUtcTime + 1.5 s.
-            forwarderEvent.eventUtcTime = startUtcTime.AddMilliseconds( unchecked((ulong)(System.Environment.TickCount64-(long)startTickCount)));
+            forwarderEvent.eventUtcTime = startUtcTime.AddMilliseconds( (ulong)(System.Environment.TickCount64-(long)startTickCount));
             forwarderEvent.eventHostId = GetHostId();
             return forwarderEvent;
         }
