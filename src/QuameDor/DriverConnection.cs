@@ -109,8 +109,7 @@ namespace QuameDor
             // stored, and the loser's constructor has already run with no other effect.
             if(_instance == null)
             {
-                DriverConnection candidateInstance = new DriverConnection();
-                System.Threading.Interlocked.CompareExchange(ref _instance, candidateInstance, null);
+                System.Threading.Interlocked.CompareExchange(ref _instance, new DriverConnection(), null);
             }
 
             return _instance;
@@ -150,7 +149,7 @@ namespace QuameDor
             int checkDriverRun;
             if (GetDriverOverrides(out checkDriverRun))
             {
-                if (checkDriverRun == 1)
+                if (checkDriverRun == (int)DriverOverrides.DriverDisable)
                 {
                     return false;
                 }
@@ -465,20 +464,16 @@ namespace QuameDor
         /// </summary>
         private bool InitializeDriverCommPort()
         {
-            ulong driverVersion = 0, currentVersion = 0;
+            ulong serviceVersion = 0, driverVersion = 0;
 
-            var logPath = SwellCommon.GetLogPath();
-
-            var kernelLogFile = SwellCommon.CreateLogFileName(SwellCommon.LogFileType.Kernel);
-            
-            var kernelTraceStatus = DriverLibrary.SWInitializeDriverComm(_driverHandle, ref driverVersion, ref currentVersion);
+            var initializeStatus = DriverLibrary.SWInitializeDriverComm(_driverHandle, ref serviceVersion, ref driverVersion);
             // The driver and the service must agree on the protocol version exactly; any
             // difference rejects the connection.
-            if(kernelTraceStatus != (uint)DriverLibrary.ReturnCodes.ERROR_SUCCESS || driverVersion != currentVersion)
+            if(initializeStatus != (uint)DriverLibrary.ReturnCodes.ERROR_SUCCESS || serviceVersion != driverVersion)
             {
                 if (CompareAndSetDriverStateAlert(DriverStateAlerts.ConnectFailed))
                 {
-                    ForwarderEventsQueue.GetInstance().AddAlertDriverConnectFailed("Could not initialize driver.", kernelTraceStatus, driverVersion, currentVersion);
+                    ForwarderEventsQueue.GetInstance().AddAlertDriverConnectFailed("Could not initialize driver.", initializeStatus, serviceVersion, driverVersion);
                 }
 
                 return false;

@@ -46,7 +46,7 @@ namespace QuameDor
 
         // StartTickCount and StartUtcTime are used as reference point. 
         // Event's timestamp calculated by adding the (System.Environment.TickCount64-startTickCount) to the startUtcTime
-        private ulong startTickCount = unchecked((ulong)System.Environment.TickCount64);
+        private ulong startTickCount = (ulong)System.Environment.TickCount64;
 
         private DateTime startUtcTime = System.DateTime.UtcNow;
 
@@ -416,7 +416,7 @@ namespace QuameDor
             // The time is taken as a start time plus monotonic elapsed milliseconds, so changes to
             // the wall clock after start do not reorder event timestamps. For example, 1500 ms
             // after start gives startUtcTime + 1.5 s.
-            forwarderEvent.eventUtcTime = startUtcTime.AddMilliseconds( unchecked((ulong)(System.Environment.TickCount64-(long)startTickCount)));
+            forwarderEvent.eventUtcTime = startUtcTime.AddMilliseconds( (ulong)(System.Environment.TickCount64-(long)startTickCount));
             forwarderEvent.eventHostId = GetHostId();
             return forwarderEvent;
         }
@@ -444,7 +444,7 @@ namespace QuameDor
             if (!AlertExistsLocked(EventType.ALERT_LOG_TRUNCATED))
             {
                 // Handle possibility that there is no room in the alert queue. if full, discard the last alert
-                if (alerts.Count >= 50)
+                if (alerts.Count >= MaxNumberOfAlerts)
                 {
                     // Remove the last event from collection
                     eventCollection.Remove(alerts.Last.Value);
@@ -894,7 +894,7 @@ namespace QuameDor
 
         // Convert the contacts events data structure to serializable format. Largest event identified in 'seqno' parameters
         public ulong
-        Serialize(List<HostEvents> l)
+        Serialize(List<HostEvents> hostEventsList)
         {
             ulong largestEventNo = 0;
             queueLock.EnterReadLock();
@@ -918,7 +918,7 @@ namespace QuameDor
                             EventLog = hostEvents
                         };
 
-                        l.Add(serializableHostEvents);
+                        hostEventsList.Add(serializableHostEvents);
 
                     }
                 }
@@ -970,9 +970,7 @@ namespace QuameDor
 
             hostInfoList.Add(hostInfo);
 
-            uint hostInfoListCount = (uint)hostInfoList.Count;
-
-            return hostInfoListCount;
+            return (uint)hostInfoList.Count;
         }
 
         public uint AddHostInfo(HostInfo hostInfo)
@@ -1211,9 +1209,7 @@ namespace QuameDor
                 HostName = hostName
             };
 
-            uint hostId = AddHostInfoLocked(hostInfo);
-
-            return hostId;
+            return AddHostInfoLocked(hostInfo);
         }
 
         // Load single host event under lock
@@ -1293,19 +1289,19 @@ namespace QuameDor
         {
             try
             {
-                List<HostEvents> l = new List<HostEvents>();
+                List<HostEvents> hostEventsList = new List<HostEvents>();
 
                 // Every number handed out before the snapshot is in it or already discarded, so
                 // the file holds the queue up to this one even when the queue is empty.
                 ulong lastEventNo = nextEventSeqNo - 1;
 
                 // Create write only serializable object, up to and including the last sequence number
-                ulong largestEventNo = Serialize(l);
+                ulong largestEventNo = Serialize(hostEventsList);
 
                 // When no host has been registered, Serialize adds no entries and no file is
                 // written, so the file already on disk is left as it was and lastPersistedEventNo
                 // is not advanced.
-                if (0 < l.Count)
+                if (0 < hostEventsList.Count)
                 {
                     string? parentDirectory = System.IO.Path.GetDirectoryName(_eventsFilePath);
 
@@ -1319,7 +1315,7 @@ namespace QuameDor
 
                     // Serialize all the way up until the last sequence number
                     var options = new JsonSerializerOptions { WriteIndented = true };
-                    string jsonString = JsonSerializer.Serialize(l, options);
+                    string jsonString = JsonSerializer.Serialize(hostEventsList, options);
 
                     // FileMode.Create truncates the existing file. FileShare.ReadWrite lets other
                     // processes keep the file open for reading while it is being written.
