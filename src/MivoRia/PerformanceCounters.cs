@@ -103,28 +103,28 @@ namespace MivoRia
 
 		private PerformanceCounters(bool forceUseOfInternalCounters)
         {
-			bool useInterncalCounters = forceUseOfInternalCounters;
+			bool useInternalCounters = forceUseOfInternalCounters;
 			// When the system category is missing, mismatched or of another revision, it is
 			// deleted and recreated once. If that still fails validation or throws, the in-memory
 			// counters are used, so the constructor itself never fails on a bad category.
-			if(!useInterncalCounters && !ValidatePerformanceCounterDataSetVersion())
+			if(!useInternalCounters && !ValidatePerformanceCounterDataSetVersion())
 			{
 				try
 				{
 					PerformanceCounterInstaller.Uninstall();
 					PerformanceCounterInstaller.Install();
-					useInterncalCounters = !ValidatePerformanceCounterDataSetVersion();
+					useInternalCounters = !ValidatePerformanceCounterDataSetVersion();
 				}
 				catch(Exception)
 				{
-					useInterncalCounters = true;
+					useInternalCounters = true;
 				}
 			}
 
 			counters = new PerformanceCounterAdapter[Enum.GetValues(typeof(CounterType)).Length];
 			for (int i = 0, length = Enum.GetValues(typeof(CounterType)).Length; i < length; i++)
 			{
-				var counter = useInterncalCounters ? new PerformanceCounterAdapter(((CounterType)i).ToString()) : new PerformanceCounterAdapter(new PerformanceCounter(PerformanceCounterInstaller.CounterCategory, ((CounterType)i).ToString(), false));
+				var counter = useInternalCounters ? new PerformanceCounterAdapter(((CounterType)i).ToString()) : new PerformanceCounterAdapter(new PerformanceCounter(PerformanceCounterInstaller.CounterCategory, ((CounterType)i).ToString(), false));
 				// Only zero values are seeded, so a system category that already holds values
 				// keeps its start time and revision across process restarts.
 				if (counter.RawValue == 0)
