@@ -132,7 +132,7 @@ namespace QuameDor
                 }
             }
 
-            if (etwOverride == 1)
+            if (etwOverride == (int)ETWOverrides.EtwEventsDisable)
             {
                 return false;
             }
