@@ -37,7 +37,7 @@ namespace QuameDor
         public static readonly string _actionIntervalName = "ActionIntervalSeconds";
         public static readonly string _tdtpName = "TDTP";
         public static readonly string _installFolderName = "InstallFolder";
-        public static readonly string _subsytemConfigurationName = CommonNames.configuration_SubsystemConfiguration;
+        public static readonly string _subsystemConfigurationName = CommonNames.configuration_SubsystemConfiguration;
         public static readonly string _registrationKeyEnv = "ALRELIO_REGISTRATION_KEY";
 
         public static readonly string _lastUpdateTime = "LastUpdateTime";
@@ -210,7 +210,7 @@ namespace QuameDor
         /// </summary>
         public void LoadPersistedConfig()
         {
-            if (GetIntValue(_subsytemConfigurationName, out var flags))
+            if (GetIntValue(_subsystemConfigurationName, out var flags))
             {
                 SubsystemConfiguration.FromFlags((uint)flags);
             }
@@ -683,7 +683,7 @@ namespace QuameDor
             {
                 // When the driver is not connected this step is skipped, and the change applies
                 // only to subsystems and storage.
-                var success = DriverConnection.GetInstance().SWEnabeSleepMode(enable);
+                var success = DriverConnection.GetInstance().SWEnableSleepMode(enable);
                 if (success)
                 {
                     Log.Logger.Information($"{_moduleName}: Successfully set driver sleep mode to {enable}");
@@ -702,7 +702,7 @@ namespace QuameDor
             if (enable)
             {
                 // if enabling sleep mode, store the subsytem configuration in registry
-                var success = SetValue(_subsytemConfigurationName, SubsystemConfiguration.ToFlags());
+                var success = SetValue(_subsystemConfigurationName, SubsystemConfiguration.ToFlags());
                 if (!success)
                 {
                     Log.Logger.Error(_moduleName + ": EnableSleepMode() failed to update configuration settings");
@@ -711,7 +711,7 @@ namespace QuameDor
             else
             {
                 // if disabling sleep mode, remove the subsystem configuration in the registry
-                var success = DeleteValue(_subsytemConfigurationName);
+                var success = DeleteValue(_subsystemConfigurationName);
                 if (!success)
                 {
                     Log.Logger.Error(_moduleName + ": EnableSleepMode() failed to delete configuration settings");
@@ -730,7 +730,7 @@ namespace QuameDor
         /// </summary>
         public bool SetInstallationMode(AssetPolicy.ForwarderMode newMode)
         {
-            StoreInstalationMode(newMode);
+            StoreInstallationMode(newMode);
             return EnableSleepMode(AssetPolicy.ForwarderMode.PASSIVE == newMode);
         }
 
@@ -782,7 +782,7 @@ namespace QuameDor
             return iopriority;
         }
 
-        public bool StoreInstalationMode(AssetPolicy.ForwarderMode eInstallationMode)
+        public bool StoreInstallationMode(AssetPolicy.ForwarderMode eInstallationMode)
         {
             var int_value = 0;
             switch (eInstallationMode)
@@ -804,7 +804,7 @@ namespace QuameDor
             return SetValue(CommonNames.configuration_InstallationMode, int_value);
         }
 
-        public bool LoadInstalationMode(out AssetPolicy.ForwarderMode eInstallationMode)
+        public bool LoadInstallationMode(out AssetPolicy.ForwarderMode eInstallationMode)
         {
             var int_value = 0;
             var res = GetIntValue(CommonNames.configuration_InstallationMode, out int_value);

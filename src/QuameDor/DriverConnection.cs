@@ -125,7 +125,7 @@ namespace QuameDor
             }
 
             AssetPolicy.ForwarderMode mode;
-            if (_configuration.LoadInstalationMode(out mode))
+            if (_configuration.LoadInstallationMode(out mode))
             {
                 // If we're in passive mode, always disable the driver, in case it has been installed
                 if (AssetPolicy.ForwarderMode.PASSIVE == mode)
@@ -646,7 +646,7 @@ namespace QuameDor
         /// Passing in false turns off driver sleep mode, passing in true turns
         /// driver sleep mode back on.
         /// </summary>
-        public bool SWEnabeSleepMode(bool bEnabled)
+        public bool SWEnableSleepMode(bool bEnabled)
         {
             if(!IsDriverConnected())
             {

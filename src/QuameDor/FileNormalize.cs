@@ -37,7 +37,7 @@ namespace QuameDor
 
         public static void UpdateVolumeMappings()
         {
-            bool lockAquired = false;
+            bool lockAcquired = false;
             try
             {
                 Log.Debug($"{_moduleName}: Retrieving volume mappings");
@@ -54,7 +54,7 @@ namespace QuameDor
                     // names such as multiple volume names mounted to the same drive letter.  We want to look up
                     // all possible names, so we add addition entries to the mounts for all volumes we see.
                     //
-                    List<(string, string)> discoverdMounts = new();
+                    List<(string, string)> discoveredMounts = new();
 
                     foreach (var kvp in mounts)
                     {
@@ -69,12 +69,12 @@ namespace QuameDor
                             {
 
 
-                                discoverdMounts.Add((dev, name));
+                                discoveredMounts.Add((dev, name));
                             }
                         }
                     }
 
-                    foreach (var mount in discoverdMounts)
+                    foreach (var mount in discoveredMounts)
                     {
                         // A device that already has a key gets the extra name appended;
                         // NormalizeName only ever uses the first name in each list.
@@ -100,7 +100,7 @@ namespace QuameDor
                     // Only the reference swap is done under the write lock. If retrieval fails or
                     // returns null, the previous mappings stay in place.
                     _volumeMappingsLock.EnterWriteLock();
-                    lockAquired = true;
+                    lockAcquired = true;
                     _volumeMappings = mounts;
                 }
             }
@@ -110,7 +110,7 @@ namespace QuameDor
             }
             finally
             {
-                if (lockAquired)
+                if (lockAcquired)
                 {
                     _volumeMappingsLock.ExitWriteLock();
                 }

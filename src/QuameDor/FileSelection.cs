@@ -247,15 +247,15 @@ namespace QuameDor
         /// Environment variables are expanded before normalizing. Null or empty entries, and
         /// entries that fail to normalize, are dropped silently.
         /// </summary>
-        public static List<(string, string)> InitializeSanitizedExclusions(IReadOnlyList<string> exclusionsUsanitized)
+        public static List<(string, string)> InitializeSanitizedExclusions(IReadOnlyList<string> exclusionsUnsanitized)
         {
             List<(string, string)> sanitized = new List<(string, string)>();
-            if (exclusionsUsanitized == null)
+            if (exclusionsUnsanitized == null)
             {
                 return sanitized;
             }
 
-            foreach (string exclusion in exclusionsUsanitized)
+            foreach (string exclusion in exclusionsUnsanitized)
             {
                 if ((exclusion == null) || (exclusion.Length == 0))
                 {
@@ -489,11 +489,11 @@ namespace QuameDor
             }
             // The last colon splits off an alternate data stream; the colon at index 1 (a drive
             // letter) is not counted. The stream part keeps its leading colon.
-            int separater = path.LastIndexOf(':');
-            if (separater > 1)
+            int separator = path.LastIndexOf(':');
+            if (separator > 1)
             {
-                string filename = path.Substring(0, separater);
-                string stream = path.Substring(separater);
+                string filename = path.Substring(0, separator);
+                string stream = path.Substring(separator);
                 return (filename, stream);
             }
             return (path, null);
@@ -681,7 +681,7 @@ namespace QuameDor
                     {
                         using (FileStream hstream = new FileStream(clonedHandle, FileAccess.Read, 4096))
                         {
-                            if (!HashWorker.IsinterestingFile(hstream, filename))
+                            if (!HashWorker.IsInterestingFile(hstream, filename))
                             {
                                 Serilog.Log.Logger.Verbose($"{_moduleName}: Skipping uninteresting file {filename}");
                                 return false;

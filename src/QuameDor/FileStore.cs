@@ -99,7 +99,7 @@ namespace QuameDor
             return existingFileOrigin == newFileOrigin; // Origin info may be changed, so check.
         }
 
-        private static bool CoalisceFileRecords(FileStoreRecord existingRecord, FileSightingEvent fileEvent)
+        private static bool CoalesceFileRecords(FileStoreRecord existingRecord, FileSightingEvent fileEvent)
         {
             // A duplicate is recognised only for a create event with the same sha256 whose origin
             // would not change. Any other event replaces the record.
@@ -244,7 +244,7 @@ namespace QuameDor
                 {
                     // forceNewRecord skips the duplicate check, so a matching create still
                     // replaces the stored record.
-                    if(!forceNewRecord && CoalisceFileRecords(existingFileRecord, fileEvent))
+                    if(!forceNewRecord && CoalesceFileRecords(existingFileRecord, fileEvent))
                     {
                         return false;
                     }

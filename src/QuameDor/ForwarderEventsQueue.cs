@@ -23,7 +23,7 @@ namespace QuameDor
         private const int MaxNumberOfAlerts = 50;
 
         // Max number of audit logs to keep on the queue
-        private const int MaxNumberOfAduditLogs = 50;
+        private const int MaxNumberOfAuditLogs = 50;
 
         /// <summary>
         /// Sequence numbers start at 1, and 0 means "nothing persisted" in lastPersistedEventNo.
@@ -375,7 +375,7 @@ namespace QuameDor
 
             auditLogs.AddFirst(forwarderEvent.seqno);
 
-            if (auditLogs.Count > MaxNumberOfAduditLogs)
+            if (auditLogs.Count > MaxNumberOfAuditLogs)
             {
                 RemoveLastEventLocked(ref auditLogs);
             }
@@ -1078,22 +1078,22 @@ namespace QuameDor
 
         // Discard all events that the host accepteded
         public void
-        DiscardAcceptedEvents(ulong eventsAcceepted, ulong nextValidEventSeqNo)
+        DiscardAcceptedEvents(ulong eventsAccepted, ulong nextValidEventSeqNo)
         {
             queueLock.EnterWriteLock();
             try
             {
-                if (0 < eventsAcceepted)
+                if (0 < eventsAccepted)
                 {
                     ulong eventsDiscarded = DiscardEventsLocked(nextValidEventSeqNo);
 
                     // The two counts differ when the local queue had already dropped events the
                     // server counted, or the server counted events the queue never held, so a
                     // truncation alert is recorded.
-                    if (eventsDiscarded != eventsAcceepted)
+                    if (eventsDiscarded != eventsAccepted)
                     {
                         AddLogTruncatedAlertIfNeededLocked();
-                        Log.Logger.Error($"The forwarder's event log has been truncated because the server accepted {eventsAcceepted} events, while the forwarder discarded {eventsDiscarded} events");
+                        Log.Logger.Error($"The forwarder's event log has been truncated because the server accepted {eventsAccepted} events, while the forwarder discarded {eventsDiscarded} events");
                     }
                 }
                 else

@@ -38,7 +38,7 @@ namespace QuameDor
         /// For files whose extension is not in the policy: interesting when the content starts
         /// like a DOS/PE executable or is the antivirus test file.
         /// </summary>
-        public static bool IsinterestingFile(FileStream stream, string filename)
+        public static bool IsInterestingFile(FileStream stream, string filename)
         {
             byte[] buffer = new byte[FileSelection.EICAR_MAX_SIZE];
             stream.Position = 0;

@@ -136,7 +136,7 @@ namespace Test
             Assert.True(config.AssetPolicy.RealtimeScanEnabled);
             Assert.Equal(new[] { ".dll", ".exe" }, FileSelection.GetInstance().CopyExtension());
             Assert.Single(FileSelection.GetInstance().CopyRealtimeExclusions());
-            Assert.True(config.LoadInstalationMode(out var mode) && mode == AssetPolicy.ForwarderMode.ACTIVE);
+            Assert.True(config.LoadInstallationMode(out var mode) && mode == AssetPolicy.ForwarderMode.ACTIVE);
             Assert.False(config.IsInstallationModePolicyEvaluationPending);
             Assert.True(FileSelection.PolicyConsumedEvent.WaitOne(0));
 

@@ -57,7 +57,7 @@ namespace Test
                 {
                     File.WriteAllText(file, content);
                     using var stream = new FileStream(file, FileMode.Open, FileAccess.Read);
-                    Assert.Equal(expected, HashWorker.IsinterestingFile(stream, file));
+                    Assert.Equal(expected, HashWorker.IsInterestingFile(stream, file));
                 }
             }
             finally

@@ -509,7 +509,7 @@ public sealed partial class ActionsEventSource : EventConsumers.IEventConsumer, 
                             var result = _statusFailed;
                             // Waking clears a stored PASSIVE installation mode so that the
                             // endpoint leaves passive operation.
-                            if (_configuration.LoadInstalationMode(out ApiModels.AssetPolicy.ForwarderMode mode) &&
+                            if (_configuration.LoadInstallationMode(out ApiModels.AssetPolicy.ForwarderMode mode) &&
                                 ApiModels.AssetPolicy.ForwarderMode.PASSIVE == mode)
                             {
                                 _configuration.RemoveInstallationMode();
